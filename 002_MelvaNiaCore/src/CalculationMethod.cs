@@ -1,0 +1,11 @@
+namespace MelvaNia.Core
+{
+    /// <summary>
+    /// Selects cumulative or MCDA-based calculation.
+    /// </summary>
+    public enum CalculationMethod
+    {
+        Cumulative,
+        Mcda
+    }
+}
