@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace MelvaNia.Core;
 
-public enum LoadMode { Shortcut, Installed }
 
 public static class MelvaNiaVersion
 {

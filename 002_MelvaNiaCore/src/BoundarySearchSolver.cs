@@ -85,8 +85,8 @@ public static class BoundarySearchSolver
         SensitivityAnalyzer.ApplyParameter(cloned, input.NodeId, input.ParameterName, paramValue);
         var root = cloned.Compile();
 
-        var evOpt = StrategyAnalyzer.EvaluateWithPolicy(root, new Dictionary<string, string>(optimalStrategy.Choices, StringComparer.Ordinal));
-        var evAlt = StrategyAnalyzer.EvaluateWithPolicy(root, new Dictionary<string, string>(alternativeStrategy.Choices, StringComparer.Ordinal));
+        var evOpt = StrategyAnalyzer.EvaluateWithPolicy(root, optimalStrategy.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal));
+        var evAlt = StrategyAnalyzer.EvaluateWithPolicy(root, alternativeStrategy.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal));
 
         return evOpt - evAlt;
     }
@@ -173,8 +173,8 @@ public static class BoundarySearchSolver
         }
 
         // Copied once and reused by every evaluation in the loop.
-        var cloned_optimal = new Dictionary<string, string>(optimalStrategy.Choices, StringComparer.Ordinal);
-        var cloned_alt = new Dictionary<string, string>(alternativeStrategy.Choices, StringComparer.Ordinal);
+        var cloned_optimal = optimalStrategy.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
+        var cloned_alt = alternativeStrategy.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
 
         // Use the EvGradient to walk toward the boundary
         int iterations = 0;

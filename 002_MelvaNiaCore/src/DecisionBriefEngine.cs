@@ -268,7 +268,7 @@ public static class DecisionBriefEngine
         DecisionTreeModel model, int maxDrivers)
     {
         // Get all inputs with default ±25% range, 11 steps
-        var inputs = SensitivityAnalyzer.GetAllInputs(model, rangePercent: 0.25, steps: 11);
+        var inputs = SensitivityAnalyzer.GetAllInputs(model, rangeFraction: 0.25, steps: 11);
         if (inputs.Count == 0)
             return Array.Empty<SensitivityDriver>();
 

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using MelvaNia.Core.Resources;
 
 namespace MelvaNia.Core;
 
@@ -143,5 +144,247 @@ public sealed record DecisionNode(
     {
         if (Options is null || Options.Count == 0)
             throw new InvalidOperationException("Decision node must have options.");
+    }
+}
+
+public sealed record TerminalNode(
+    string Name,
+    IPayoff Payoff) : TreeNode(Name)
+{
+    [JsonIgnore]
+    public override double ExpectedValue => Payoff.ExpectedValue;
+
+    public override RollbackResult Rollback() => new(this, ExpectedValue);
+}
+
+/// <summary>
+/// The editable tree: node definitions keyed by id, per-node metadata and the model's settings.
+/// Values on options and branches add up along the path into each terminal's payoff when the
+/// model is compiled.
+/// </summary>
+public sealed class DecisionTreeModel
+{
+    private static readonly JsonSerializerOptions DefaultJsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
+
+    public DecisionTreeModel(string rootId)
+    {
+        RootId = rootId;
+    }
+
+    public string RootId { get; private set; }
+
+    public Dictionary<string, NodeDefinition> Nodes { get; init; } = new(StringComparer.Ordinal);
+
+    public Dictionary<string, NodeMetadata> NodeMetadata { get; init; } = new(StringComparer.Ordinal);
+
+    public ModelSettings Settings { get; init; } = new();
+
+    public Dictionary<string, string> UserFormulas { get; init; } = new(StringComparer.Ordinal);
+
+    public Dictionary<string, string> CalcOverrides { get; init; } = new(StringComparer.Ordinal);
+
+    public void SetRoot(string rootId) => RootId = rootId;
+
+    public void AddOrUpdate(NodeDefinition node) => Nodes[node.Id] = node;
+
+    public bool Remove(string nodeId) => Nodes.Remove(nodeId);
+
+    public TreeNode Compile() => CompileWithMap().Root;
+
+    public (TreeNode Root, IReadOnlyDictionary<string, TreeNode> NodesById) CompileWithMap()
+    {
+        var map = new Dictionary<string, TreeNode>(StringComparer.Ordinal);
+        var root = CompileNode(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal), map,
+            (terminal, accumulated) => accumulated + terminal.Value);
+        return (root, map);
+    }
+
+    /// <summary>
+    /// In MCDA mode each terminal's payoff is its MCDA composite; the breakdowns are keyed by
+    /// terminal id. In any other mode this is <see cref="Compile"/> with no breakdowns.
+    /// </summary>
+    public (TreeNode Root, IReadOnlyDictionary<string, McdaBreakdown> Breakdowns) CompileWithMcda()
+    {
+        var breakdowns = new Dictionary<string, McdaBreakdown>(StringComparer.Ordinal);
+        var mcda = Settings.Mcda;
+        if (Settings.CalculationMethod != CalculationMethod.Mcda || mcda is null)
+            return (Compile(), breakdowns);
+
+        var root = CompileNode(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal),
+            new Dictionary<string, TreeNode>(StringComparer.Ordinal),
+            (terminal, accumulated) =>
+            {
+                var (composite, breakdown) = McdaCompositor.ComputeComposite(
+                    terminal.CriteriaScores ?? CriteriaScoreSet.Empty, accumulated + terminal.Value, mcda);
+                breakdowns[terminal.Id] = breakdown;
+                return composite;
+            });
+        return (root, breakdowns);
+    }
+
+    private TreeNode CompileNode(
+        string nodeId,
+        double accumulated,
+        HashSet<string> path,
+        Dictionary<string, TreeNode> map,
+        Func<TerminalNodeDefinition, double, double> terminalPayoff)
+    {
+        if (!Nodes.TryGetValue(nodeId, out var definition))
+            throw new InvalidOperationException(Strings.Format("Validation.MissingNode", nodeId));
+        if (!path.Add(nodeId))
+            throw new InvalidOperationException(Strings.Format("Validation.Cycle", definition.Name, nodeId));
+
+        TreeNode compiled;
+        switch (definition)
+        {
+            case TerminalNodeDefinition terminal:
+                compiled = new TerminalNode(terminal.Name, new ConstantPayoff(terminalPayoff(terminal, accumulated)));
+                break;
+            case DecisionNodeDefinition decision:
+                compiled = new DecisionNode(
+                    decision.Name,
+                    decision.Options
+                        .Select(o => new DecisionOption(o.Name, CompileNode(o.ChildId, accumulated + o.Value, path, map, terminalPayoff)))
+                        .ToList(),
+                    Settings.Maximize);
+                break;
+            case ChanceNodeDefinition chance:
+                var sum = chance.Branches.Sum(b => b.Probability);
+                var scale = Settings.ChanceProbabilities == ChanceProbabilityMode.AutoNormalize && sum > 0 ? 1.0 / sum : 1.0;
+                compiled = new ChanceNode(
+                    chance.Name,
+                    chance.Branches
+                        .Select(b => new ChanceBranch(b.Name, b.Probability * scale, CompileNode(b.ChildId, accumulated + b.Value, path, map, terminalPayoff)))
+                        .ToList());
+                break;
+            default:
+                throw new UnsupportedNodeTypeException(definition.GetType().Name);
+        }
+
+        path.Remove(nodeId);
+        map[nodeId] = compiled;
+        return compiled;
+    }
+
+    /// <summary>
+    /// The sum of the option and branch values on the path from the root down to the node, not
+    /// counting the node's own value. Zero for the root or a node the root does not reach.
+    /// </summary>
+    public double GetAccumulatedValue(string nodeId)
+    {
+        return FindAccumulated(RootId, nodeId, 0.0, new HashSet<string>(StringComparer.Ordinal)) ?? 0.0;
+    }
+
+    private double? FindAccumulated(string currentId, string targetId, double accumulated, HashSet<string> path)
+    {
+        if (currentId == targetId) return accumulated;
+        if (!path.Add(currentId) || !Nodes.TryGetValue(currentId, out var node)) return null;
+
+        IEnumerable<(string ChildId, double Value)> edges = node switch
+        {
+            DecisionNodeDefinition d => d.Options.Select(o => (o.ChildId, o.Value)),
+            ChanceNodeDefinition c => c.Branches.Select(b => (b.ChildId, b.Value)),
+            _ => Enumerable.Empty<(string, double)>()
+        };
+        foreach (var (childId, value) in edges)
+        {
+            var found = FindAccumulated(childId, targetId, accumulated + value, path);
+            if (found.HasValue) return found;
+        }
+
+        path.Remove(currentId);
+        return null;
+    }
+
+    /// <summary>
+    /// Checks the structure reachable from the root. Never throws: every problem becomes an
+    /// error, and the nodes at fault are listed.
+    /// </summary>
+    public DecisionTreeValidationResult Validate()
+    {
+        var errors = new List<string>();
+        var errorNodeIds = new List<string>();
+
+        void Fail(string nodeId, string message)
+        {
+            errors.Add(message);
+            if (!errorNodeIds.Contains(nodeId)) errorNodeIds.Add(nodeId);
+        }
+
+        if (string.IsNullOrEmpty(RootId) || !Nodes.ContainsKey(RootId))
+        {
+            Fail(RootId ?? "", Strings.Format("Validation.MissingRoot", RootId ?? ""));
+            return new DecisionTreeValidationResult(errors, errorNodeIds);
+        }
+
+        var visited = new HashSet<string>(StringComparer.Ordinal);
+        var path = new HashSet<string>(StringComparer.Ordinal);
+
+        void Visit(string nodeId)
+        {
+            var node = Nodes[nodeId];
+            if (!path.Add(nodeId))
+            {
+                Fail(nodeId, Strings.Format("Validation.Cycle", node.Name, nodeId));
+                return;
+            }
+            if (!visited.Add(nodeId))
+            {
+                path.Remove(nodeId);
+                return;
+            }
+
+            var childIds = new List<string>();
+            switch (node)
+            {
+                case DecisionNodeDefinition decision:
+                    if (decision.Options.Count == 0)
+                        Fail(nodeId, Strings.Format("Validation.DecisionWithoutOptions", node.Name));
+                    childIds.AddRange(decision.Options.Select(o => o.ChildId));
+                    break;
+                case ChanceNodeDefinition chance:
+                    if (chance.Branches.Count == 0)
+                        Fail(nodeId, Strings.Format("Validation.ChanceWithoutBranches", node.Name));
+                    foreach (var branch in chance.Branches.Where(b => b.Probability < 0))
+                        Fail(nodeId, Strings.Format("Validation.NegativeProbability", node.Name, branch.Name));
+                    var sum = chance.Branches.Sum(b => b.Probability);
+                    if (chance.Branches.Count > 0
+                        && (Settings.ChanceProbabilities == ChanceProbabilityMode.MustTotal100
+                            ? Math.Abs(sum - 1.0) > Settings.ProbabilityTolerance
+                            : sum <= 0))
+                        Fail(nodeId, Strings.Format("Validation.ProbabilitySum", node.Name, sum));
+                    childIds.AddRange(chance.Branches.Select(b => b.ChildId));
+                    break;
+            }
+
+            foreach (var childId in childIds)
+            {
+                if (Nodes.ContainsKey(childId))
+                    Visit(childId);
+                else
+                    Fail(nodeId, Strings.Format("Validation.MissingChild", node.Name, childId));
+            }
+
+            path.Remove(nodeId);
+        }
+
+        Visit(RootId);
+        return new DecisionTreeValidationResult(errors, errorNodeIds);
+    }
+
+    public string ToJson(JsonSerializerOptions? options = null) =>
+        JsonSerializer.Serialize(this, options ?? DefaultJsonOptions);
+
+    public static DecisionTreeModel FromJson(string json, JsonSerializerOptions? options = null)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<DecisionTreeModel>(json, options ?? DefaultJsonOptions)
+                ?? throw new JsonException(Strings.Get("Json.EmptyModel"));
+        }
+        catch (JsonException ex)
+        {
+            throw new JsonException(Strings.Format("Json.InvalidModel", ex.Message), ex);
+        }
     }
 }

@@ -243,10 +243,10 @@ public static class ForceToOutcomeEngine
             return allInputs;
 
         // Build choice dictionaries for quick lookup
-        var targetChoices = new Dictionary<string, string>(targetStrategy.Choices, StringComparer.Ordinal);
+        var targetChoices = targetStrategy.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
         // The dictionaries are copied with ordinal keys so that EvaluateWithPolicy gets a fresh
         // lookup for each strategy.
-        var optimalChoices = new Dictionary<string, string>(optimalStrategy.Choices, StringComparer.Ordinal);
+        var optimalChoices = optimalStrategy.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
 
         var effective = new List<SensitivityInput>();
 

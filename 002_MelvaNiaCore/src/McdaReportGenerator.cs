@@ -316,13 +316,13 @@ public static class McdaReportGenerator
         }
 
         return new ReportSectionA(
-            OptimalName: optimalName,
+            RecommendedOption: optimalName,
             CompositeScore: optimalComposite,
-            CriterionScores: scores,
-            DeltaAbsolute: deltaAbsolute,
-            DeltaRelative: deltaRelative,
-            RunnerUpName: bestRunnerUpName,
-            FloorThreshold: null);
+            CriterionDisplayValues: scores,
+            MarginAbsolute: deltaAbsolute,
+            MarginPercent: deltaRelative,
+            NextBestOption: bestRunnerUpName,
+            DecisionConfidence: null);
     }
 
     /// <summary>

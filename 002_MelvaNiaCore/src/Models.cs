@@ -383,10 +383,10 @@ public static class ForceToOutcomeNarrative
         }
 
         // Two items are joined as "A, and B". Three or more are joined as "A, B, and C", with all
-        // but the last taken through Slice.
+        // but the last taken through GetRange.
         string paramList = paramParts.Count == 2
             ? paramParts[0] + ", and " + paramParts[1]
-            : string.Join(", ", paramParts.Slice(0, paramParts.Count - 1)) + ", and " + paramParts[paramParts.Count - 1];
+            : string.Join(", ", paramParts.GetRange(0, paramParts.Count - 1)) + ", and " + paramParts[paramParts.Count - 1];
 
         return Strings.Format("FTO.BestRecipe.Multi", best.Adjustments.Count, paramList);
     }

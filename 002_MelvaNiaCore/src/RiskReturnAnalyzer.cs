@@ -29,7 +29,7 @@ public sealed class RiskReturnAnalyzer
                 Maximum: profile.Maximum,
                 IsOptimal: strategy.IsOptimal,
                 IsPareto: false,
-                RiskProfile: profile));
+                Profile: profile));
         }
 
         // Step 3: Compute Pareto frontier

@@ -223,23 +223,21 @@ public sealed class RobustnessAnalyzer
                 MelvaNia.Core.Resources.Strings.Get("Robustness.Progress.Complete")));
         }
 
-        // RootProbability and SecondLevelProbability carry the minimum root and sub-level flip
-        // distances, not probabilities.
         return new RobustnessResult(
             RobustnessScore: probabilistic?.RobustnessScore,
-            UnivariateDistance: bestDistance,
+            MinBoundaryDistance: bestDistance,
             UnivariateThresholds: closestThresholds,
             JointBoundaries: jointBoundaries,
             Probabilistic: probabilistic,
-            Summary: summary,
+            PlainLanguageSummary: summary,
             Verdict: verdict,
-            BaselineExpectedValue: baselineEV,
+            BaselineEV: baselineEV,
             OptimalStrategy: optimalName,
-            AllStrategies: strategies.ToList(),
+            Strategies: strategies.ToList(),
             ThreatCards: threatCards,
-            Priorities: priorities,
-            RootProbability: minRootDist,
-            SecondLevelProbability: minSubDist,
+            InvestigationPriorities: priorities,
+            MinRootBoundaryDistance: minRootDist,
+            MinSubBoundaryDistance: minSubDist,
             RootDecisionName: rootDecisionName);
     }
 
@@ -359,19 +357,19 @@ public sealed class RobustnessAnalyzer
 
         return new RobustnessResult(
             RobustnessScore: null,
-            UnivariateDistance: double.MaxValue,
+            MinBoundaryDistance: double.MaxValue,
             UnivariateThresholds: Array.Empty<UnivariateThreshold>(),
             JointBoundaries: Array.Empty<BoundaryPoint>(),
             Probabilistic: null,
-            Summary: MelvaNia.Core.Resources.Strings.Get("Robustness.Summary.TriviallyRobust"),
+            PlainLanguageSummary: MelvaNia.Core.Resources.Strings.Get("Robustness.Summary.TriviallyRobust"),
             Verdict: RobustnessVerdict.VeryRobust,
-            BaselineExpectedValue: ev,
+            BaselineEV: ev,
             OptimalStrategy: optimalName,
-            AllStrategies: strategies.ToList(),
+            Strategies: strategies.ToList(),
             ThreatCards: Array.Empty<ThreatCard>(),
-            Priorities: Array.Empty<InvestigationPriority>(),
-            RootProbability: null,
-            SecondLevelProbability: null,
+            InvestigationPriorities: Array.Empty<InvestigationPriority>(),
+            MinRootBoundaryDistance: null,
+            MinSubBoundaryDistance: null,
             RootDecisionName: null);
     }
 
@@ -502,13 +500,13 @@ public sealed class RobustnessAnalyzer
             }
 
             cards.Add(new ThreatCard(
-                StrategyName: altName,
+                AlternativeStrategy: altName,
                 EVGap: evGap,
                 BoundaryDistance: minDist,
-                Threat: level,
-                UnivariateThresholds: relevant,
-                NearestJointBoundary: nearestJoint,
-                WinPercent: winPct));
+                ThreatLevel: level,
+                SingleParamPaths: relevant,
+                JointPath: nearestJoint,
+                WinProbability: winPct));
         }
 
         // Cards are ordered nearest-boundary first.

@@ -45,7 +45,7 @@ public static class RobustnessSimulationCollector
         
         // Cache strategy choices for performance
         var strategyChoices = strategies
-            .Select(s => new Dictionary<string, string>(s.Choices, StringComparer.Ordinal))
+            .Select(s => s.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal))
             .ToList();
         
         var strategyNames = strategies.Select(BoundarySearchSolver.FormatStrategyName).ToList();

@@ -43,10 +43,10 @@ public sealed class SensitivityAnalyzer : ISensitivityAnalyzer
             }
 
             dataPoints.Add(new SensitivityDataPoint(
-                ParameterValue: paramValue,
-                OptimalValue: result.ExpectedValue,
-                SelectedOption: selectedOption,
-                ChildValues: childValues));
+                InputValue: paramValue,
+                ExpectedValue: result.ExpectedValue,
+                OptimalDecision: selectedOption,
+                OptionExpectedValues: childValues));
 
             // Compares every step to the first step's choice, so any departure anywhere in the
             // sweep sets the flag.
@@ -109,11 +109,11 @@ public sealed class SensitivityAnalyzer : ISensitivityAnalyzer
                 }
 
                 row.Add(new TwoWayDataPoint(
-                    Value1: v1,
-                    Value2: v2,
-                    OptimalValue: result.ExpectedValue,
-                    SelectedOption: result.SelectedDecisionOption,
-                    ChildValues: childValues));
+                    Input1Value: v1,
+                    Input2Value: v2,
+                    ExpectedValue: result.ExpectedValue,
+                    OptimalDecision: result.SelectedDecisionOption,
+                    OptionExpectedValues: childValues));
             }
 
             grid.Add(row);

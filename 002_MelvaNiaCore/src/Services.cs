@@ -614,7 +614,7 @@ public sealed class TreeFinder
                             regexPattern,
                             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     }
-                    catch (System.Text.RegularExpressions.RegexParseException)
+                    catch (ArgumentException)
                     {
                         // If regex is invalid, don't match
                         nameMatches = false;

@@ -97,7 +97,7 @@ public static class TradeOffAnalyzer
                             CriterionName: columns[c].Name,
                             labelHigher,
                             labelLower,
-                            ScoreDifference: scoreDiff));
+                            NormalizedDelta: scoreDiff));
                     }
                     else if (scoreDiff < -1e-12)
                     {
@@ -106,7 +106,7 @@ public static class TradeOffAnalyzer
                             CriterionName: columns[c].Name,
                             labelHigher,
                             labelLower,
-                            ScoreDifference: scoreDiff));
+                            NormalizedDelta: scoreDiff));
                     }
                 }
 
@@ -118,11 +118,11 @@ public static class TradeOffAnalyzer
                     normalizedScores, columns, composites, hiIdx, loIdx, nc);
 
                 results.Add(new PairwiseTradeOff(
-                    WinnerName: optionNames[hiIdx],
-                    LoserName: optionNames[loIdx],
+                    OptionA: optionNames[hiIdx],
+                    OptionB: optionNames[loIdx],
                     advantagesOfHigher,
                     advantagesOfLower,
-                    CompositeDelta: compositeDelta,
+                    NetCompositeEffect: compositeDelta,
                     WeightBreakPoints: breakPoints));
             }
         }

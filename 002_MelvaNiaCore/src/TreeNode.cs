@@ -16,5 +16,5 @@ public abstract record TreeNode(string Name)
     public abstract RollbackResult Rollback();
 
     /// <returns>The new child node</returns>
-    public abstract TreeNode CreateChild();
+    public virtual TreeNode CreateChild() => throw new NotSupportedException();
 }

@@ -78,7 +78,7 @@ public sealed class TreeSimulationEngine
 
         // Trim results array if convergence triggered
         var finalResults = effectiveIterations < iterations
-            ? results[..effectiveIterations]
+            ? results.Take(effectiveIterations).ToArray()
             : results;
 
         // Without an early stop, the tail-mean heuristic decides, using only the kept results.

@@ -145,8 +145,8 @@ public static class WeightSensitivityAnalyzer
             // DecisionFlipWeight stays null when the winner never changes across the grid.
             sweeps.Add(new WeightSweepResult(
                 CriterionName: columns[sweepCol].Name,
-                WeightSteps: weightSteps,
-                CompositeScores: dominanceLabels,
+                WeightValues: weightSteps,
+                CompositesByOption: dominanceLabels,
                 DecisionFlipWeight: flipWeight));
         }
 

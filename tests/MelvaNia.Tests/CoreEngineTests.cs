@@ -1,0 +1,116 @@
+using System.Text.Json;
+using MelvaNia.Core;
+using Xunit;
+
+namespace MelvaNia.Tests;
+
+public class CoreEngineTests
+{
+    // Invest costs 100 and leads to a 0.6/0.4 chance of 300 or 50; Skip pays 20.
+    // Invest: -100 + 0.6 * 300 + 0.4 * 50 = 100, so Invest is optimal with EV 100.
+    private const string SmallTreeJson = """
+        {
+          "RootId": "D",
+          "Nodes": {
+            "D": { "Type": "Decision", "Id": "D", "Name": "Invest?", "Options": [
+              { "Name": "Invest", "ChildId": "C", "Value": -100 },
+              { "Name": "Skip", "ChildId": "T3", "Value": 0 } ] },
+            "C": { "Type": "Chance", "Id": "C", "Name": "Market", "Branches": [
+              { "Name": "Up", "Probability": 0.6, "ChildId": "T1", "Value": 0 },
+              { "Name": "Down", "Probability": 0.4, "ChildId": "T2", "Value": 0 } ] },
+            "T1": { "Type": "Terminal", "Id": "T1", "Name": "High", "Value": 300 },
+            "T2": { "Type": "Terminal", "Id": "T2", "Name": "Low", "Value": 50 },
+            "T3": { "Type": "Terminal", "Id": "T3", "Name": "Nothing", "Value": 20 }
+          }
+        }
+        """;
+
+    [Fact]
+    public void TreeFromJsonRollsBackToHandWorkedValueWithOptimalOption()
+    {
+        var model = DecisionTreeModel.FromJson(SmallTreeJson);
+
+        var result = model.Compile().Rollback();
+
+        Assert.Equal(100, result.ExpectedValue, 9);
+        Assert.Equal("Invest", result.SelectedDecisionOption);
+        Assert.True(result.Children!["Invest"].IsOptimalPath);
+        Assert.False(result.Children["Skip"].IsOptimalPath);
+        Assert.True(model.Validate().IsValid);
+    }
+
+    [Fact]
+    public void AccumulatedValueIsThePathSumWithoutTheNodesOwnValue()
+    {
+        var model = DecisionTreeModel.FromJson(SmallTreeJson);
+
+        Assert.Equal(-100, model.GetAccumulatedValue("T1"));
+        Assert.Equal(0, model.GetAccumulatedValue("T3"));
+    }
+
+    [Fact]
+    public void ValidateNamesDanglingChildAndCycle()
+    {
+        var dangling = DecisionTreeModel.FromJson(SmallTreeJson);
+        dangling.Remove("T2");
+        var danglingResult = dangling.Validate();
+        Assert.False(danglingResult.IsValid);
+        Assert.Contains("C", danglingResult.ErrorNodeIds);
+        Assert.Contains(danglingResult.Errors, e => e.Contains("T2"));
+
+        var cyclic = DecisionTreeModel.FromJson(SmallTreeJson);
+        cyclic.AddOrUpdate(new DecisionNodeDefinition("T3", "Loop", new[] { new DecisionOptionDefinition("Back", "D") }));
+        var cyclicResult = cyclic.Validate();
+        Assert.False(cyclicResult.IsValid);
+        Assert.Contains("D", cyclicResult.ErrorNodeIds);
+    }
+
+    [Fact]
+    public void ProbabilitiesOffHundredPercentFailOnlyWhereSettingsRequireIt()
+    {
+        var model = DecisionTreeModel.FromJson(SmallTreeJson);
+        var chance = (ChanceNodeDefinition)model.Nodes["C"];
+        model.AddOrUpdate(chance with { Branches = new[] { chance.Branches[0] with { Probability = 3 }, chance.Branches[1] with { Probability = 2 } } });
+
+        Assert.True(model.Validate().IsValid);
+        Assert.Equal(100, model.Compile().Rollback().ExpectedValue, 9);
+
+        model.Settings.ChanceProbabilities = ChanceProbabilityMode.MustTotal100;
+        Assert.Contains("C", model.Validate().ErrorNodeIds);
+    }
+
+    [Fact]
+    public void JsonRoundTripKeepsTheModel()
+    {
+        var model = DecisionTreeModel.FromJson(SmallTreeJson);
+        model.NodeMetadata["C"] = new NodeMetadata { IsCollapsed = true };
+        model.UserFormulas["T1"] = "=A1*2";
+        model.CalcOverrides["T2"] = "Panel!B2";
+        model.Settings.ModelName = "Small";
+        model.Settings.Mcda = new McdaSettings { AhpMatrix = new double[,] { { 1, 3 }, { 1.0 / 3, 1 } } };
+        model.AddOrUpdate(new TerminalNodeDefinition("T3", "Nothing", 20)
+        {
+            CriteriaScores = new CriteriaScoreSet(new Dictionary<string, string> { ["risk"] = "Low" })
+        });
+
+        var json = model.ToJson();
+        var copy = DecisionTreeModel.FromJson(json);
+
+        Assert.Equal(json, copy.ToJson());
+        Assert.Equal("D", copy.RootId);
+        Assert.True(copy.NodeMetadata["C"].IsCollapsed);
+        Assert.Equal(3, copy.Settings.Mcda!.AhpMatrix![0, 1]);
+        Assert.Equal("Low", ((TerminalNodeDefinition)copy.Nodes["T3"]).CriteriaScores!.Selections["risk"]);
+    }
+
+    [Fact]
+    public void UnknownNodeTypeThrowsAndGarbageGivesReadableError()
+    {
+        var ex = Assert.Throws<UnsupportedNodeTypeException>(() => DecisionTreeModel.FromJson(
+            """{ "RootId": "X", "Nodes": { "X": { "Type": "Logic", "Id": "X", "Name": "L" } } }"""));
+        Assert.Equal("Logic", ex.NodeTypeName);
+
+        var garbage = Assert.Throws<JsonException>(() => DecisionTreeModel.FromJson("not json"));
+        Assert.Contains("not a valid decision tree", garbage.Message);
+    }
+}
