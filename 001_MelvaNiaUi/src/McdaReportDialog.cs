@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using MelvaNia.Core;
-using MelvaNia.Ui.Help;
 using MelvaNia.Ui.Resources;
 
 namespace MelvaNia.Ui;

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using MelvaNia.Core;
+using TreeNode = System.Windows.Forms.TreeNode;
 
 namespace MelvaNia.Ui
 {

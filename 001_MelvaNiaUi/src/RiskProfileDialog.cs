@@ -160,7 +160,7 @@ public sealed class RiskProfileDialog : Form
             DropDownStyle = ComboBoxStyle.DropDownList,
             AccessibleName = "Path Mode"
         };
-        // The item order is significant: OnOk maps index 1 to AllPaths and any other index to
+        // The item order is significant: OnOk maps index 1 to AllBranches and any other index to
         // OptimalPath.
         _pathCombo.Items.Add(Resources.Strings.Get("Dialog.RiskProfile.OptimalPath"));
         _pathCombo.Items.Add(Resources.Strings.Get("Dialog.RiskProfile.AllBranches"));
@@ -297,7 +297,7 @@ public sealed class RiskProfileDialog : Form
         SelectedNodeId = (_nodeCombo.SelectedItem as NodeItem)?.NodeId;
         // Relies on the item order set up in the constructor: index 1 means all branches.
         SelectedPathMode = _pathCombo.SelectedIndex == 1
-            ? RiskProfilePathMode.AllPaths
+            ? RiskProfilePathMode.AllBranches
             : RiskProfilePathMode.OptimalPath;
         IncludeProbabilityChart = _chkProbabilityChart.Checked;
         IncludeCumulativeChart = _chkCumulativeChart.Checked;

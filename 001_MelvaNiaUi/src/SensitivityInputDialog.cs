@@ -1340,9 +1340,8 @@ namespace MelvaNia.Ui
                 MinValue: -25,
                 MaxValue: 25,
                 Steps: 11,
-                Method: VariationMethod.DeltaPercent,
+                Method: VariationMethod.PercentChange,
                 Label: null,
-                ManualStep: null,
                 CellAddress: cellAddress
             );
 
@@ -1716,7 +1715,7 @@ namespace MelvaNia.Ui
         /// </summary>
         private static string FormatVariation(SensitivityInput input, double currentValue)
         {
-            if (input.Method == VariationMethod.DeltaPercent)
+            if (input.Method == VariationMethod.PercentChange)
             {
                 // The three-part format adds an explicit sign and one optional decimal, and prints
                 // zero bare. For example, −25 and 25 become "-25%" and "+25%".
@@ -1724,7 +1723,7 @@ namespace MelvaNia.Ui
                 string maxStr = $"{input.MaxValue:+0.#;-0.#;0}%";
                 return $"{minStr} to {maxStr} ({input.Steps} steps)";
             }
-            else if (input.Method == VariationMethod.DeltaManual)
+            else if (input.Method == VariationMethod.ActualChange)
             {
                 // Manual deltas are absolute amounts with a sign, limited to 4 significant digits.
                 // For example, 1234.5 shows as "+1235".

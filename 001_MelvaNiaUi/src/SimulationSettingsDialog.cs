@@ -343,8 +343,8 @@ public sealed class SimulationSettingsDialog : DialogBase
             }
             switch (current.DecisionMode)
             {
-                case SimulationDecisionMode.FollowCurrent: _decisionFollowCurrent.Checked = true; break;
-                case SimulationDecisionMode.AdaptiveEV: _decisionAdaptiveEV.Checked = true; break;
+                case SimulationDecisionMode.FollowCurrentOptimal: _decisionFollowCurrent.Checked = true; break;
+                case SimulationDecisionMode.AdaptiveExpectedValue: _decisionAdaptiveEV.Checked = true; break;
                 case SimulationDecisionMode.PerfectInformation: _decisionPerfectInfo.Checked = true; break;
             }
             // Re-applied after pre-population because a stored Perfect Information setting
@@ -371,8 +371,8 @@ public sealed class SimulationSettingsDialog : DialogBase
         DecisionMode = _decisionPerfectInfo.Checked
             ? SimulationDecisionMode.PerfectInformation
             : _decisionAdaptiveEV.Checked
-                ? SimulationDecisionMode.AdaptiveEV
-                : SimulationDecisionMode.FollowCurrent;
+                ? SimulationDecisionMode.AdaptiveExpectedValue
+                : SimulationDecisionMode.FollowCurrentOptimal;
         // Confirmed is set before DialogResult, since assigning DialogResult closes the modal
         // dialog.
         Confirmed = true;

@@ -6,11 +6,6 @@ using MelvaNia.Ui.Resources;
 namespace MelvaNia.Ui.Dialogs;
 
 /// <summary>
-/// Result from the EVII dialog.
-/// </summary>
-public sealed record EVIIDialogResult(TestSpecification Test, string ChanceNodeName, bool PlaceInNewWorkbook);
-
-/// <summary>
 /// Dialog for the Expected Value of Information of a Test (EVII).
 /// The user specifies a test on a chance node and its likelihood matrix.
 /// </summary>
