@@ -69,12 +69,12 @@ namespace MelvaNia.ExcelAddIn
                     // has already changed model in place. The undo entry saved above is left on
                     // the stack.
                     var restored = DecisionTreeModel.FromJson(jsonBefore);
-                    manager.SetActiveModel(restored, resetLayoutCache: true);
+                    manager.SetActiveModel(restored, skipUndo: true);
                     manager.ReRenderActiveTree();
                     return;
                 }
 
-                manager.SetActiveModel(model, resetLayoutCache: true);
+                manager.SetActiveModel(model, skipUndo: true);
                 manager.ReRenderActiveTree();
                 Diagnostics.Log($"AppendTreeCommand: Appended {result.Spec.NodeType} ({result.Spec.BranchCount} branches) to '{result.TerminalNodeId}'.");
             }

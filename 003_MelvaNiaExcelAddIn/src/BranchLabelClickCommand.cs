@@ -191,9 +191,7 @@ public static class BranchLabelClickCommand
 
             // 6. Invalidate cache and re-render
             mgr.InvalidateRollbackCache();
-            // fitPage is false so the redraw keeps the current view instead of refitting the whole
-            // tree after a label edit.
-            mgr.ReRenderActiveTree(fitPage: false);
+            mgr.ReRenderActiveTree();
 
             Diagnostics.Log("BranchLabelClickCommand: "
                 + "Branch renamed successfully.");

@@ -430,7 +430,7 @@ namespace MelvaNia.ExcelAddIn
             var existing = terminal.CriteriaScores?.Selections
                 ?? new Dictionary<string, string>(StringComparer.Ordinal);
 
-            var updated = new Dictionary<string, string>(existing, StringComparer.Ordinal);
+            var updated = existing.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
             updated[criterionId] = selectionId;
 
             model.AddOrUpdate(terminal with

@@ -16,7 +16,7 @@ internal sealed partial class CellWriter
         string sheetName;
         try { sheetName = (string)worksheet.Name; } catch { return; }
 
-        var isProbValue = model.Settings.CalculationMethod == Core.CalculationMethod.ProbabilityValueModel;
+        var isProbValue = model.Settings.CalculationMethod == Core.CalculationMethod.Mcda;
         var calcRange = calcRangeName ?? CalcSheetWriter.GetCalcRangeName(sheetName);
 
         // Determine the simulation settings param

@@ -1,6 +1,5 @@
 using MelvaNia.Core;
 using ExcelDna.Integration;
-using MelvaNia.Ui.Services;
 
 namespace MelvaNia.ExcelAddIn;
 

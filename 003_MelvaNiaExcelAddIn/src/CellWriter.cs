@@ -60,13 +60,13 @@ internal sealed partial class CellWriter
         => string.IsNullOrWhiteSpace(_display?.InputProbabilityFormat) ? DefaultProbabilityFormat : _display!.InputProbabilityFormat!;
 
     /// <summary>
-    /// Only Decision, Probability and Payoff get a colour; any other node kind is drawn in black.
+    /// Only Decision, Chance and Terminal get a colour; any other node kind is drawn in black.
     /// </summary>
     private static System.Drawing.Color NodeNameTextColor(NodeType nodeType) => nodeType switch
     {
         NodeType.Decision => System.Drawing.Color.FromArgb(8, 80, 65),
-        NodeType.Probability => System.Drawing.Color.FromArgb(153, 60, 29),
-        NodeType.Payoff => System.Drawing.Color.FromArgb(24, 95, 165),
+        NodeType.Chance => System.Drawing.Color.FromArgb(153, 60, 29),
+        NodeType.Terminal => System.Drawing.Color.FromArgb(24, 95, 165),
         _ => System.Drawing.Color.Black,
     };
 }

@@ -1,6 +1,5 @@
 using MelvaNia.Core;
 using MelvaNia.Ui;
-using MelvaNia.Ui.Services;
 
 namespace MelvaNia.ExcelAddIn;
 

@@ -30,7 +30,7 @@ internal sealed partial class EVIICommand
         // This returns before ScreenUpdating is touched, so there is nothing to restore.
         if (wb == null) return;
 
-        dynamic ws = RangeWriter.GetOrCreateSheet(wb, "MC_EVII");
+        dynamic ws = GetOrCreateSheet(wb, "MC_EVII");
         ws.Activate();
         // Disabled after Activate so the sheet switch is still shown. The finally block always
         // turns it back on.
@@ -38,7 +38,7 @@ internal sealed partial class EVIICommand
         try
         {
             int row = 1;
-            RangeWriter.WritePageHeader(ws, row,
+            WritePageHeader(ws, row,
                 spec.Name,
                 modelName,
                 chanceNodeName);
@@ -47,38 +47,38 @@ internal sealed partial class EVIICommand
             row = 6;
 
             // --- Scalar results ---
-            RangeWriter.AddSectionLabel(ws, row, Resources.Strings.Get("Report.EVII.KeyValues"));
+            AddSectionLabel(ws, row, Resources.Strings.Get("Report.EVII.KeyValues"));
             row++;
             int keyHeaderRow = row;
-            // Column index 0 is written to sheet column B, and column A is left as a narrow margin
+            // SetCell columns are 0-based (1 = column B), and column A is left as a narrow margin
             // (see the width set at the end).
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.Common.Metric"), bold: true);
-            RangeWriter.SetCell(ws, row, 1, Resources.Strings.Get("Report.Common.Value"), bold: true);
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.Common.Metric"), bold: true);
+            SetCell(ws, row, 2, Resources.Strings.Get("Report.Common.Value"), bold: true);
             row++;
 
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.EVII.PriorEV"));
-            RangeWriter.SetCellNumber(ws, row, 1, result.PriorEV, "#,##0.00");
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.EVII.PriorEV"));
+            SetCellNumber(ws, row, 2, result.PriorEV, "#,##0.00");
             row++;
 
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.EVII.EVPIUpperBound"));
-            RangeWriter.SetCellNumber(ws, row, 1, result.EVPI, "#,##0.00");
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.EVII.EVPIUpperBound"));
+            SetCellNumber(ws, row, 2, result.EVPI, "#,##0.00");
             row++;
 
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.EVII.EVIITestValue"));
-            RangeWriter.SetCellNumber(ws, row, 1, result.EVII, "#,##0.00");
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.EVII.EVIITestValue"));
+            SetCellNumber(ws, row, 2, result.EVII, "#,##0.00");
             row++;
 
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.EVII.TestCost"));
-            RangeWriter.SetCellNumber(ws, row, 1, result.TestCost, "#,##0.00");
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.EVII.TestCost"));
+            SetCellNumber(ws, row, 2, result.TestCost, "#,##0.00");
             row++;
 
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.EVII.NetValue"));
-            RangeWriter.SetCellNumber(ws, row, 1, result.NetValue, "#,##0.00");
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.EVII.NetValue"));
+            SetCellNumber(ws, row, 2, result.NetValue, "#,##0.00");
 
             // RE-14: Color-code Net Value (green if positive, red if negative).
             try
             {
-                // The value column is C, because SetCell index 1 maps to column C. The row number
+                // The value column is C, because SetCell index 2 maps to column C. The row number
                 // is used directly as the Excel row.
                 string cRowRef = $"C{row}";
                 ws.Range[cRowRef].Font.Bold = true;
@@ -91,12 +91,12 @@ internal sealed partial class EVIICommand
             row++;
 
             // row - 1 is the last data row, because row was already advanced past the net value.
-            RangeWriter.ApplyTableFormatting(ws, keyHeaderRow, row - 1, "B", "C");
+            ApplyTableFormatting(ws, keyHeaderRow, row - 1, "B", "C");
             // Leaves one blank row before the recommendation.
             row += 2;
 
             // Recommendation, color-coded like the net value.
-            RangeWriter.SetCell(ws, row, 0, result.Recommendation, bold: true);
+            SetCell(ws, row, 1, result.Recommendation, bold: true);
             try
             {
                 string bRowRef = $"B{row}";
@@ -127,7 +127,7 @@ internal sealed partial class EVIICommand
                 {
                     // Advice entries are joined with ".  " and end with a final period, e.g. "A.
                     // B.".
-                    RangeWriter.SetCell(ws, row, 0, string.Join(".  ", adviceParts) + ".");
+                    SetCell(ws, row, 1, string.Join(".  ", adviceParts) + ".");
                     // R-03: Merge the advice cell across the header-width range so long
                     // recommendation text spills rather than being clipped.
                     try
@@ -148,62 +148,62 @@ internal sealed partial class EVIICommand
             row++;
 
             // --- Signal details ---
-            string sigLastCol = ColLetter(2 + spec.StateCount + 2 - 1);
-            RangeWriter.AddSectionLabel(ws, row, Resources.Strings.Get("Report.EVII.SignalDetails"));
+            string sigLastCol = ColLetter(2 + spec.StateCount + 2);
+            AddSectionLabel(ws, row, Resources.Strings.Get("Report.EVII.SignalDetails"));
             row++;
             int sigHeaderRow = row;
 
-            int headCol = 0;
-            RangeWriter.SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.Signal"), bold: true);
-            RangeWriter.SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.PSignal"), bold: true);
+            int headCol = 1;
+            SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.Signal"), bold: true);
+            SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.PSignal"), bold: true);
 
             for (int c = 0; c < spec.StateCount; c++)
-                RangeWriter.SetCell(ws, row, headCol++, Resources.Strings.Format("Report.EVII.PosteriorHeader", spec.States[c]), bold: true);
+                SetCell(ws, row, headCol++, Resources.Strings.Format("Report.EVII.PosteriorHeader", spec.States[c]), bold: true);
 
-            RangeWriter.SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.BestDecision"), bold: true);
-            RangeWriter.SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.OptimalEV"), bold: true);
+            SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.BestDecision"), bold: true);
+            SetCell(ws, row, headCol++, Resources.Strings.Get("Report.EVII.OptimalEV"), bold: true);
             row++;
 
             foreach (var sd in result.SignalDetails)
             {
-                int dataCol = 0;
-                RangeWriter.SetCell(ws, row, dataCol++, sd.Signal);
-                RangeWriter.SetCellNumber(ws, row, dataCol++, sd.MarginalProbability, "0.0000");
+                int dataCol = 1;
+                SetCell(ws, row, dataCol++, sd.Signal);
+                SetCellNumber(ws, row, dataCol++, sd.MarginalProbability, "0.0000");
 
                 // The posterior count must equal spec.StateCount, or the values drift out from
                 // under the per-state headers and the columns after them.
                 foreach (var pp in sd.PosteriorProbabilities)
-                    RangeWriter.SetCellNumber(ws, row, dataCol++, pp, "0.0000");
+                    SetCellNumber(ws, row, dataCol++, pp, "0.0000");
 
-                RangeWriter.SetCell(ws, row, dataCol++, sd.OptimalDecision);
-                RangeWriter.SetCellNumber(ws, row, dataCol++, sd.OptimalEV, "#,##0.00");
+                SetCell(ws, row, dataCol++, sd.OptimalDecision);
+                SetCellNumber(ws, row, dataCol++, sd.OptimalEV, "#,##0.00");
                 row++;
             }
 
             // E-1..E-4: Style signal details.
-            RangeWriter.ApplyTableFormatting(ws, sigHeaderRow, row - 1, "B", sigLastCol);
+            ApplyTableFormatting(ws, sigHeaderRow, row - 1, "B", sigLastCol);
             row += 2;
 
             // --- Likelihood matrix ---
-            string mxLastCol = ColLetter(spec.SignalCount);
-            RangeWriter.AddSectionLabel(ws, row, Resources.Strings.Get("Report.EVII.LikelihoodMatrix"));
+            string mxLastCol = ColLetter(spec.SignalCount + 1);
+            AddSectionLabel(ws, row, Resources.Strings.Get("Report.EVII.LikelihoodMatrix"));
             row++;
             int mxHeaderRow = row;
 
-            RangeWriter.SetCell(ws, row, 0, Resources.Strings.Get("Report.EVII.StateSignal"), bold: true);
+            SetCell(ws, row, 1, Resources.Strings.Get("Report.EVII.StateSignal"), bold: true);
             for (int s = 0; s < spec.SignalCount; s++)
-                RangeWriter.SetCell(ws, row, s + 1, spec.Signals[s], bold: true);
+                SetCell(ws, row, s + 2, spec.Signals[s], bold: true);
             row++;
 
             for (int c = 0; c < spec.StateCount; c++)
             {
-                RangeWriter.SetCell(ws, row, 0, spec.States[c]);
+                SetCell(ws, row, 1, spec.States[c]);
                 for (int s = 0; s < spec.SignalCount; s++)
-                    RangeWriter.SetCellNumber(ws, row, s + 1, spec.Likelihoods[c, s], "0.0000");
+                    SetCellNumber(ws, row, s + 2, spec.Likelihoods[c, s], "0.0000");
                 row++;
             }
             // E-1..E-4: Style likelihood matrix.
-            RangeWriter.ApplyTableFormatting(ws, mxHeaderRow, row - 1, "B", mxLastCol);
+            ApplyTableFormatting(ws, mxHeaderRow, row - 1, "B", mxLastCol);
 
             // Auto-fit columns for readability
             try { ws.Columns.AutoFit(); } catch { }

@@ -38,7 +38,7 @@ namespace MelvaNia.ExcelAddIn
             if (tree == null) { Diagnostics.Log("EviiAutoCommand: no active model."); return; }
             // MCDA models are rejected before the JSON is read, so an invalid spec on such a model
             // logs only this message.
-            if (tree.Settings.CalculationMethod == CalculationMethod.MCDA)
+            if (tree.Settings.CalculationMethod == CalculationMethod.Mcda)
             {
                 Diagnostics.Log("EviiAutoCommand: EVII is not defined for MCDA models.");
                 return;
@@ -120,7 +120,7 @@ namespace MelvaNia.ExcelAddIn
 
             var eviiResult = new ValueOfInformation().ComputeEVII(compiled, spec, chanceName);
             EVIICommand.RenderResults(eviiResult, spec, chanceName,
-                tree.Settings.ModelName ?? "Model", showNotification: false);
+                tree.Settings.ModelName ?? "Model", newWorkbook: false);
 
             Diagnostics.Log($"EviiAutoCommand (auto): EVII={eviiResult.EVII}, " +
                             $"TestCost={eviiResult.TestCost}, Net={eviiResult.NetValue}.");

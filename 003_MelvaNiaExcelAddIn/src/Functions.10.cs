@@ -111,7 +111,7 @@ public static partial class Functions
                 while (model.Nodes.ContainsKey($"N{nextId}")) nextId++;
                 string realId = $"N{nextId}";
                 idMapping[tempId] = realId;
-                model.AddOrUpdate(new TerminalNodeDefinition(realId, "End"));
+                model.AddOrUpdate(new TerminalNodeDefinition(realId, "End", 0));
             }
 
             // Update the parent node's child references to use real IDs

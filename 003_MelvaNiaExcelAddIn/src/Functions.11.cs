@@ -9,10 +9,6 @@ using MelvaNia.Ui;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Linq.Expressions;
-using System.Net.Http;
-using System.Net.Http.Json;
-using MelvaNia.Ui.Api;
-using MelvaNia.ExcelAddIn.Persistence;
 
 namespace MelvaNia.ExcelAddIn
 {

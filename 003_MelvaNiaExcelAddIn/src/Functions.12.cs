@@ -183,9 +183,7 @@ public static partial class Functions
     [ExcelFunction(Description = "MelvaNia: Validates the MC_Tree sheet, highlights issues, and returns OK or error count.", HelpTopic = "MelvaNia.ExcelAddIn-AddIn.chm!1010")]
     public static string MC_TreeSheetValidate()
     {
-        var result = WorksheetTreeValidator.ValidateAndAnnotateActiveTreeSheet(showNotifications: true);
-        // The validator is called with notifications on, so recalculating this cell may show them
-        // each time.
+        var result = WorksheetTreeValidator.ValidateAndAnnotateActiveTreeSheet();
         return result.IsValid ? "OK" : $"Errors: {result.Messages.Count}";
     }
 
@@ -212,10 +210,10 @@ public static partial class Functions
             // Unrecognised decision codes fall back to Adaptive EV, not Follow Optimal.
             SimulationDecisionMode decisionMode = (int)decisionModeNum switch
             {
-                1 => SimulationDecisionMode.FollowOptimal,
-                2 => SimulationDecisionMode.AdaptiveEv,
+                1 => SimulationDecisionMode.FollowCurrentOptimal,
+                2 => SimulationDecisionMode.AdaptiveExpectedValue,
                 3 => SimulationDecisionMode.PerfectInformation,
-                _ => SimulationDecisionMode.AdaptiveEv
+                _ => SimulationDecisionMode.AdaptiveExpectedValue
             };
 
             // A formula on a sheet whose name starts with "MC_Tree" applies to that sheet; from
@@ -376,7 +374,7 @@ public static partial class Functions
             if (model is null) return ExcelError.ExcelErrorNA;
             // A composite exists only in MCDA mode; in any other mode, or without MCDA settings,
             // this returns #N/A, while an unknown or non-terminal node gives #VALUE!.
-            if (model.Settings.CalculationMethod != CalculationMethod.MCDA) return ExcelError.ExcelErrorNA;
+            if (model.Settings.CalculationMethod != CalculationMethod.Mcda) return ExcelError.ExcelErrorNA;
 
             if (!model.Nodes.TryGetValue(nodeId, out var node) || node is not TerminalNodeDefinition terminal)
                 return ExcelError.ExcelErrorValue;
@@ -385,7 +383,7 @@ public static partial class Functions
             if (mcda is null) return ExcelError.ExcelErrorNA;
 
             var accumulatedValue = model.GetAccumulatedValue(nodeId);
-            var (composite, _, _) = McdaCompositor.ComputeComposite(terminal.CriteriaScores, accumulatedValue, mcda);
+            var (composite, _) = McdaCompositor.ComputeComposite(terminal.CriteriaScores, accumulatedValue, mcda);
             return composite;
         }
         catch
@@ -472,7 +470,7 @@ public static partial class Functions
         {
             var model = TreeInteractionManager.Instance.ActiveModel;
             if (model is null) return false;
-            return model.Settings.CalculationMethod == CalculationMethod.MCDA;
+            return model.Settings.CalculationMethod == CalculationMethod.Mcda;
         }
         catch
         {

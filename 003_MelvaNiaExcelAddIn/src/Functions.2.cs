@@ -135,7 +135,7 @@ public static partial class Functions
             // one undo restores the whole MCDA setup.
             mgr.UndoManager.SaveState(model.ToJson());
 
-            model.Settings.CalculationMethod = CalculationMethod.WeightedScore;
+            model.Settings.CalculationMethod = CalculationMethod.Mcda;
             // Existing MCDA settings are reused when present, keeping fields not set here such as
             // the AHP matrix and financial scale bounds.
             var mcda = model.Settings.Mcda ?? new McdaSettings();

@@ -69,7 +69,7 @@ namespace MelvaNia.ExcelAddIn
                 // The rollback comes from the freshly built model, not from any sheet, so the
                 // status bar shows the tree's own expected value.
                 var rollback = model.Compile().Rollback();
-                RenderTreeOnNamedSheet(model, rollback, sheetNameOverride: null);
+                RenderTreeOnNamedSheet(model, rollback, sheetName: null);
 
                 dynamic app = ExcelDnaUtil.Application;
                 app.StatusBar = $"MelvaNia: Oil tree created (EV={rollback.ExpectedValue:N0}).";
@@ -94,127 +94,127 @@ namespace MelvaNia.ExcelAddIn
             model.Settings.ModelName = "Oil";
 
             model.AddOrUpdate(new DecisionNodeDefinition(
-                id: "1",
-                title: "Test Decision",
-                options: new[]
+                Id: "1",
+                Name: "Test Decision",
+                Options: new[]
                 {
-                    new DecisionOptionDefinition("Test", childNodeId: "2", endowment: -10000.0),
-                    new DecisionOptionDefinition("Don't Test", childNodeId: "3", endowment: 0.0),
+                    new DecisionOptionDefinition("Test", ChildId: "2", Value: -10000.0),
+                    new DecisionOptionDefinition("Don't Test", ChildId: "3", Value: 0.0),
                 }));
 
             // Every child id named in a branch or option must also be added as a node below.
             // Otherwise compiling would meet a reference to a node that does not exist.
             model.AddOrUpdate(new ChanceNodeDefinition(
-                id: "2",
-                title: "Test Results",
-                branches: new[]
+                Id: "2",
+                Name: "Test Results",
+                Branches: new[]
                 {
-                    new ChanceBranchDefinition("No Structure", probability: 0.41, childNodeId: "4", endowment: 0.0),
-                    new ChanceBranchDefinition("Open Structure", probability: 0.35, childNodeId: "5", endowment: 0.0),
-                    new ChanceBranchDefinition("Closed Structure", probability: 0.24, childNodeId: "6", endowment: 0.0),
+                    new ChanceBranchDefinition("No Structure", Probability: 0.41, ChildId: "4", Value: 0.0),
+                    new ChanceBranchDefinition("Open Structure", Probability: 0.35, ChildId: "5", Value: 0.0),
+                    new ChanceBranchDefinition("Closed Structure", Probability: 0.24, ChildId: "6", Value: 0.0),
                 }));
 
             // Node "3" is the no-test path. Its drill outcome node "22" uses the untested
             // 0.50/0.30/0.20 odds.
             model.AddOrUpdate(new DecisionNodeDefinition(
-                id: "3",
-                title: "Drill Decision",
-                options: new[]
+                Id: "3",
+                Name: "Drill Decision",
+                Options: new[]
                 {
-                    new DecisionOptionDefinition("Drill", childNodeId: "22", endowment: -70000.0),
-                    new DecisionOptionDefinition("Don't Drill", childNodeId: "26", endowment: 0.0),
+                    new DecisionOptionDefinition("Drill", ChildId: "22", Value: -70000.0),
+                    new DecisionOptionDefinition("Don't Drill", ChildId: "26", Value: 0.0),
                 }));
 
             model.AddOrUpdate(new DecisionNodeDefinition(
-                id: "4",
-                title: "Drill Decision",
-                options: new[]
+                Id: "4",
+                Name: "Drill Decision",
+                Options: new[]
                 {
-                    new DecisionOptionDefinition("Drill", childNodeId: "7", endowment: -70000.0),
-                    new DecisionOptionDefinition("Don't Drill", childNodeId: "8", endowment: 0.0),
+                    new DecisionOptionDefinition("Drill", ChildId: "7", Value: -70000.0),
+                    new DecisionOptionDefinition("Don't Drill", ChildId: "8", Value: 0.0),
                 }));
 
             model.AddOrUpdate(new DecisionNodeDefinition(
-                id: "5",
-                title: "Drill Decision",
-                options: new[]
+                Id: "5",
+                Name: "Drill Decision",
+                Options: new[]
                 {
-                    new DecisionOptionDefinition("Drill", childNodeId: "12", endowment: -70000.0),
-                    new DecisionOptionDefinition("Don't Drill", childNodeId: "16", endowment: 0.0),
+                    new DecisionOptionDefinition("Drill", ChildId: "12", Value: -70000.0),
+                    new DecisionOptionDefinition("Don't Drill", ChildId: "16", Value: 0.0),
                 }));
 
             model.AddOrUpdate(new DecisionNodeDefinition(
-                id: "6",
-                title: "Drill Decision",
-                options: new[]
+                Id: "6",
+                Name: "Drill Decision",
+                Options: new[]
                 {
-                    new DecisionOptionDefinition("Drill", childNodeId: "17", endowment: -70000.0),
-                    new DecisionOptionDefinition("Don't Drill", childNodeId: "21", endowment: 0.0),
+                    new DecisionOptionDefinition("Drill", ChildId: "17", Value: -70000.0),
+                    new DecisionOptionDefinition("Don't Drill", ChildId: "21", Value: 0.0),
                 }));
 
             // Node "7" follows "No Structure", so dry is most likely (0.73). The Wet and Soaking
             // payoffs stay the same in every Oil Found node; only the probabilities change.
             model.AddOrUpdate(new ChanceNodeDefinition(
-                id: "7",
-                title: "Oil Found",
-                branches: new[]
+                Id: "7",
+                Name: "Oil Found",
+                Branches: new[]
                 {
-                    new ChanceBranchDefinition("Dry", probability: 0.73, childNodeId: "9", endowment: 0.0),
-                    new ChanceBranchDefinition("Wet", probability: 0.22, childNodeId: "10", endowment: 120000.0),
-                    new ChanceBranchDefinition("Soaking", probability: 0.05, childNodeId: "11", endowment: 270000.0),
+                    new ChanceBranchDefinition("Dry", Probability: 0.73, ChildId: "9", Value: 0.0),
+                    new ChanceBranchDefinition("Wet", Probability: 0.22, ChildId: "10", Value: 120000.0),
+                    new ChanceBranchDefinition("Soaking", Probability: 0.05, ChildId: "11", Value: 270000.0),
                 }));
 
-            model.AddOrUpdate(new TerminalNodeDefinition("9", "Dry", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("10", "Wet", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("11", "Soaking", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("8", "Don't Drill", endowment: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("9", "Dry", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("10", "Wet", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("11", "Soaking", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("8", "Don't Drill", Value: 0.0));
 
             model.AddOrUpdate(new ChanceNodeDefinition(
-                id: "12",
-                title: "Oil Found",
-                branches: new[]
+                Id: "12",
+                Name: "Oil Found",
+                Branches: new[]
                 {
-                    new ChanceBranchDefinition("Dry", probability: 0.43, childNodeId: "13", endowment: 0.0),
-                    new ChanceBranchDefinition("Wet", probability: 0.34, childNodeId: "14", endowment: 120000.0),
-                    new ChanceBranchDefinition("Soaking", probability: 0.23, childNodeId: "15", endowment: 270000.0),
+                    new ChanceBranchDefinition("Dry", Probability: 0.43, ChildId: "13", Value: 0.0),
+                    new ChanceBranchDefinition("Wet", Probability: 0.34, ChildId: "14", Value: 120000.0),
+                    new ChanceBranchDefinition("Soaking", Probability: 0.23, ChildId: "15", Value: 270000.0),
                 }));
 
-            model.AddOrUpdate(new TerminalNodeDefinition("13", "Dry", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("14", "Wet", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("15", "Soaking", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("16", "Don't Drill", endowment: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("13", "Dry", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("14", "Wet", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("15", "Soaking", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("16", "Don't Drill", Value: 0.0));
 
             // Node "17" follows "Closed Structure", the most favourable result, with Soaking at
             // 0.42.
             model.AddOrUpdate(new ChanceNodeDefinition(
-                id: "17",
-                title: "Oil Found",
-                branches: new[]
+                Id: "17",
+                Name: "Oil Found",
+                Branches: new[]
                 {
-                    new ChanceBranchDefinition("Dry", probability: 0.21, childNodeId: "18", endowment: 0.0),
-                    new ChanceBranchDefinition("Wet", probability: 0.37, childNodeId: "19", endowment: 120000.0),
-                    new ChanceBranchDefinition("Soaking", probability: 0.42, childNodeId: "20", endowment: 270000.0),
+                    new ChanceBranchDefinition("Dry", Probability: 0.21, ChildId: "18", Value: 0.0),
+                    new ChanceBranchDefinition("Wet", Probability: 0.37, ChildId: "19", Value: 120000.0),
+                    new ChanceBranchDefinition("Soaking", Probability: 0.42, ChildId: "20", Value: 270000.0),
                 }));
 
-            model.AddOrUpdate(new TerminalNodeDefinition("18", "Dry", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("19", "Wet", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("20", "Soaking", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("21", "Don't Drill", endowment: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("18", "Dry", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("19", "Wet", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("20", "Soaking", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("21", "Don't Drill", Value: 0.0));
 
             model.AddOrUpdate(new ChanceNodeDefinition(
-                id: "22",
-                title: "Oil Found",
-                branches: new[]
+                Id: "22",
+                Name: "Oil Found",
+                Branches: new[]
                 {
-                    new ChanceBranchDefinition("Dry", probability: 0.50, childNodeId: "23", endowment: 0.0),
-                    new ChanceBranchDefinition("Wet", probability: 0.30, childNodeId: "24", endowment: 120000.0),
-                    new ChanceBranchDefinition("Soaking", probability: 0.20, childNodeId: "25", endowment: 270000.0),
+                    new ChanceBranchDefinition("Dry", Probability: 0.50, ChildId: "23", Value: 0.0),
+                    new ChanceBranchDefinition("Wet", Probability: 0.30, ChildId: "24", Value: 120000.0),
+                    new ChanceBranchDefinition("Soaking", Probability: 0.20, ChildId: "25", Value: 270000.0),
                 }));
 
-            model.AddOrUpdate(new TerminalNodeDefinition("23", "Dry", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("24", "Wet", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("25", "Soaking", endowment: 0.0));
-            model.AddOrUpdate(new TerminalNodeDefinition("26", "Don't Drill", endowment: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("23", "Dry", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("24", "Wet", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("25", "Soaking", Value: 0.0));
+            model.AddOrUpdate(new TerminalNodeDefinition("26", "Don't Drill", Value: 0.0));
 
             return model;
         }
@@ -240,7 +240,7 @@ namespace MelvaNia.ExcelAddIn
                 // back to rolling back the stored model.
                 var rollback = (rendered != null ? ComputeLiveRollbackResult(model, rendered) : null)
                     ?? model.Compile().Rollback();
-                RenderTreeOnNamedSheet(model, rollback, sheetNameOverride: rendered);
+                RenderTreeOnNamedSheet(model, rollback, sheetName: rendered);
                 dynamic app = ExcelDnaUtil.Application;
                 app.StatusBar = $"MelvaNia: Tree re-rendered (EV={rollback.ExpectedValue:N0}).";
             }
@@ -276,7 +276,7 @@ namespace MelvaNia.ExcelAddIn
                 // passed in rather than the active sheet, so a caller can render a tree without
                 // activating its sheet first.
                 var rollback = ComputeLiveRollbackResult(model, sheetName) ?? model.Compile().Rollback();
-                RenderTreeOnNamedSheet(model, rollback, sheetNameOverride: sheetName);
+                RenderTreeOnNamedSheet(model, rollback, sheetName: sheetName);
                 dynamic app = ExcelDnaUtil.Application;
                 app.StatusBar = $"MelvaNia: Rendered '{sheetName}' (EV={rollback.ExpectedValue:N0}).";
             }
@@ -368,7 +368,7 @@ namespace MelvaNia.ExcelAddIn
                 // The manager's worksheet lookup may throw or yield null; either way fall back to
                 // Excel's own active sheet. A null name is passed on to the dialog, which then has
                 // no sheet to auto-detect from.
-                try { sheetName = (string?)tim.ActiveWorksheet?.Name; } catch { }
+                try { sheetName = (string?)((dynamic?)tim.ActiveWorksheet)?.Name; } catch { }
                 if (sheetName == null)
                 {
                     try
@@ -388,13 +388,13 @@ namespace MelvaNia.ExcelAddIn
                 var onReturned = TreeRibbon.CreateActivateWorkbookCallback();
 
                 var result = SensitivityInputDialog.ShowInputDialog(model, sheetName,
-                    cellResolver: cellResolver.ResolveValue,
-                    cellLabelResolver: cellResolver.GetAdjacentLabels,
-                    selectionMonitorStarter: TreeRibbon.StartSelectionMonitor,
-                    treeReferenceResolver: TreeRibbon.ResolveCellToTreeParam,
-                    initialState: null,
-                    customizeCallback: onReturned,
-                    cellFormulaChecker: TreeRibbon.CellHasFormula);
+                    cellValueResolver: cellResolver.ResolveValue,
+                    adjacentLabelResolver: cellResolver.GetAdjacentLabels,
+                    selectionMonitor: TreeRibbon.StartSelectionMonitor,
+                    cellToTreeParamResolver: TreeRibbon.ResolveCellToTreeParam,
+                    previousState: null,
+                    activateSourceWorkbook: onReturned,
+                    cellHasFormulaChecker: TreeRibbon.CellHasFormula);
                 if (result == null) return;
 
                 // Two-way runs only when both the dialog choice says "TwoWay" and exactly two

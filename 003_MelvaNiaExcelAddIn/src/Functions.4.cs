@@ -6,7 +6,7 @@ using MelvaNia.Core;
 
 namespace MelvaNia.ExcelAddIn
 {
-    public static class Functions
+    public static partial class Functions
     {
         [ExcelCommand(Name = "MC_TestSensitivityCustom", Description = "MelvaNia: Run sensitivity with custom cell-based inputs from Z cells.")]
         public static void MC_TestSensitivityCustom()
@@ -44,15 +44,15 @@ namespace MelvaNia.ExcelAddIn
                     int steps = (int)(double)wsH.Range($"Z{row + 3}").Value2;
                     string label = (string)wsH.Range($"Z{row + 4}").Value2;
                     var input = new SensitivityInput(
-                        ModelName: "",
-                        VarName: "cell",
-                        Min: min,
-                        Max: max,
+                        NodeId: "",
+                        ParameterName: "cell",
+                        MinValue: min,
+                        MaxValue: max,
                         Steps: steps,
-                        Method: VariationMethod.Linear,
-                        CustomValues: label,
-                        OriginalValue: null,
-                        CellReference: cell
+                        Method: VariationMethod.ActualMinMax,
+                        Label: label,
+                        BaseValue: null,
+                        CellAddress: cell
                     );
                     inputs.Add(input);
                     Diagnostics.Log($"MC_TestSensitivityCustom: Input {i}: cell={cell}, min={min}, max={max}, steps={steps}, label={label}");
@@ -71,9 +71,9 @@ namespace MelvaNia.ExcelAddIn
                     if (v10 is double d && d > 0)
                     {
                         bool hasGraph = false;
-                        // Z11 only toggles graph formatting, and a non-numeric Z11 leaves it off.
+                        // Z11 sets the seventh option, PlaceReportInNewWorkbook; a non-numeric Z11 leaves it off.
                         try { hasGraph = (double)wsH.Range("Z11").Value2 > 0; } catch { }
-                        outOpts = new SensitivityOutputOptions(Table: true, Xml: true, Charts: true, Png: true, Graphs: true, FormatStatsIn: false, FormatGraphsIn: hasGraph, SeparateStatsGraphsSheets: true);
+                        outOpts = new SensitivityOutputOptions(true, true, true, true, true, false, hasGraph, true);
                     }
                 } catch { }
 

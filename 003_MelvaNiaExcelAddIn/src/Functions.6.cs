@@ -25,7 +25,7 @@ public static partial class Functions
 
             // The index only means the same input between runs if GetAllInputs returns a stable
             // order for an unchanged model.
-            var inputs = SensitivityAnalyzer.GetAllInputs(model, rangeFactor: 0.1, maxInputs: 10);
+            var inputs = SensitivityAnalyzer.GetAllInputs(model, rangeFraction: 0.1, steps: 10);
             if (varIndex < 0 || varIndex >= inputs.Count)
             {
                 app.Range("Z11").Value2 = $"ERROR:IndexOutOfRange({varIndex}/{inputs.Count})";

@@ -5,9 +5,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
-using MelvaNia.Core.Scoring;
-using MelvaNia.Core.Compatibility;
-using MelvaNia.Ui.Forms;
 using ExcelDna.Integration;
 
 internal sealed partial class ImportPrecisionTreeCommand

@@ -1,5 +1,4 @@
 using ExcelDna.Integration;
-using MelvaNia.Core.Configuration;
 using System;
 using System.Windows.Forms;
 

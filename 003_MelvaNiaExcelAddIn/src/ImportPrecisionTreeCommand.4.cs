@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using ExcelDna.Integration;
 using Microsoft.Win32;
-using MelvaNia.Core.Models;
-using MelvaNia.Core.Services;
 
 namespace MelvaNia.ExcelAddIn;
 

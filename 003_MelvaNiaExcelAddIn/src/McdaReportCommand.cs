@@ -71,7 +71,7 @@ public sealed class McdaReportCommand
 
         // Only models using the MCDA decision table method can produce this report; other methods
         // stop here.
-        if (model.Settings.CalculationMethod != CalculationMethod.McdaDecisionTable)
+        if (model.Settings.CalculationMethod != CalculationMethod.Mcda)
         {
             if (!headless)
             {
@@ -113,7 +113,7 @@ public sealed class McdaReportCommand
         var report = McdaReportGenerator.Generate(
             model,
             options.DecisionNodeId,
-            McdaReportMode.Summary,
+            McdaReportMode.Deterministic,
             20);
 
         var app = ExcelDnaUtil.Application;

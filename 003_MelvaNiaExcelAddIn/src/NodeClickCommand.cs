@@ -191,7 +191,7 @@ public static class NodeClickCommand
             // Save state for undo before the action.
             // Skip for Edit and Copy — Edit takes its own snapshot once the
             // dialog commits, and Copy doesn't change the model.
-            if (action.Value != NodeAction.Edit && action.Value != NodeAction.CopyBranch)
+            if (action.Value != NodeAction.EditProperties && action.Value != NodeAction.CopyBranch)
                 manager.UndoManager.SaveState(model.ToJson());
 
             // Execute the action
@@ -201,8 +201,7 @@ public static class NodeClickCommand
             // leaves the model unchanged.
             if (success == true && action.Value != NodeAction.CopyBranch)
             {
-                // The model is not persisted here; only the sheet is redrawn.
-                manager.ReRenderActiveTree(persistModel: false);
+                manager.ReRenderActiveTree();
                 // This has to run after the re-render, because the range names of the pasted nodes
                 // only exist once the renderer has drawn them.
                 RestorePendingPasteFormulas();
@@ -223,19 +222,19 @@ public static class NodeClickCommand
     {
         switch (action)
         {
-            case NodeAction.AddChildDecision:
+            case NodeAction.AddDecisionBranch:
                 // Adding a child adds exactly one node, so the cap check asks for room for one
                 // more.
                 if (!TrialSizeCaps.CanGrowTreeBy(model.Nodes.Count, 1)) return false;
                 _operations.AddChildNode(model, nodeId, NodeType.Decision);
                 break;
 
-            case NodeAction.AddChildChance:
+            case NodeAction.AddChanceBranch:
                 if (!TrialSizeCaps.CanGrowTreeBy(model.Nodes.Count, 1)) return false;
                 _operations.AddChildNode(model, nodeId, NodeType.Chance);
                 break;
 
-            case NodeAction.AddChildTerminal:
+            case NodeAction.AddTerminalBranch:
                 if (!TrialSizeCaps.CanGrowTreeBy(model.Nodes.Count, 1)) return false;
                 _operations.AddChildNode(model, nodeId, NodeType.Terminal);
                 break;
@@ -253,12 +252,12 @@ public static class NodeClickCommand
                 // result is returned directly.
                 return AppendSubtreeToNode(model, nodeId);
 
-            case NodeAction.InsertDecision:
+            case NodeAction.InsertDecisionBefore:
                 if (!TrialSizeCaps.CanGrowTreeBy(model.Nodes.Count, 1)) return false;
                 // A null result means nothing was inserted, so there is no re-render.
                 return _operations.InsertNodeBefore(model, nodeId, NodeType.Decision) != null;
 
-            case NodeAction.InsertChance:
+            case NodeAction.InsertChanceBefore:
                 if (!TrialSizeCaps.CanGrowTreeBy(model.Nodes.Count, 1)) return false;
                 return _operations.InsertNodeBefore(model, nodeId, NodeType.Chance) != null;
 
@@ -274,15 +273,15 @@ public static class NodeClickCommand
                 _operations.ChangeNodeType(model, nodeId, NodeType.Terminal);
                 break;
 
-            case NodeAction.ToggleCollapse:
+            case NodeAction.CollapseExpand:
                 _operations.ToggleCollapse(model, nodeId);
                 break;
 
-            case NodeAction.DeleteNode:
+            case NodeAction.Delete:
                 _operations.DeleteNode(model, nodeId);
                 break;
 
-            case NodeAction.Edit:
+            case NodeAction.EditProperties:
                 EditNodeProperties(model, nodeId);
                 break;
 
@@ -304,7 +303,7 @@ public static class NodeClickCommand
                 $"Change '{nodeDef.Name}' to a Chance node?\n\nThis will alter the tree structure.",
             NodeAction.ChangeToTerminal =>
                 $"Change '{nodeDef.Name}' to a Terminal node?\n\nThis will remove all child branches.",
-            NodeAction.DeleteNode =>
+            NodeAction.Delete =>
                 $"Delete '{nodeDef.Name}' and its entire subtree?\n\nThis action cannot be undone.",
             NodeAction.PasteBranch when nodeDef is not TerminalNodeDefinition =>
                 $"Paste branch onto '{nodeDef.Name}'?\n\nThis will replace its entire existing subtree.",
@@ -317,7 +316,7 @@ public static class NodeClickCommand
             return true; // no confirmation needed
 
         // Only Delete gets the warning icon; the other confirmations are questions.
-        var icon = action == NodeAction.DeleteNode ? MessageBoxIcon.Warning : MessageBoxIcon.Question;
+        var icon = action == NodeAction.Delete ? MessageBoxIcon.Warning : MessageBoxIcon.Question;
         var result = MessageBox.Show(message, Strings.Get("Msg.Title.Confirm"), MessageBoxButtons.OKCancel, icon);
         return result == DialogResult.OK;
     }
@@ -441,12 +440,12 @@ public static class NodeClickCommand
                 // On a cap violation the mutated model is discarded and replaced by one rebuilt
                 // from the snapshot taken before the append.
                 var restored = DecisionTreeModel.FromJson(snapshotBeforeAppend)!;
-                manager.SetActiveModel(restored, render: true);
-                manager.ReRenderActiveTree(persistModel: false);
+                manager.SetActiveModel(restored, skipUndo: true);
+                manager.ReRenderActiveTree();
                 return false;
             }
 
-            manager.SetActiveModel(model, render: true);
+            manager.SetActiveModel(model, skipUndo: true);
             Diagnostics.Log($"NodeClickCommand: Appended {result.Spec.NodeType} ({result.Spec.BranchCount} branches) " +
                            $"to '{result.TerminalNodeId}'.");
             return true;

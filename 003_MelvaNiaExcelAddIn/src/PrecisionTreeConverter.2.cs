@@ -262,7 +262,7 @@ internal sealed partial class PrecisionTreeConverter
                         node = new TerminalNodeDefinition(
                             Id: stringId,
                             Name: raw.NodeName ?? $"End {nodeId}",
-                            Payoff: 0);
+                            Value: 0);
                         break;
 
                     // Any unrecognised type code becomes a leaf, so conversion continues rather
@@ -271,7 +271,7 @@ internal sealed partial class PrecisionTreeConverter
                         node = new TerminalNodeDefinition(
                             Id: stringId,
                             Name: raw.NodeName ?? $"Unknown {nodeId}",
-                            Payoff: 0);
+                            Value: 0);
                         break;
                 }
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using MelvaNia.Core;
-using MelvaNia.Ui.Services;
 
 namespace MelvaNia.ExcelAddIn;
 

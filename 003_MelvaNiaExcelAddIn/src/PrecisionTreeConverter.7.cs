@@ -1,4 +1,3 @@
-using MelvaNia.Core.Domain;
 
 namespace MelvaNia.ExcelAddIn;
 
@@ -25,10 +24,4 @@ internal sealed partial class PrecisionTreeConverter
         List<BranchFormula> BranchFormulas,
         int ControlAreaRowCount,
         string? ModelSheetName = null);
-
-    /// <summary>
-    /// Value and probability formulas for the branch into NodeIndex from ParentIndex.
-    /// </summary>
-    internal sealed record BranchFormula(
-        int NodeIndex, int ParentIndex, string ValueFormula, string ProbFormula);
 }

@@ -96,7 +96,7 @@ public sealed class RobustnessCommand
 
         RobustnessReportOptions _resolvedOptions;
         if (headless)
-            _resolvedOptions = new RobustnessReportOptions(PlaceInNewWorkbook: true, RenderBarChart: true, AddIntroductionSheet: true, ExtendOnExistingSheet: true, IncludeHiddenTrees: false, SimulationIterations: 0, UseCostRatioMode: false);
+            _resolvedOptions = new RobustnessReportOptions(IncludeVerdictSection: true, IncludeVulnerabilitySection: true, IncludeJointBoundarySection: true, IncludeThreatSection: true, IncludeProbabilistic: false, SimulationIterations: 0, PlaceInNewWorkbook: true);
         else
         {
             var previousPlaceInNew = AppSettingsStore.Current.PlaceReportsInNewWorkbook;

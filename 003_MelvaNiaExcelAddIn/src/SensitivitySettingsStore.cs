@@ -175,9 +175,9 @@ internal static class SensitivitySettingsStore
     {
         var inputs = (dto.Inputs ?? new List<SensitivityInputEntryDto>()).Select(e =>
         {
-            // A missing or unrecognized method name falls back to Fixed instead of failing the
+            // A missing or unrecognized method name falls back to ActualMinMax instead of failing the
             // whole load.
-            var method = Enum.TryParse<VariationMethod>(e.Method, out var m) ? m : VariationMethod.Fixed;
+            var method = Enum.TryParse<VariationMethod>(e.Method, out var m) ? m : VariationMethod.ActualMinMax;
             var input = new SensitivityInput(
                 e.NodeId ?? "",
                 e.ParameterName ?? "",

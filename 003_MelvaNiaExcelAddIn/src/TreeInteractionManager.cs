@@ -628,7 +628,7 @@ internal sealed class TreeInteractionManager
 
         // Rejected before any state is touched, so an invalid pair leaves the previous mode in
         // place.
-        if (calcMode == SimulationCalculationMode.EV && decisionMode == SimulationDecisionMode.PerfectInfo)
+        if (calcMode == SimulationCalculationMode.ExpectedValues && decisionMode == SimulationDecisionMode.PerfectInformation)
             return "ERROR: EV + Perfect Info is invalid";
 
         bool modeChanged = state.ActiveCalcMode != calcMode ||
@@ -638,7 +638,7 @@ internal sealed class TreeInteractionManager
         state.ActiveDecisionMode = decisionMode;
 
         // Compute and freeze optimal decisions when entering FollowOptimal mode.
-        if (decisionMode == SimulationDecisionMode.FollowOptimal)
+        if (decisionMode == SimulationDecisionMode.FollowCurrentOptimal)
         {
             // Decisions are frozen only on entering FollowOptimal or on a mode change; re-calling
             // with new inputs in the same mode keeps the old choices. FrozenDecisionsHash records
@@ -662,12 +662,12 @@ internal sealed class TreeInteractionManager
         if (modeChanged)
             state.InvalidateCache();
 
-        string calcLabel = calcMode == SimulationCalculationMode.EV ? "EV" : "Sampled";
+        string calcLabel = calcMode == SimulationCalculationMode.ExpectedValues ? "EV" : "Sampled";
         string decisionLabel = decisionMode switch
         {
-            SimulationDecisionMode.FollowOptimal => "Follow Optimal",
-            SimulationDecisionMode.AdaptiveEV => "Adaptive EV",
-            SimulationDecisionMode.PerfectInfo => "Perfect Info",
+            SimulationDecisionMode.FollowCurrentOptimal => "Follow Optimal",
+            SimulationDecisionMode.AdaptiveExpectedValue => "Adaptive EV",
+            SimulationDecisionMode.PerfectInformation => "Perfect Info",
             _ => decisionMode.ToString()
         };
         return $"{calcLabel} + {decisionLabel}";
@@ -747,8 +747,8 @@ internal sealed class TreeInteractionManager
     private void EnsureRollbackCacheFromInputs(TreeState state, double[] inputs)
     {
         // A tree with no mode set behaves as EV with AdaptiveEV.
-        var calcMode = state.ActiveCalcMode ?? SimulationCalculationMode.EV;
-        var decMode = state.ActiveDecisionMode ?? SimulationDecisionMode.AdaptiveEV;
+        var calcMode = state.ActiveCalcMode ?? SimulationCalculationMode.ExpectedValues;
+        var decMode = state.ActiveDecisionMode ?? SimulationDecisionMode.AdaptiveExpectedValue;
         // Example key for inputs {1.5, 2} in Sampled + FollowOptimal: "1.5|2||<calc>|<dec>", the
         // modes as their integer values. "R" formatting round-trips doubles, so distinct inputs
         // never share a key.
@@ -773,17 +773,17 @@ internal sealed class TreeInteractionManager
             // rollback; the simulation modes below only replace the root value.
             FlattenRollbackResult(model.RootId, rollbackResult, model, values, optimal, probabilities, 1.0);
 
-            if (calcMode == SimulationCalculationMode.Sampled)
+            if (calcMode == SimulationCalculationMode.SampledPath)
             {
                 // A sampled value is cached under the same key, so repeat calls with the same
                 // inputs return the same draw until the cache is invalidated.
                 double sampledEV = decMode switch
                 {
-                    SimulationDecisionMode.FollowOptimal =>
+                    SimulationDecisionMode.FollowCurrentOptimal =>
                         TreeSimulationEngine.SampleOnePath(compiled, maximize, state.FrozenDecisions),
-                    SimulationDecisionMode.AdaptiveEV =>
+                    SimulationDecisionMode.AdaptiveExpectedValue =>
                         TreeSimulationEngine.SampleOnePath(compiled, maximize),
-                    SimulationDecisionMode.PerfectInfo =>
+                    SimulationDecisionMode.PerfectInformation =>
                         TreeSimulationEngine.SamplePerfectInformation(compiled, maximize),
                     _ => rollbackResult.ExpectedValue
                 };
@@ -792,8 +792,8 @@ internal sealed class TreeInteractionManager
                 if (values.ContainsKey(model.RootId))
                     values[model.RootId] = sampledEV;
             }
-            else if (calcMode == SimulationCalculationMode.EV
-                && decMode == SimulationDecisionMode.FollowOptimal
+            else if (calcMode == SimulationCalculationMode.ExpectedValues
+                && decMode == SimulationDecisionMode.FollowCurrentOptimal
                 && state.FrozenDecisions != null
                 && state.FrozenDecisions.Count > 0)
             {

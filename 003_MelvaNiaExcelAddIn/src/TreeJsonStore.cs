@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ExcelDna.Integration;
-using MelvaNia.Ui.View;
 using Microsoft.CSharp.RuntimeBinder;
 
 namespace MelvaNia.ExcelAddIn;
@@ -51,7 +50,7 @@ internal static class TreeJsonStore
             dynamic? props = wb.CustomDocumentProperties;
             if (props != null)
             {
-                foreach (var p in (System.Collections.IEnumerable)props)
+                foreach (dynamic p in (System.Collections.IEnumerable)props)
                 {
                     if ((string)p.Name == LegacyPropertyName)
                     {
@@ -206,7 +205,7 @@ internal static class TreeJsonStore
         {
             // A null workbook throws here and is caught, so the result is then simply MC_Tree_1.
             dynamic sheets = workbook!.Worksheets;
-            foreach (var sheet in (System.Collections.IEnumerable)sheets)
+            foreach (dynamic sheet in (System.Collections.IEnumerable)sheets)
                 existing.Add((string)sheet.Name);
         }
         catch { }

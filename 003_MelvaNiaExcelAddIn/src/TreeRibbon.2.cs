@@ -33,7 +33,7 @@ public sealed partial class TreeRibbon : ExcelRibbon
         string? input = null;
         // The dialog is built and shown inside the system-aware DPI context, so its sizes are
         // interpreted in that context rather than Excel's.
-        RunInSystemAwareDpiContext(() =>
+        MelvaNia.Ui.DpiHelper.RunInSystemAwareDpiContext(() =>
         {
             WinFormsForm? dlg = null;
             try
@@ -132,10 +132,10 @@ public sealed partial class TreeRibbon : ExcelRibbon
             dlg.Controls.Add(hintLabel);
             dlg.Controls.Add(btnPanel);
 
-            // Automatic scaling is turned off so ScaleFormForDpi is the only thing that scales;
+            // Automatic scaling is turned off so DpiHelper.ScaleForDpi is the only thing that scales;
             // leaving both on would scale the form twice.
             dlg.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
-            ScaleFormForDpi(dlg);
+            MelvaNia.Ui.DpiHelper.ScaleForDpi(dlg);
 
             // Input is read from the text box only when the dialog closes with OK, so Cancel,
             // Escape or the close box leave input null and the method returns early below.

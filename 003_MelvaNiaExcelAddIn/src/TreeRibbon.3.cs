@@ -179,7 +179,7 @@ try
                 // The breakdown needs weighted scoring, MCDA settings and at least one criterion.
                 // If any of these is absent, the user is sent to the settings tab instead of
                 // compiling.
-                if (model.Settings.CalculationMethod != CalculationMethod.WeightedScoring ||
+                if (model.Settings.CalculationMethod != CalculationMethod.Mcda ||
                     mcda is null || mcda.Criteria.Count == 0)
                 {
                     System.Windows.Forms.MessageBox.Show(

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using ExcelDna.Integration;
 using ExcelDna.Integration.CustomUI;
-using MelvaNia.Core.Excel;
 
 namespace MelvaNia.ExcelAddIn;
 

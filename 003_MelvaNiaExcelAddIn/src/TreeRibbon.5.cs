@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using ExcelDna.Integration;
 using ExcelDna.Integration.CustomUI;
-using MelvaNia.ExcelAddIn.UI;
 using MelvaNia.Core;
 
 namespace MelvaNia.ExcelAddIn

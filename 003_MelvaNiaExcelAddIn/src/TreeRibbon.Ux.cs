@@ -6,6 +6,7 @@ using ExcelDna.Integration.CustomUI;
 using MelvaNia.Core;
 using MelvaNia.Ui;
 using MelvaNia.ExcelAddIn.Licensing;
+using TreeNode = MelvaNia.Core.TreeNode;
 
 namespace MelvaNia.ExcelAddIn
 {
@@ -50,13 +51,13 @@ namespace MelvaNia.ExcelAddIn
                     model,
                     sheetName,
                     owner: null,
-                    valueResolver: (string addr) => cellResolver.ResolveValue(addr),
-                    labelsResolver: (string addr) => cellResolver.GetAdjacentLabels(addr),
-                    selectionMonitorFactory: StartSelectionMonitor,
-                    reverseMapper: ResolveCellToTreeParam,
-                    initialState: initialState,
-                    releaseCallback: CreateActivateWorkbookCallback(),
-                    isFormulaCell: CellHasFormula);
+                    cellValueResolver: (string addr) => cellResolver.ResolveValue(addr),
+                    adjacentLabelResolver: (string addr) => cellResolver.GetAdjacentLabels(addr),
+                    selectionMonitor: StartSelectionMonitor,
+                    cellToTreeParamResolver: ResolveCellToTreeParam,
+                    previousState: initialState,
+                    activateSourceWorkbook: CreateActivateWorkbookCallback(),
+                    cellHasFormulaChecker: CellHasFormula);
 
                 // A null dialog means the user cancelled. Settings are saved only after a
                 // confirmed dialog, so a cancel keeps the previous state.

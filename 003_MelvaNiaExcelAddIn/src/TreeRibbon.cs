@@ -112,9 +112,6 @@ namespace MelvaNia.ExcelAddIn
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern uint GetDpiForSystem();
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-
         /// <summary>
         /// Licence gate. Returns true when the add-in may not be used; the caller
         /// then abandons its workflow.
@@ -524,8 +521,8 @@ namespace MelvaNia.ExcelAddIn
             TrySetStatusBar(Strings.Get("Status.JsonCopied"));
 
             // The dialog is built and shown inside a system-aware DPI context, so its pixel sizes
-            // are scaled by ScaleFormForDpi below rather than by Windows.
-            RunInSystemAwareDpiContext(() =>
+            // are scaled by DpiHelper.ScaleForDpi below rather than by Windows.
+            MelvaNia.Ui.DpiHelper.RunInSystemAwareDpiContext(() =>
             {
                 using var dlg = new Form
                 {
@@ -596,10 +593,10 @@ namespace MelvaNia.ExcelAddIn
                 // and the text box fills what is left.
                 dlg.Controls.Add(tb);
                 dlg.Controls.Add(bottomPanel);
-                // Automatic scaling is turned off so that ScaleFormForDpi is the only thing that
+                // Automatic scaling is turned off so that DpiHelper.ScaleForDpi is the only thing that
                 // scales the form, and sizes are not scaled twice.
                 dlg.AutoScaleMode = AutoScaleMode.None;
-                ScaleFormForDpi(dlg);
+                MelvaNia.Ui.DpiHelper.ScaleForDpi(dlg);
                 dlg.ShowDialog();
             });
         }

@@ -26,7 +26,7 @@ namespace MelvaNia.ExcelAddIn
             if (model == null) { Diagnostics.Log("UtilityAutoCommand: no active model."); return; }
             // Utility rollback applies only to single-value trees, so MCDA models stop here before
             // any sheet is touched.
-            if (model.Settings.CalculationMethod == CalculationMethod.MCDA)
+            if (model.Settings.CalculationMethod == CalculationMethod.Mcda)
             { Diagnostics.Log("UtilityAutoCommand: utility analysis is not defined for MCDA models."); return; }
 
             string functionType = "Exponential"; double riskTolerance = 1.0;

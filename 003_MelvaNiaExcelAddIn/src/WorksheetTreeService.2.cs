@@ -6,7 +6,7 @@ using MelvaNia.Core;
 
 namespace MelvaNia.ExcelAddIn;
 
-internal static class WorksheetTreeService
+internal static partial class WorksheetTreeService
 {
     public static DecisionTreeModel ReadModelFromSheet()
     {

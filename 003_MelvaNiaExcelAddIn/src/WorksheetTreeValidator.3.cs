@@ -1,4 +1,3 @@
-using MelvaNia.Harmonization;
 using ExcelDna.Integration;
 
 namespace MelvaNia.ExcelAddIn;

@@ -19,6 +19,9 @@ public sealed class DevTrialLicenseGate : ILicenseGate
     public bool WatermarkRequired => true;
     public bool SizeCapsEnforced => true;
     public string? StatusText => $"Trial — {DaysLeft} day(s) left (dev stub)";
+    public bool IsNotActivated => false;
+    public bool IsLicenceExpired => false;
+    public DateTime LicenceExpirationDate => DateTime.MinValue;
 
     public void StartActivation()
     {

@@ -17,6 +17,9 @@ public sealed class FullyLicensedGate : ILicenseGate
     public bool WatermarkRequired => false;
     public bool SizeCapsEnforced => false;
     public string? StatusText => null;
+    public bool IsNotActivated => false;
+    public bool IsLicenceExpired => false;
+    public DateTime LicenceExpirationDate => DateTime.MinValue;
     /// <summary>
     /// No-op: a fully licensed build has nothing to activate.
     /// </summary>

@@ -35,18 +35,18 @@ public interface ILicenseGate
 
     /// <summary>
     /// True when the licence state is inactive and a fresh activation code
-    /// is needed to keep using MelvaNia. False by default.
+    /// is needed to keep using MelvaNia.
     /// </summary>
-    bool IsNotActivated => false;
+    bool IsNotActivated { get; }
 
     /// <summary>
-    /// True when the current licence has expired. False by default.
+    /// True when the current licence has expired.
     /// </summary>
-    bool IsLicenceExpired => false;
+    bool IsLicenceExpired { get; }
 
     /// <summary>
     /// When the current licence state expires. <see cref="DateTime.MinValue"/>
     /// means no expiration metadata is available.
     /// </summary>
-    DateTime LicenceExpirationDate => DateTime.MinValue;
+    DateTime LicenceExpirationDate { get; }
 }

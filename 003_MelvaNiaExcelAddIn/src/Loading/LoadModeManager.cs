@@ -43,15 +43,15 @@ internal static class LoadModeManager
         {
             switch (mode)
             {
-                case Core.LoadMode.Startup:
+                case Core.LoadMode.Always:
                     EnsureOpenEntry(xllPath);
                     break;
-                case Core.LoadMode.Manual:
+                case Core.LoadMode.Shortcut:
                     RemoveOpenEntry(xllPath);
                     break;
-                // StartupPrompt writes the same OPEN entry as Startup, so DetectCurrentMode later
-                // reports it as Startup.
-                case Core.LoadMode.StartupPrompt:
+                // WithModelRisk writes the same OPEN entry as Always, so DetectCurrentMode later
+                // reports it as Always.
+                case Core.LoadMode.WithModelRisk:
                     // Prompt-at-startup still uses the OPEN registry entry
                     // so Excel loads the add-in on next boot. Treat
                     // this as Startup for registration purposes.
@@ -77,7 +77,7 @@ internal static class LoadModeManager
         {
             // Only the presence of a matching OPEN* value counts; the Add-Ins dialog state is not
             // consulted.
-            return FindOpenEntry(xllPath) != null ? Core.LoadMode.Startup : Core.LoadMode.Manual;
+            return FindOpenEntry(xllPath) != null ? Core.LoadMode.Always : Core.LoadMode.Shortcut;
         }
         catch { return null; }
     }
