@@ -158,6 +158,26 @@ public sealed class Range : XlObject, IIndexable
         Changed();
     }
 
+    /// <summary>
+    /// Sets a formula. Like Excel, a formula may name a defined name that does not exist yet: the
+    /// name is then made, referring to #NAME?, and whoever defines it later redefines it.
+    /// </summary>
+    private void SetFormula(ICell cell, string formula)
+    {
+        while (true)
+        {
+            try { cell.SetCellFormula(formula.Substring(1)); return; }
+            catch (NPOI.SS.Formula.FormulaParseException ex)
+                when (System.Text.RegularExpressions.Regex.Match(ex.Message, "named range '([^']+)' does not exist") is { Success: true } missing)
+            {
+                var name = Sheet.Parent.Npoi.CreateName();
+                name.NameName = missing.Groups[1].Value;
+                name.RefersToFormula = "#NAME?";
+            }
+            catch (Exception ex) { throw Error($"Cannot set formula '{formula}': {ex.Message}"); }
+        }
+    }
+
     private void SetCell(int r, int c, object? value)
     {
         if (value is null or "")
@@ -170,8 +190,7 @@ public sealed class Range : XlObject, IIndexable
         switch (value)
         {
             case string s when s.Length > 1 && s[0] == '=':
-                try { cell.SetCellFormula(s.Substring(1)); }
-                catch (Exception ex) { throw Error($"Cannot set formula '{s}': {ex.Message}"); }
+                SetFormula(cell, s);
                 break;
             case string s when double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d): cell.SetCellValue(d); break;
             case string s when s.Equals("TRUE", StringComparison.OrdinalIgnoreCase) || s.Equals("FALSE", StringComparison.OrdinalIgnoreCase):
