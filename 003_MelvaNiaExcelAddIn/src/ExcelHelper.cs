@@ -18,8 +18,8 @@ internal static class ExcelHelper
         return letters;
     }
 
-    /// <summary>Relative A1 address of a 1-based row and column, e.g. (5, 3) → "C5".</summary>
-    public static string CellAddress(int row, int column) => ColumnLetter(column) + row.ToString(CultureInfo.InvariantCulture);
+    /// <summary>Absolute A1 address of a 1-based row and column, as Excel's Range.Address gives it: (5, 3) → "$C$5".</summary>
+    public static string CellAddress(int row, int column) => "$" + ColumnLetter(column) + "$" + row.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Excel's RGB value, red in the low byte: R + G·256 + B·65536.</summary>
     public static int ColorToRgb(Color color) => color.R | (color.G << 8) | (color.B << 16);

@@ -187,6 +187,9 @@ public sealed class Range : XlObject, IIndexable
         }
         var row = Sheet.Npoi.GetRow(r - 1) ?? Sheet.Npoi.CreateRow(r - 1);
         var cell = row.GetCell(c - 1) ?? row.CreateCell(c - 1);
+        // NPOI keeps a cell's formula when a constant is set on it; Excel replaces it.
+        if (cell.CellType == CellType.Formula && !(value is string f && f.Length > 1 && f[0] == '='))
+            cell.RemoveFormula();
         switch (value)
         {
             case string s when s.Length > 1 && s[0] == '=':

@@ -20,7 +20,8 @@ internal sealed class Udf(Workbook workbook, MethodInfo method) : FreeRefFunctio
         var values = new object?[parameters.Length];
         for (int i = 0; i < parameters.Length; i++)
         {
-            var arg = i < args.Length ? Value(args[i], parameters[i].ParameterType == typeof(object)) : null;
+            var type = parameters[i].ParameterType;
+            var arg = i < args.Length ? Value(args[i], type == typeof(object) || type == typeof(object[,])) : null;
             if (!TryConvert(arg, parameters[i].ParameterType, out values[i])) return ErrorEval.VALUE_INVALID;
         }
         var outer = Caller;
@@ -31,7 +32,7 @@ internal sealed class Udf(Workbook workbook, MethodInfo method) : FreeRefFunctio
     }
 
     /// <summary>double, string, bool, null (empty or missing), ExcelError; a reference to several cells, for an object
-    /// parameter, a 0-based object[,].</summary>
+    /// parameter or an object[,] one, a 0-based object[,].</summary>
     private static object? Value(ValueEval eval, bool asObject)
     {
         switch (eval)
@@ -56,6 +57,7 @@ internal sealed class Udf(Workbook workbook, MethodInfo method) : FreeRefFunctio
     {
         result = value;
         if (type == typeof(object)) return true;
+        if (type == typeof(object[,])) { result = value as object?[,] ?? new[,] { { value } }; return true; }
         if (value is ExcelError) return false;
         if (type == typeof(string))
         {
