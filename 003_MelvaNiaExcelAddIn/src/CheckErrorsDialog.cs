@@ -78,11 +78,12 @@ internal sealed class CheckErrorsDialog : DialogBase
             Width = 160,
             MinimumWidth = 100,
             SortMode = DataGridViewColumnSortMode.Automatic,
-            TrackVisitedState = false,
-            LinkBehavior = LinkBehavior.HoverUnderline,
         };
 
         grid.Columns.AddRange(colSeverity, colMessage, colNode);
+        // Set once the column is in the grid: Mono's setters reach for the grid.
+        colNode.TrackVisitedState = false;
+        colNode.LinkBehavior = LinkBehavior.HoverUnderline;
 
         var errorColorText = Strings.Get("Dialog.CheckErrors.SeverityError");
         var warningColorText = Strings.Get("Dialog.CheckErrors.SeverityWarning");

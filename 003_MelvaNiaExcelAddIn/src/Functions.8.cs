@@ -73,7 +73,7 @@ public static partial class Functions
             if (undoneJson is null) return;
 
             var model = DecisionTreeModel.FromJson(undoneJson);
-            mgr.SetActiveModel(model);
+            mgr.SetActiveModel(model, skipUndo: true);
             mgr.ReRenderActiveTree();
         }
         catch (Exception ex)
@@ -97,7 +97,7 @@ public static partial class Functions
             if (redoneJson is null) return;
 
             var model = DecisionTreeModel.FromJson(redoneJson);
-            mgr.SetActiveModel(model);
+            mgr.SetActiveModel(model, skipUndo: true);
             mgr.ReRenderActiveTree();
         }
         catch (Exception ex)

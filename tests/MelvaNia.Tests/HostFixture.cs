@@ -19,8 +19,15 @@ public sealed class HostFixture
     /// <summary>Runs host commands in order and returns what they printed.</summary>
     public string Run(params string[] lines) => string.Concat(lines.Select(Host.Execute));
 
-    /// <summary>A new workbook holding one new tree, its sheet active.</summary>
-    public string NewTree() => Run("new", "ribbon MC_DecisionTree");
+    /// <summary>
+    /// A new workbook holding one new tree, its sheet active. The focus guard a closed dialog arms
+    /// for two seconds is disarmed first: a person takes longer than that to open a workbook.
+    /// </summary>
+    public string NewTree()
+    {
+        MelvaNia.Ui.DpiHelper.FocusContext.DisarmExpectedFocus();
+        return Run("new", "ribbon MC_DecisionTree");
+    }
 }
 
 [CollectionDefinition("Excel host", DisableParallelization = true)]

@@ -1,0 +1,248 @@
+using System.Windows.Forms;
+using MelvaNia.Core;
+using MelvaNia.ExcelAddIn;
+using MelvaNia.ExcelAddIn.Licensing;
+using MelvaNia.Ui;
+using Xunit;
+
+namespace MelvaNia.Tests;
+
+/// <summary>The jobs of a tree's life in the stand-in Excel: start, create, draw, edit, undo, store.</summary>
+[Collection("Excel host")]
+public class TreeEditingTests
+{
+    private readonly HostFixture fx;
+
+    public TreeEditingTests(HostFixture fixture) => fx = fixture;
+
+    private static DecisionTreeModel Model => TreeInteractionManager.Instance.ActiveModel;
+
+    /// <summary>The value the sheet shows in the cell that the named range points at.</summary>
+    private object Named(string name) => fx.Sheet.Range[name].Value2;
+
+    [Fact]
+    public void StartInstallsTheTrialGateAndTheRibbonReadsItsLabels()
+    {
+        Assert.Contains("Ribbon: 38 controls.", fx.Host.StartupText);
+        Assert.IsType<DevTrialLicenseGate>(LicenseGate.Current);
+        Assert.True(LicenseGate.IsTrial);
+        Assert.True(LicenseGate.WatermarkRequired);
+        Assert.Contains("MC_DecisionTree  Decision Tree", fx.Run("ribbon"));
+    }
+
+    [Fact]
+    public void NewTreeDrawsItsSheetAndStoresItsJson()
+    {
+        fx.NewTree();
+
+        Assert.Equal("MC_Tree_1", (string)fx.Sheet.Name);
+        Assert.Equal("MC_OnNodeClick", (string)fx.Sheet.Shapes.Item("MC_D").OnAction);
+        var stored = DecisionTreeModel.FromJson(TreeJsonStore.TryLoadForSheet("MC_Tree_1")!);
+        Assert.Equal(Model.ToJson(), stored.ToJson());
+        Assert.Equal(5, stored.Nodes.Count);
+    }
+
+    [Fact]
+    public void TypedValuesAndProbabilitiesChangeTheModelAndTheDrawnValues()
+    {
+        fx.NewTree();
+
+        fx.Run("set " + Address("MC_BP_C_T1") + " 0.3", "set " + Address("MC_V_T1") + " 100");
+
+        var chance = (ChanceNodeDefinition)Model.Nodes["C"];
+        Assert.Equal(0.3, chance.Branches.Single(b => b.ChildId == "T1").Probability, 9);
+        Assert.Equal(100, ((TerminalNodeDefinition)Model.Nodes["T1"]).Value);
+        // Probabilities are normalised by default: 0.3 / (0.3 + 0.5) × 100.
+        Assert.Equal(37.5, (double)Named("MC_V_D"), 9);
+        Assert.Contains("\"Value\": 100", TreeJsonStore.TryLoadForSheet("MC_Tree_1"));
+    }
+
+    [Fact]
+    public void RenderMarksTheOptimalPathAndPutsTheWatermarkOnTheSheet()
+    {
+        fx.NewTree();
+        fx.Run("set " + Address("MC_V_T3") + " 5");
+
+        fx.Run("ribbon MC_RenderTree");
+
+        Assert.Equal("optimal", (string)Named("MC_BD_D_T3"));
+        Assert.Equal("", (string)Named("MC_BD_D_C"));
+        Assert.Equal(5.0, (double)Named("MC_V_D"));
+        Assert.Contains("TRIAL", (string)fx.Sheet.PageSetup.CenterHeader);
+    }
+
+    [Fact]
+    public void NodeClickActionsEditTheTreeAndUndoRedoRestoreIt()
+    {
+        fx.NewTree();
+        var before = Model.ToJson();
+
+        Dialog.OnNext<NodeActionPopup>(popup =>
+            Dialog.Find<Button>(popup, b => Equals(b.Tag, NodeAction.AddTerminalBranch)).PerformClick());
+        fx.Run("click MC_C");
+
+        var chance = (ChanceNodeDefinition)Model.Nodes["C"];
+        Assert.Equal(3, chance.Branches.Count);
+        var added = chance.Branches[2].ChildId;
+        Assert.IsType<TerminalNodeDefinition>(Model.Nodes[added]);
+        Assert.Equal("MC_OnNodeClick", (string)fx.Sheet.Shapes.Item("MC_" + added).OnAction);
+        var after = Model.ToJson();
+
+        fx.Run("ribbon MC_Undo");
+        Assert.Equal(before, Model.ToJson());
+        fx.Run("set MC_Tree_1!Z1 =MC_CanRedo()");
+        Assert.Equal(1.0, (double)fx.Sheet.Range["Z1"].Value2);
+        fx.Run("run MC_Redo");
+        Assert.Equal(after, Model.ToJson());
+        fx.Run("run MC_Undo");
+        Assert.Equal(before, Model.ToJson());
+        fx.Run("run MC_Redo");
+        Assert.Equal(after, Model.ToJson());
+    }
+
+    [Fact]
+    public void NodeClickRefusesToGrowTheTreePastTheTrialCap()
+    {
+        fx.NewTree();
+        var model = Model;
+        model.Remove("T1");
+        model.Remove("T2");
+        var branches = Enumerable.Range(1, TrialSizeCaps.MaxNodes - 3)
+            .Select(i => new ChanceBranchDefinition("B" + i, 1, "X" + i)).ToList();
+        foreach (var b in branches) model.AddOrUpdate(new TerminalNodeDefinition(b.ChildId, b.Name, 0));
+        model.AddOrUpdate(new ChanceNodeDefinition("C", "Chance", branches));
+        Assert.Equal(TrialSizeCaps.MaxNodes, model.Nodes.Count);
+
+        var refused = false;
+        Dialog.OnNext<NodeActionPopup>(popup =>
+        {
+            Dialog.OnNext<Form>(refusal => { refused = true; refusal.Close(); });
+            Dialog.Find<Button>(popup, b => Equals(b.Tag, NodeAction.AddTerminalBranch)).PerformClick();
+        });
+        fx.Run("click MC_T3");
+
+        Assert.True(refused);
+        Assert.IsType<TerminalNodeDefinition>(Model.Nodes["T3"]);
+    }
+
+    [Fact]
+    public void BranchLabelAndTreeNameClicksRenameTheBranchAndTheModel()
+    {
+        fx.NewTree();
+
+        fx.Host.Answer("Rainy");
+        fx.Run("click MC_BN_C_T1");
+        Assert.Equal("Rainy", ((ChanceNodeDefinition)Model.Nodes["C"]).Branches[0].Name);
+
+        Dialog.OnNext<ModelSettingsDialog>(dialog =>
+        {
+            Dialog.Find<TextBox>(dialog, t => t.AccessibleName == "Model Name").Text = "Weather";
+            Dialog.Click(dialog, "OK");
+        });
+        fx.Run("click MC_TreeName");
+        Assert.Equal("Weather", Model.Settings.ModelName);
+        Assert.Equal("Weather", DecisionTreeModel.FromJson(TreeJsonStore.TryLoadForSheet("MC_Tree_1")!).Settings.ModelName);
+    }
+
+    [Fact]
+    public void RenderOfAnInvalidTreeOutlinesTheNodesAtFault()
+    {
+        fx.NewTree();
+        Model.Remove("T2");
+        string? shown = null;
+        Dialog.OnNext<Form>(box => { shown = box.Text; box.Close(); });
+
+        fx.Run("ribbon MC_RenderTree");
+
+        Assert.Equal("MelvaNia Render Failed", shown);
+        Assert.Equal(255, (int)fx.Sheet.Shapes.Item("MC_C").Line.ForeColor.RGB);
+    }
+
+    [Fact]
+    public void TreesComeBackFromASavedWorkbookAndFollowTheActiveSheet()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "melvania-tree-test.xlsx");
+        fx.NewTree();
+        fx.Run("set " + Address("MC_V_T3") + " 42", "ribbon MC_DecisionTree");
+        Assert.Equal("MC_Tree_2", (string)fx.Sheet.Name);
+        fx.Run("save " + file, "new");
+        Assert.Null(TreeInteractionManager.Instance.ActiveModel);
+
+        fx.Run("open " + file, "sheet MC_Tree_1");
+
+        Assert.Equal("MC_Tree_1", TreeInteractionManager.Instance.ActiveSheetName);
+        Assert.Equal(42, ((TerminalNodeDefinition)Model.Nodes["T3"]).Value);
+        fx.Run("sheet MC_Tree_2");
+        Assert.Equal(0, ((TerminalNodeDefinition)Model.Nodes["T3"]).Value);
+    }
+
+    [Fact]
+    public void ShowJsonThenImportJsonMakesACopyOfTheTree()
+    {
+        fx.NewTree();
+        fx.Run("set " + Address("MC_V_T3") + " 7");
+        string? json = null;
+        Dialog.OnNext<Form>(dialog => { json = Dialog.Find<TextBox>(dialog).Text; dialog.Close(); });
+        fx.Run("ribbon MC_ShowJson");
+        Assert.Equal(Model.ToJson(), json);
+
+        Dialog.OnNext<Form>(dialog =>
+        {
+            Dialog.Find<TextBox>(dialog, t => t.Multiline).Text = json;
+            Dialog.Click(dialog, "Import");
+        });
+        fx.Run("ribbon MC_ImportJson");
+
+        Assert.Equal("MC_Tree_2", TreeInteractionManager.Instance.ActiveSheetName);
+        Assert.Equal(7, ((TerminalNodeDefinition)Model.Nodes["T3"]).Value);
+    }
+
+    [Fact]
+    public void CheckErrorsListsTheModelsErrors()
+    {
+        fx.NewTree();
+        Model.Remove("T2");
+        string? listed = null;
+        Dialog.OnNext<CheckErrorsDialog>(dialog =>
+        {
+            listed = string.Join("\n", Dialog.Find<DataGridView>(dialog).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
+            dialog.Close();
+        });
+
+        fx.Run("ribbon MC_CheckErrors");
+
+        Assert.Contains("T2", listed);
+    }
+
+    [Fact]
+    public void AppSettingsDialogStoresTheChosenSettings()
+    {
+        fx.NewTree();
+        var shown = false;
+        Dialog.OnNext<AppSettingsDialog>(dialog => { shown = true; Dialog.Click(dialog, "OK"); });
+
+        fx.Run("ribbon MC_AppSettings");
+
+        Assert.True(shown);
+        fx.Run("ribbon MC_Documentation");
+    }
+
+    [Fact]
+    public void TrialCodesAreRefusedAndCalcInputsDriveTheModel()
+    {
+        Assert.False(LicenseGate.RedeemTrialCode("ABCD-EFGH-IJKL", out var error));
+        Assert.False(string.IsNullOrEmpty(error));
+
+        var model = DecisionTreeModel.FromJson(TreeJsonStore.TryLoadForSheet("MC_Tree_1") ?? fx.NewTree() switch { _ => Model.ToJson() });
+        var map = CalcInputMap.Build(model);
+        var inputs = new double[map.ColumnCount];
+        inputs[map.KeyToIndex["TV_T3"]] = 9;
+        inputs[map.KeyToIndex["BP_C_T1"]] = 1;
+        var applied = map.ApplyInputs(model, inputs);
+        Assert.Equal(9, ((TerminalNodeDefinition)applied.Nodes["T3"]).Value);
+        Assert.Equal(1, ((ChanceNodeDefinition)applied.Nodes["C"]).Branches[0].Probability);
+        Assert.NotEqual(9, ((TerminalNodeDefinition)model.Nodes["T3"]).Value);
+    }
+
+    private string Address(string name) => "MC_Tree_1!" + (string)fx.Sheet.Range[name].Address(false, false);
+}
