@@ -65,6 +65,7 @@ namespace MelvaNia.ExcelAddIn
             {
                 Diagnostics.Log($"EviiAutoCommand: no chance node '{chanceName}' found in the tree."); return;
             }
+            chanceName = node.Name;
             // Branch order defines the state order, so likelihood row i belongs to the i-th branch
             // of the node.
             string[] states = node.Branches.Select(b => b.Name).ToArray();

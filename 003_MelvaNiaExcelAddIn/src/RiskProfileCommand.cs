@@ -100,6 +100,7 @@ internal sealed class RiskProfileCommand
         }
 
         SensitivityCommand.FinishSheet(ws);
+        if (newWorkbook) ReportSheet.RemoveOtherSheets(app, wb);
         Diagnostics.Log($"RiskProfileCommand: {profiles.Count} series written to {SheetName}.");
     }
 

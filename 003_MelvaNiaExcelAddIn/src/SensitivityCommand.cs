@@ -257,7 +257,7 @@ internal sealed class SensitivityCommand
         Put(ws, 1, 1, title, bold: true);
         try { ws.Cells[1, 1].Font.Size = 14; } catch { }
         Put(ws, 2, 1, "Model", bold: true); Put(ws, 2, 2, modelName);
-        Put(ws, 3, 1, Resources.Strings.Get("Report.Common.Date"), bold: true); Put(ws, 3, 2, DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
+        Put(ws, 3, 1, Resources.Strings.Format("Report.Common.Date", DateTime.Now.ToString("F")));
         return 5;
     }
 

@@ -218,9 +218,15 @@ public sealed class XlName : XlObject
     /// <summary>"X", or "Sheet!X" for a name scoped to a sheet.</summary>
     public string Name => Npoi.SheetIndex < 0 ? Npoi.NameName : $"{Worksheet.Quote(Npoi.SheetName)}!{Npoi.NameName}";
 
+    /// <summary>As Excel gives it back: the sheet name quoted only where it must be.</summary>
     public string RefersTo
     {
-        get => "=" + Npoi.RefersToFormula;
+        get
+        {
+            var f = Npoi.RefersToFormula;
+            int bang = f.LastIndexOf('!');
+            return "=" + (f.StartsWith("'") && bang > 0 ? Worksheet.Quote(Worksheet.Unquote(f[..bang])) + f[bang..] : f);
+        }
         set
         {
             try { Npoi.RefersToFormula = value.TrimStart('='); }
