@@ -101,6 +101,57 @@ public class TreeEditingTests
     }
 
     [Fact]
+    public void EachNodeActionReshapesTheTree()
+    {
+        fx.NewTree();
+
+        Act("MC_T3", NodeAction.InsertChanceBefore);
+        var inserted = ((DecisionNodeDefinition)Model.Nodes["D"]).Options[1].ChildId;
+        Assert.IsType<ChanceNodeDefinition>(Model.Nodes[inserted]);
+
+        Act("MC_T1", NodeAction.ChangeToDecision, confirm: true);
+        Assert.IsType<DecisionNodeDefinition>(Model.Nodes["T1"]);
+
+        Act("MC_C", NodeAction.CollapseExpand);
+        Assert.True(Model.NodeMetadata["C"].IsCollapsed);
+        Act("MC_C", NodeAction.CollapseExpand);
+        Assert.False(Model.NodeMetadata["C"].IsCollapsed);
+
+        var count = Model.Nodes.Count;
+        Act("MC_C", NodeAction.CopyBranch);
+        Act("MC_T2", NodeAction.PasteBranch);
+        var pasted = ((ChanceNodeDefinition)Model.Nodes["C"]).Branches[1].ChildId;
+        Assert.IsType<ChanceNodeDefinition>(Model.Nodes[pasted]);
+        Assert.Equal(count + 4, Model.Nodes.Count);
+
+        Act("MC_" + inserted, NodeAction.Delete, confirm: true);
+        Assert.False(Model.Nodes.ContainsKey(inserted));
+        Assert.Single(((DecisionNodeDefinition)Model.Nodes["D"]).Options);
+
+        Dialog.OnNext<NodeEditorDialog>(editor =>
+        {
+            Dialog.Find<TextBox>(editor, t => t.AccessibleName == "Name").Text = "Market";
+            Dialog.Click(editor, "OK");
+        });
+        Act("MC_C", NodeAction.EditProperties);
+        Assert.Equal("Market", Model.Nodes["C"].Name);
+        Assert.True(Model.Validate().IsValid);
+    }
+
+    /// <summary>Clicks a node's shape and picks an action in its popup, confirming when asked.</summary>
+    private void Act(string shape, NodeAction action, bool confirm = false)
+    {
+        var confirmed = false;
+        Dialog.OnNext<NodeActionPopup>(popup =>
+        {
+            if (confirm) Dialog.OnNext<Form>(box => { confirmed = true; Dialog.Click(box, "OK"); });
+            Dialog.Find<Button>(popup, b => Equals(b.Tag, action)).PerformClick();
+        });
+        fx.Run("click " + shape);
+        Assert.Equal(confirm, confirmed);
+    }
+
+    [Fact]
     public void NodeClickRefusesToGrowTheTreePastTheTrialCap()
     {
         fx.NewTree();
