@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ExcelDna.Integration;
+using MelvaNia.ExcelAddIn.PrecisionTree;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace MelvaNia.ExcelAddIn
