@@ -50,6 +50,8 @@ public class TreeFormulaTests(HostFixture fx)
         Assert.IsType<ChanceNodeDefinition>(StoredTree().Nodes["T1"]);
         Assert.Contains("MC_BN_T1_AT5", ShapeNames(fx.Sheet));
         Assert.Contains("ERROR: Node 'T1' is not a terminal node.", Type("A2", "MC_AppendTree(\"T1\",\"Chance\",2)"));
+        // Read again after the redraw, the first cell keeps its result: its edit is not made twice.
+        Assert.Equal("OK", (string)fx.App.ActiveWorkbook.Worksheets["Sheet1"].Range["A1"].Value2);
 
         Assert.Contains("= \"OK\"", Type("A3", "MC_CopyPasteSubtree(\"C\",\"T3\")"));
         Assert.DoesNotContain("T3", StoredTree().Nodes.Keys);

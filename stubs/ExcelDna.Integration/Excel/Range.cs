@@ -182,7 +182,11 @@ public sealed class Range : XlObject, IIndexable
     {
         if (value is null or "")
         {
-            if (Cell(r, c) is { } old) old.Row.RemoveCell(old);
+            if (Cell(r, c) is { } old)
+            {
+                Book.Evaluator.NotifyDeleteCell(old);
+                old.Row.RemoveCell(old);
+            }
             return;
         }
         var row = Sheet.Npoi.GetRow(r - 1) ?? Sheet.Npoi.CreateRow(r - 1);
@@ -203,13 +207,11 @@ public sealed class Range : XlObject, IIndexable
             case DateTime t: cell.SetCellValue(t.ToOADate()); break;
             default: cell.SetCellValue(System.Convert.ToDouble(value, CultureInfo.InvariantCulture)); break;
         }
+        // As in Excel, only the cell and what depends on it are computed afresh.
+        Book.Evaluator.NotifySetFormula(cell);
     }
 
-    private void Changed()
-    {
-        Book.Changed();
-        Book.Application.RaiseSheetChange(Sheet, this);
-    }
+    private void Changed() => Book.Application.RaiseSheetChange(Sheet, this);
 
     private ICell? Cell(int r, int c) => Sheet.Npoi.GetRow(r - 1)?.GetCell(c - 1);
 

@@ -111,8 +111,18 @@ public sealed class Workbook : XlObject
         Path = System.IO.Path.GetDirectoryName(path)!;
     }
 
-    /// <summary>Called after every write: formulas are computed afresh when next read.</summary>
+    /// <summary>Called when sheets change: every formula is computed afresh when next read.</summary>
     internal void Changed() => Evaluator.ClearAllCachedResultValues();
+
+    /// <summary>A name was defined, redefined or deleted: the formulas that use it are computed afresh.</summary>
+    internal void NameChanged(string name)
+    {
+        foreach (ISheet sheet in Npoi)
+            foreach (IRow row in sheet)
+                foreach (var cell in row.Cells.Where(c => c.CellType == CellType.Formula
+                             && c.CellFormula.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0))
+                    Evaluator.NotifySetFormula(cell);
+    }
 }
 
 public sealed class DocumentProperty(string name, object value)
@@ -202,7 +212,7 @@ public sealed class Names : XlObject, IEnumerable
             if (existing == null) _wb.Npoi.RemoveName(npoi);
             throw Error($"Cannot add the name '{Name}' referring to '{RefersTo}': {ex.Message}");
         }
-        _wb.Changed();
+        _wb.NameChanged(Name);
         return new XlName(_wb, npoi);
     }
 }
@@ -231,7 +241,7 @@ public sealed class XlName : XlObject
         {
             try { Npoi.RefersToFormula = value.TrimStart('='); }
             catch (Exception ex) { throw Error($"Cannot refer '{Name}' to '{value}': {ex.Message}"); }
-            _wb.Changed();
+            _wb.NameChanged(Npoi.NameName);
         }
     }
 
@@ -248,7 +258,8 @@ public sealed class XlName : XlObject
 
     public void Delete()
     {
+        var name = Npoi.NameName;
         _wb.Npoi.RemoveName(Npoi);
-        _wb.Changed();
+        _wb.NameChanged(name);
     }
 }

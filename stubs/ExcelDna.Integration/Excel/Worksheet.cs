@@ -115,13 +115,13 @@ public sealed class Worksheet : XlObject
             var cell = row.CreateCell(MaxColumn - 1);
             try { cell.SetCellFormula(expression); }
             catch (Exception) { return ExcelStandIn.Range.ErrorValue(29); }
-            Parent.Changed();
+            Parent.Evaluator.NotifySetFormula(cell);
             return new Range(this, [new Area(MaxRow, MaxColumn, MaxRow, MaxColumn)]).Value2;
         }
         finally
         {
+            if (row.GetCell(MaxColumn - 1) is { } cell) Parent.Evaluator.NotifyDeleteCell(cell);
             Npoi.RemoveRow(row);
-            Parent.Changed();
         }
     }
 
