@@ -94,7 +94,7 @@ public sealed class Host
     /// set REF VALUE | show [SHEET] | quit. Empty lines and lines starting with # do nothing.</summary>
     public string Execute(string line)
     {
-        var status = App.StatusBar;
+        var (status, selections) = (App.StatusBar, App.Selections);
         line = line.Trim();
         int space = line.IndexOf(' ');
         var verb = (space < 0 ? line : line[..space]).ToLowerInvariant();
@@ -102,6 +102,9 @@ public sealed class Host
         Try("", () => Command(verb, rest));
         Try(" in a queued macro", () => ExcelAsyncUtil.RunQueued());
         if (!Equals(App.StatusBar, status) && App.StatusBar is string text) Print("status: " + text);
+        if (App.Selections != selections)
+            Print("selection: " + (App.Selection is Shape shape ? "shape " + shape.Name
+                : App.Selection is ExcelStandIn.Range range ? $"{range.Worksheet.Name}!{((dynamic)range).Address(false, false)}" : ""));
         return Flush();
     }
 
@@ -125,7 +128,7 @@ public sealed class Host
                 Print($"Saved {wb.FullName}.");
                 break;
             case "sheet":
-                wb!.Worksheets[rest].Activate();
+                SheetNamed(rest).Activate();
                 Print($"Active sheet {App.ActiveSheet!.Name}.");
                 break;
             case "sheets":
@@ -167,7 +170,7 @@ public sealed class Host
                 Print($"{target.Worksheet.Name}!{((dynamic)target).Address(false, false)} = {Text(target.Value2)}");
                 break;
             case "show":
-                Show(rest == "" ? App.ActiveSheet! : wb!.Worksheets[rest]);
+                Show(rest == "" ? App.ActiveSheet! : SheetNamed(rest));
                 break;
             case "quit":
                 Quit = true;
@@ -177,6 +180,11 @@ public sealed class Host
                 break;
         }
     }
+
+    /// <summary>A sheet of the active workbook ("NAME"), or of any open one ("[BOOK]NAME", as show prints it).</summary>
+    private Worksheet SheetNamed(string name) => name.StartsWith("[") && name.IndexOf(']') is > 0 and var end
+        ? App.Workbooks[name[1..end]].Worksheets[name[(end + 1)..]]
+        : App.ActiveWorkbook!.Worksheets[name];
 
     private void Show(Worksheet sheet)
     {

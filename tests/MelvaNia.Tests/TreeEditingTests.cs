@@ -138,6 +138,37 @@ public class TreeEditingTests
         Assert.True(Model.Validate().IsValid);
     }
 
+    [Fact]
+    public void ValuesTypedAfterChangeToChanceGiveTheDrawnRollback()
+    {
+        fx.NewTree();
+        Act("MC_T3", NodeAction.ChangeToChance, confirm: true);
+        var branches = ((ChanceNodeDefinition)Model.Nodes["T3"]).Branches;
+        string n1 = branches[0].ChildId, n2 = branches[1].ChildId;
+
+        fx.Run("set " + Address("MC_BV_C_T1") + " 40", "set " + Address("MC_BV_C_T2") + " 10",
+            "set " + Address("MC_BV_T3_" + n1) + " 100", "set " + Address("MC_BV_T3_" + n2) + " 50");
+
+        // C: 0.5 × 40 + 0.5 × 10 = 25; T3: 0.5 × 100 + 0.5 × 50 = 75; D takes T3: 75. Each terminal is reached
+        // with probability 0.5.
+        var expected = new Dictionary<string, double>
+        {
+            ["MC_NodeValue:T1"] = 40, ["MC_NodeValue:T2"] = 10, ["MC_NodeValue:" + n1] = 100, ["MC_NodeValue:" + n2] = 50,
+            ["MC_NodeValue:C"] = 25, ["MC_NodeValue:T3"] = 75, ["MC_NodeValue:D"] = 75,
+            ["MC_NodeProbability:T1"] = 0.5, ["MC_NodeProbability:T2"] = 0.5,
+            ["MC_NodeProbability:" + n1] = 0.5, ["MC_NodeProbability:" + n2] = 0.5,
+        };
+        var drawn = new Dictionary<string, double>();
+        for (int r = 1; r <= 30; r++)
+            for (int c = 1; c <= 10; c++)
+            {
+                var m = System.Text.RegularExpressions.Regex.Match((string)fx.Sheet.Cells[r, c].Formula, "^=(MC_Node(?:Value|Probability))\\(\\w+,\"(\\w+)\"\\)$");
+                if (m.Success) drawn[m.Groups[1].Value + ":" + m.Groups[2].Value] = (double)fx.Sheet.Cells[r, c].Value2;
+            }
+        Assert.Equal(expected.OrderBy(e => e.Key), drawn.OrderBy(d => d.Key));
+        Assert.Equal(75, Model.Compile().Rollback().ExpectedValue, 9);
+    }
+
     /// <summary>Clicks a node's shape and picks an action in its popup, confirming when asked.</summary>
     private void Act(string shape, NodeAction action, bool confirm = false)
     {

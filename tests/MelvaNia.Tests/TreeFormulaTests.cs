@@ -13,8 +13,7 @@ public class TreeFormulaTests(HostFixture fx)
 {
     // The starter tree: D (Option1 → chance C: Bad 0.5 → T1, Good 0.5 → T2; Option2 → T3), all values 0.
 
-    /// <summary>Types a formula into Sheet1 and returns what the host printed: the value it showed once typed. The
-    /// stand-in computes a formula again on each later read, so editing formulas are read only here.</summary>
+    /// <summary>Types a formula into Sheet1 and returns what the host printed: the value it showed once typed.</summary>
     private string Type(string cell, string formula) => fx.Run($"set Sheet1!{cell} ={formula}");
 
     private static List<string> ShapeNames(dynamic sheet)
@@ -62,6 +61,12 @@ public class TreeFormulaTests(HostFixture fx)
         Assert.Contains("= \"OK\"", Type("A5", "MC_ExpandNode(\"C\")"));
         Assert.Contains("MC_T2", ShapeNames(fx.Sheet));
         Assert.Contains("ERROR: Node 'XX' not found", Type("A6", "MC_CollapseNode(\"XX\")"));
+
+        // A report sheet added after them leaves their results as they were: no edit is made twice.
+        var tree = StoredTree().ToJson();
+        fx.Run("run MC_EVPI_Auto");
+        Assert.Equal(new[] { "OK", "OK", "OK", "OK" }, new[] { "A1", "A3", "A4", "A5" }.Select(a => (string)fx.App.ActiveWorkbook.Worksheets["Sheet1"].Range[a].Value2));
+        Assert.Equal(tree, StoredTree().ToJson());
     }
 
     [Fact]

@@ -18,6 +18,9 @@ public sealed class Application : XlObject
     /// <summary>Registers an [ExcelCommand]: Run, OnAction and the host may then call it.</summary>
     public void RegisterCommand(string name, MethodInfo method) => Commands[name] = method;
 
+    /// <summary>How many times something was selected; the host tells the new selection.</summary>
+    public int Selections { get; internal set; }
+
     /// <summary>Answers Application.InputBox (prompt, default text); null means Cancel.</summary>
     public Func<string, string, string?>? Ask { get; set; }
 

@@ -159,23 +159,19 @@ public sealed class Range : XlObject, IIndexable
     }
 
     /// <summary>
-    /// Sets a formula. Like Excel, a formula may name a defined name that does not exist yet: the
-    /// name is then made, referring to #NAME?, and whoever defines it later redefines it.
+    /// Sets a formula. Like Excel, a formula may name a defined name that does not exist yet: it is
+    /// kept as typed and gives #NAME? until the name is defined.
     /// </summary>
     private void SetFormula(ICell cell, string formula)
     {
-        while (true)
+        try { cell.SetCellFormula(formula.Substring(1)); }
+        catch (NPOI.SS.Formula.FormulaParseException ex) when (ex.Message.Contains("does not exist"))
         {
-            try { cell.SetCellFormula(formula.Substring(1)); return; }
-            catch (NPOI.SS.Formula.FormulaParseException ex)
-                when (System.Text.RegularExpressions.Regex.Match(ex.Message, "named range '([^']+)' does not exist") is { Success: true } missing)
-            {
-                var name = Sheet.Parent.Npoi.CreateName();
-                name.NameName = missing.Groups[1].Value;
-                name.RefersToFormula = "#NAME?";
-            }
-            catch (Exception ex) { throw Error($"Cannot set formula '{formula}': {ex.Message}"); }
+            Book.Npoi.CellFormulaValidation = false;
+            try { cell.SetCellFormula(formula.Substring(1)); }
+            finally { Book.Npoi.CellFormulaValidation = true; }
         }
+        catch (Exception ex) { throw Error($"Cannot set formula '{formula}': {ex.Message}"); }
     }
 
     private void SetCell(int r, int c, object? value)
@@ -184,8 +180,9 @@ public sealed class Range : XlObject, IIndexable
         {
             if (Cell(r, c) is { } old)
             {
-                Book.Evaluator.NotifyDeleteCell(old);
                 old.Row.RemoveCell(old);
+                // NPOI's evaluator goes on finding a removed cell where it was read before, so it starts afresh.
+                Book.Changed();
             }
             return;
         }
@@ -208,7 +205,7 @@ public sealed class Range : XlObject, IIndexable
             default: cell.SetCellValue(System.Convert.ToDouble(value, CultureInfo.InvariantCulture)); break;
         }
         // As in Excel, only the cell and what depends on it are computed afresh.
-        Book.Evaluator.NotifySetFormula(cell);
+        Book.Dirty(cell);
     }
 
     private void Changed() => Book.Application.RaiseSheetChange(Sheet, this);

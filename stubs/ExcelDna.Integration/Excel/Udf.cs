@@ -2,10 +2,12 @@
 // method the host registered, with its arguments converted as Excel-DNA converts them.
 using System.Globalization;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using ExcelDna.Integration;
 using NPOI.SS.Formula;
 using NPOI.SS.Formula.Eval;
 using NPOI.SS.Formula.Functions;
+using NPOI.SS.UserModel;
 
 namespace ExcelStandIn;
 
@@ -13,6 +15,13 @@ internal sealed class Udf(Workbook workbook, MethodInfo method) : FreeRefFunctio
 {
     /// <summary>The cell whose formula is being computed (XlCall.xlfCaller), while a function runs.</summary>
     [ThreadStatic] internal static ExcelReference? Caller;
+
+    /// <summary>What each cell's call of a function gave, with its arguments. NPOI computes every formula afresh
+    /// after sheets or cells go; Excel runs a function again only when its arguments change or its cell is entered.</summary>
+    private static readonly ConditionalWeakTable<ICell, Dictionary<Udf, (object?[] Args, ValueEval Result)>> Results = new();
+
+    /// <summary>The cell was entered: its functions run again.</summary>
+    internal static void Forget(ICell cell) => Results.Remove(cell);
 
     public ValueEval Evaluate(ValueEval[] args, OperationEvaluationContext ec)
     {
@@ -24,12 +33,23 @@ internal sealed class Udf(Workbook workbook, MethodInfo method) : FreeRefFunctio
             var arg = i < args.Length ? Value(args[i], type == typeof(object) || type == typeof(object[,])) : null;
             if (!TryConvert(arg, parameters[i].ParameterType, out values[i])) return ErrorEval.VALUE_INVALID;
         }
+        var cell = workbook.Npoi.GetSheetAt(ec.SheetIndex).GetRow(ec.RowIndex)?.GetCell(ec.ColumnIndex);
+        var results = cell == null ? null : Results.GetOrCreateValue(cell);
+        if (results != null && results.TryGetValue(this, out var kept) && Same(kept.Args, values)) return kept.Result;
         var outer = Caller;
         Caller = new ExcelReference(workbook.Worksheets[ec.SheetIndex + 1], ec.RowIndex + 1, ec.ColumnIndex + 1);
-        try { return Eval(method.Invoke(null, values)); }
-        catch (TargetInvocationException) { return ErrorEval.VALUE_INVALID; }
+        ValueEval result;
+        try { result = Eval(method.Invoke(null, values)); }
+        catch (TargetInvocationException) { result = ErrorEval.VALUE_INVALID; }
         finally { Caller = outer; }
+        if (results != null) results[this] = (values, result);
+        return result;
     }
+
+    private static bool Same(object? a, object? b) => a is Array x && b is Array y
+        ? x.Rank == y.Rank && Enumerable.Range(0, x.Rank).All(d => x.GetLength(d) == y.GetLength(d))
+          && x.Cast<object?>().Zip(y.Cast<object?>(), Same).All(same => same)
+        : Equals(a, b);
 
     /// <summary>double, string, bool, null (empty or missing), ExcelError; a reference to several cells, for an object
     /// parameter or an object[,] one, a 0-based object[,].</summary>

@@ -111,8 +111,16 @@ public sealed class Workbook : XlObject
         Path = System.IO.Path.GetDirectoryName(path)!;
     }
 
-    /// <summary>Called when sheets change: every formula is computed afresh when next read.</summary>
+    /// <summary>Called when sheets change: every formula is computed afresh when next read (the add-in's functions
+    /// keep their results where their arguments are the same, see <see cref="Udf"/>).</summary>
     internal void Changed() => Evaluator.ClearAllCachedResultValues();
+
+    /// <summary>A cell was entered, or a name it uses changed: it and what depends on it are computed afresh.</summary>
+    internal void Dirty(ICell cell)
+    {
+        Udf.Forget(cell);
+        Evaluator.NotifySetFormula(cell);
+    }
 
     /// <summary>A name was defined, redefined or deleted: the formulas that use it are computed afresh.</summary>
     internal void NameChanged(string name)
@@ -121,7 +129,7 @@ public sealed class Workbook : XlObject
             foreach (IRow row in sheet)
                 foreach (var cell in row.Cells.Where(c => c.CellType == CellType.Formula
                              && c.CellFormula.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0))
-                    Evaluator.NotifySetFormula(cell);
+                    Dirty(cell);
     }
 }
 
@@ -157,6 +165,7 @@ public sealed class Worksheets : XlObject, IEnumerable
         int pos = After is Worksheet a ? _list.IndexOf(a) + 1 : _list.IndexOf(Before as Worksheet ?? _wb.ActiveSheet);
         _list.Insert(pos, ws);
         _wb.Npoi.SetSheetOrder(ws.Name, pos);
+        _wb.Changed();
         ws.Activate();
         return ws;
     }

@@ -17,7 +17,7 @@ public sealed class Worksheet : XlObject
     {
         Parent = wb;
         Npoi = npoi;
-        Selection = new Range(this, [new Area(1, 1, 1, 1)]);
+        _selection = new Range(this, [new Area(1, 1, 1, 1)]);
     }
 
     public Workbook Parent { get; }
@@ -50,7 +50,12 @@ public sealed class Worksheet : XlObject
     }
 
     /// <summary>What is selected on the sheet: a Range or a Shape.</summary>
-    internal object Selection { get; set; }
+    internal object Selection
+    {
+        get => _selection;
+        set { _selection = value; Application.Selections++; }
+    }
+    private object _selection;
 
     public void Activate()
     {
