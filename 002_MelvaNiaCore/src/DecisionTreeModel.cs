@@ -210,12 +210,13 @@ public sealed class DecisionTreeModel
         if (Settings.CalculationMethod != CalculationMethod.Mcda || mcda is null)
             return (Compile(), breakdowns);
 
+        var scales = FinancialScales();
         var root = CompileNode(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal),
             new Dictionary<string, TreeNode>(StringComparer.Ordinal),
             (terminal, accumulated) =>
             {
                 var (composite, breakdown) = McdaCompositor.ComputeComposite(
-                    terminal.CriteriaScores ?? CriteriaScoreSet.Empty, accumulated + terminal.Value, mcda);
+                    terminal.CriteriaScores ?? CriteriaScoreSet.Empty, accumulated + terminal.Value, mcda, scales[terminal.Id]);
                 breakdowns[terminal.Id] = breakdown;
                 return composite;
             });
@@ -294,6 +295,40 @@ public sealed class DecisionTreeModel
 
         path.Remove(currentId);
         return null;
+    }
+
+    /// <summary>
+    /// The financial scale of each terminal's payoff in MCDA, for the bounds the settings leave unset: the
+    /// payoffs of the terminals under its decision node (the outermost one, so that every option compared
+    /// below it is on one scale; the root where it has none), through <see cref="McdaCompositor.AutoFinancialBounds"/>.
+    /// </summary>
+    public Dictionary<string, (double Min, double Max)> FinancialScales()
+    {
+        var scales = new Dictionary<string, (double Min, double Max)>(StringComparer.Ordinal);
+        CollectPayoffs(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal), scales);
+        return scales;
+    }
+
+    private List<(string Id, double Payoff)> CollectPayoffs(
+        string nodeId, double accumulated, HashSet<string> path, Dictionary<string, (double Min, double Max)> scales)
+    {
+        if (!path.Add(nodeId) || !Nodes.TryGetValue(nodeId, out var node)) return new();
+        var payoffs = node switch
+        {
+            TerminalNodeDefinition t => new List<(string Id, double Payoff)> { (t.Id, accumulated + t.Value) },
+            DecisionNodeDefinition d => d.Options.SelectMany(o => CollectPayoffs(o.ChildId, accumulated + o.Value, path, scales)).ToList(),
+            ChanceNodeDefinition c => c.Branches.SelectMany(b => CollectPayoffs(b.ChildId, accumulated + b.Value, path, scales)).ToList(),
+            _ => new()
+        };
+        path.Remove(nodeId);
+        // Deeper decision nodes are done first, so the outermost one sets the scale.
+        if (node is DecisionNodeDefinition || nodeId == RootId)
+        {
+            var bounds = McdaCompositor.AutoFinancialBounds(payoffs.Select(p => p.Payoff));
+            foreach (var (id, _) in payoffs)
+                if (node is DecisionNodeDefinition || !scales.ContainsKey(id)) scales[id] = bounds;
+        }
+        return payoffs;
     }
 
     /// <summary>

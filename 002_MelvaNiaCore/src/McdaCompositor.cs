@@ -18,6 +18,8 @@ public static class McdaCompositor
     /// </param>
     /// <param name="financialPayoff">Absolute financial payoff for this option at this period.</param>
     /// <param name="settings">MCDA settings controlling weights and aggregation method.</param>
+    /// <param name="financialScale">The payoffs' own scale, for the bounds the settings leave unset
+    /// (<see cref="DecisionTreeModel.FinancialScales"/>).</param>
     /// <returns>
     /// A tuple of (<c>composite</c>, <c>breakdown</c>) where composite is the MCDA value and breakdown
     /// carries per-column intermediate values.
@@ -25,7 +27,8 @@ public static class McdaCompositor
     public static (double composite, McdaBreakdown breakdown) ComputeComposite(
         CriteriaScoreSet selections,
         double financialPayoff,
-        McdaSettings settings)
+        McdaSettings settings,
+        (double Min, double Max) financialScale)
     {
         ArgumentNullException.ThrowIfNull(settings);
 
@@ -34,7 +37,7 @@ public static class McdaCompositor
         var weightedScores = new Dictionary<string, double>(StringComparer.Ordinal);
 
         // Normalise financial column to [0,1]
-        var finNorm = NormalizeFinancial(financialPayoff, settings);
+        var finNorm = NormalizeFinancial(financialPayoff, settings, financialScale);
 
         // The "_financial" key must not be used as a criterion Id: that criterion would overwrite
         // this entry and get FinancialWeight.
@@ -237,11 +240,11 @@ public static class McdaCompositor
     /// <summary>
     /// Normalises an absolute financial payoff to [0, 1] using the configured scale bounds.
     /// </summary>
-    internal static double NormalizeFinancial(double payoff, McdaSettings settings)
+    internal static double NormalizeFinancial(double payoff, McdaSettings settings, (double Min, double Max) financialScale)
     {
-        // Unset bounds default to 0 and 1, so the payoff is then read as already on that scale.
-        var lo = settings.FinancialMinScale ?? 0;
-        var hi = settings.FinancialMaxScale ?? 1;
+        // An unset bound is taken from the payoffs' own scale (per decision node, see AutoFinancialBounds).
+        var lo = settings.FinancialMinScale ?? financialScale.Min;
+        var hi = settings.FinancialMaxScale ?? financialScale.Max;
 
         // Equal bounds would divide by zero, so every payoff gets the neutral 0.5.
         if (Math.Abs(hi - lo) < 1e-15)

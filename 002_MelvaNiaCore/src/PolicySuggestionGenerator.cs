@@ -103,8 +103,8 @@ public sealed class PolicySuggestionGenerator : IPolicySuggestionGenerator
         // Compute composite score using the same logic as the solver
         try
         {
-            var accValue = model.GetAccumulatedValue(terminal!.Id);
-            var compositeScore = McdaCompositor.ComputeComposite(scores, accValue, mcda).Item1;
+            var accValue = model.GetAccumulatedValue(terminal!.Id) + terminal.Value;
+            var compositeScore = McdaCompositor.ComputeComposite(scores, accValue, mcda, model.FinancialScales()[terminal.Id]).Item1;
             var parts = new List<string>();
             foreach (var criterion in mcda.Criteria)
             {

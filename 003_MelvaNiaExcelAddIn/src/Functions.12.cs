@@ -382,8 +382,8 @@ public static partial class Functions
             var mcda = model.Settings.Mcda;
             if (mcda is null) return ExcelError.ExcelErrorNA;
 
-            var accumulatedValue = model.GetAccumulatedValue(nodeId);
-            var (composite, _) = McdaCompositor.ComputeComposite(terminal.CriteriaScores, accumulatedValue, mcda);
+            var accumulatedValue = model.GetAccumulatedValue(nodeId) + terminal.Value;
+            var (composite, _) = McdaCompositor.ComputeComposite(terminal.CriteriaScores, accumulatedValue, mcda, model.FinancialScales()[nodeId]);
             return composite;
         }
         catch

@@ -59,6 +59,7 @@ namespace MelvaNia.ExcelAddIn
             <button id='MC_EVIIBtn' getLabel='GetLabel' imageMso='Info' onAction='OnEVII' getSupertip='GetSupertip' />
             <menuSeparator id='MC_SepAnalysis3' />
             <button id='MC_McdaReportBtn' getLabel='GetLabel' imageMso='ChartRadarChart' onAction='OnMcdaReport' getSupertip='GetSupertip' />
+            <button id='MC_McdaBreakdownBtn' getLabel='GetLabel' imageMso='ViewsDatasheetView' onAction='OnMcdaBreakdown' getSupertip='GetSupertip' />
             <menuSeparator id='MC_SepAnalysis4' />
             <button id='MC_RobustnessBtn' getLabel='GetLabel' imageMso='QueryDelete' onAction='OnRobustness' getSupertip='GetSupertip' />
             <menuSeparator id='MC_SepAnalysis5' />

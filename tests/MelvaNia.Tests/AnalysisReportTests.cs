@@ -146,7 +146,12 @@ public sealed class AnalysisReportTests : IDisposable
         Assert.Equal("Don't Test", ws.Range["C9"].Value2);
         Assert.Equal("Test", ws.Range["C11"].Value2);
         Assert.Equal(new object[] { "Weight", 0.5, 0.3, 0.2 }, ((object[,])ws.Range["B20:E20"].Value2).Cast<object>());
-        Assert.Equal(0.125, (double)ws.Range["F22"].Value2, 9);
+        // No terminal is scored on the criteria, so each composite is half the option's financial score. With no
+        // scale set, the payoffs (-80,000 to 200,000, with a 10 % margin: -108,000 to 228,000) set it. Each drill
+        // decision counts its two options evenly: Test averages 123, Don't Test 10,000, and scores higher.
+        Assert.Equal("Test", ws.Range["B21"].Value2);
+        Assert.Equal(0.5 * (123 + 108000) / 336000, (double)ws.Range["F21"].Value2, 9);
+        Assert.Equal(0.5 * (10000 + 108000) / 336000, (double)ws.Range["F22"].Value2, 9);
         AssertTrialHeader(ws);
     }
 
@@ -162,10 +167,10 @@ public sealed class AnalysisReportTests : IDisposable
             f.Close();
         });
 
-        // No ribbon control names this callback, so it is called as the ribbon would.
-        ((TreeRibbon)fx.Host.Ribbon!).OnMcdaBreakdown(null!);
+        fx.Run("ribbon MC_McdaBreakdownBtn");
 
+        // 190,000 on the scale the payoffs set, -108,000 to 228,000: 298,000 / 336,000 = 0.887, weighted 0.5.
         Assert.Equal(16, rows!.Count);
-        Assert.Equal(new object[] { "Soaking", "190,000.00", "1.000", "0.500", "Poor", "0.000", "0.000", "Low", "0.000", "0.000", "0.500" }, rows[2]);
+        Assert.Equal(new object[] { "Soaking", "190,000.00", "0.887", "0.443", "Poor", "0.000", "0.000", "Low", "0.000", "0.000", "0.443" }, rows[2]);
     }
 }

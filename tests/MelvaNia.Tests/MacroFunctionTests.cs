@@ -176,9 +176,10 @@ public class MacroFunctionTests(HostFixture fx) : IDisposable
         Assert.Equal(0.75, (double)Formula("H3", "MC_CriterionWeight(\"_financial\")"), 6);
         Assert.Equal(0.25, (double)Formula("H4", "MC_CriterionWeight(\"safety\")"), 6);
         Assert.Equal("High", Formula("H5", "MC_CriterionScore(\"5\",\"safety\")"));
-        // Unset financial bounds read payoffs on [0, 1]: 430 counts 1, -70 counts 0.
-        Assert.Equal(0.75, (double)Formula("H6", "MC_CompositeScore(\"4\")"), 6);
-        Assert.Equal(0.25, (double)Formula("H7", "MC_CompositeScore(\"5\")"), 6);
+        // Unset financial bounds come from the payoffs, -70 to 430, with a 10 % margin: -120 to 480. So 430
+        // scores 550 / 600 and -70 scores 50 / 600: 0.75 × 0.9167 + 0.25 × 0 and 0.75 × 0.0833 + 0.25 × 1.
+        Assert.Equal(0.6875, (double)Formula("H6", "MC_CompositeScore(\"4\")"), 6);
+        Assert.Equal(0.3125, (double)Formula("H7", "MC_CompositeScore(\"5\")"), 6);
         Assert.ThrowsAny<Exception>(() => Sheet(McdaScoreSheetWriter.SheetName));
     }
 

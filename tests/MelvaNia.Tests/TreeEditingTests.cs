@@ -23,7 +23,7 @@ public class TreeEditingTests
     [Fact]
     public void StartInstallsTheTrialGateAndTheRibbonReadsItsLabels()
     {
-        Assert.Contains("Ribbon: 38 controls.", fx.Host.StartupText);
+        Assert.Contains("Ribbon: 39 controls.", fx.Host.StartupText);
         Assert.IsType<DevTrialLicenseGate>(LicenseGate.Current);
         Assert.True(LicenseGate.IsTrial);
         Assert.True(LicenseGate.WatermarkRequired);
