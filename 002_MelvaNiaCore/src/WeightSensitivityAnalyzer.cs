@@ -243,8 +243,10 @@ public static class WeightSensitivityAnalyzer
             if (sweep.DecisionFlipWeight.HasValue)
             {
                 double sOther = totalOriginalWeight - columns[i].Weight;
-                // The new option is the winner evaluated at the reported flip weight.
-                int newOptimal = FindOptimalAtWeight(normalizedScores, columns, nOptions, nCriteria, i, sOther, sweep.DecisionFlipWeight.Value);
+                // The new option is the winner just past the reported flip weight, away from the
+                // column's weight: at the flip weight itself the two options tie.
+                double flip = sweep.DecisionFlipWeight.Value, past = flip + (flip > columns[i].Weight ? 1e-5 : -1e-5);
+                int newOptimal = FindOptimalAtWeight(normalizedScores, columns, nOptions, nCriteria, i, sOther, past);
                 string newOptionName = optionNames[newOptimal];
                 flips.Add((sweep.CriterionName, columns[i].Weight, sweep.DecisionFlipWeight.Value, newOptionName));
             }

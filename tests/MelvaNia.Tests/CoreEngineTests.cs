@@ -104,6 +104,22 @@ public class CoreEngineTests
     }
 
     [Fact]
+    public void WeightSensitivityNamesTheOptionThatTakesOverPastEachFlip()
+    {
+        // Option1 leads on Financial (0.43 against 0.35), Option2 on Environment and Risk, and wins at the weights
+        // 0.5 / 0.3 / 0.2: 0.39 against 0.52. Only Option1 can take over.
+        var columns = new[] { "Financial", "Environment", "Risk" }
+            .Select((name, i) => new CriterionColumnDef(name, name, new[] { 0.5, 0.3, 0.2 }[i], true, Array.Empty<string>())).ToList();
+        var scores = new[,] { { 180.0 / 420, 0.45, 0.25 }, { 145.0 / 420, 0.5, 1 } };
+
+        var verdict = WeightSensitivityAnalyzer.Analyze(new[] { "Option1", "Option2" }, scores, columns).Verdict;
+
+        Assert.StartsWith("The recommendation (Option2)", verdict);
+        Assert.Contains("Financial weight increases from 0.50 to 0.80 or higher (Option1 becomes optimal)", verdict);
+        Assert.DoesNotContain("Option2 becomes optimal", verdict);
+    }
+
+    [Fact]
     public void UnknownNodeTypeThrowsAndGarbageGivesReadableError()
     {
         var ex = Assert.Throws<UnsupportedNodeTypeException>(() => DecisionTreeModel.FromJson(
