@@ -118,8 +118,9 @@ public sealed class SubtreeCopier
         var subtreeRootId = subtreeCopy.RootId;
         UpdateParentReference(target, targetNodeId, subtreeRootId);
 
-        // Remove the target node so its parent no longer references it
+        // Remove the target node so its parent no longer references it; a pasted root becomes the root.
         target.Remove(targetNodeId);
+        if (target.RootId == targetNodeId) target.SetRoot(subtreeRootId);
     }
 
     /// <summary>

@@ -67,6 +67,11 @@ public class TreeFormulaTests(HostFixture fx)
         fx.Run("run MC_EVPI_Auto");
         Assert.Equal(new[] { "OK", "OK", "OK", "OK" }, new[] { "A1", "A3", "A4", "A5" }.Select(a => (string)fx.App.ActiveWorkbook.Worksheets["Sheet1"].Range[a].Value2));
         Assert.Equal(tree, StoredTree().ToJson());
+
+        // Pasted onto the root, the copy becomes the tree's root.
+        Assert.Contains("= \"OK\"", Type("A7", "MC_CopyPasteSubtree(\"C\",\"D\")"));
+        Assert.Contains("= 0", Type("A8", "MC_GetRootEV()"));
+        Assert.StartsWith("CpC_", StoredTree().RootId);
     }
 
     [Fact]
@@ -128,6 +133,10 @@ public class TreeFormulaTests(HostFixture fx)
         Assert.Contains("= 14", Type("A1", "MC_EvalFormula(\"2+3*x\",\"X\",4)"));
         Assert.Contains("= 20", Type("A2", "MC_EvalFormula(\"(2+y)*x\",\"x\",4,\"y\",3)"));
         Assert.Contains("= \"ERROR: Unknown variable: 'z'.\"", Type("A3", "MC_EvalFormula(\"z+1\",\"x\",4)"));
+        // ^ is the power, as in Excel, and a leading minus goes first: -2^2 is 4.
+        Assert.Contains("= 8", Type("A4", "MC_EvalFormula(\"2^3\")"));
+        Assert.Contains("= 11", Type("A5", "MC_EvalFormula(\"2+x^2\",\"x\",3)"));
+        Assert.Contains("= 4", Type("A6", "MC_EvalFormula(\"-2^2\")"));
     }
 
     [Fact]
