@@ -62,14 +62,16 @@ namespace MelvaNia.ExcelAddIn
             try
             {
                 // The model is saved to the workbook before rendering, so MC_RenderTree can later
-                // rebuild the tree from the stored JSON.
+                // rebuild the tree from the stored JSON. Like a new tree, the example gets a new
+                // tree sheet, and is stored under the name it is drawn on.
                 var model = BuildOilTreeModel();
-                TreeJsonStore.SaveToActiveWorkbook(model.ToJson());
+                string sheetName = TreeJsonStore.GetNextTreeSheetName(ExcelDnaUtil.Application.ActiveWorkbook);
+                TreeJsonStore.SaveToActiveWorkbook(sheetName, model.ToJson());
 
                 // The rollback comes from the freshly built model, not from any sheet, so the
                 // status bar shows the tree's own expected value.
                 var rollback = model.Compile().Rollback();
-                RenderTreeOnNamedSheet(model, rollback, sheetName: null);
+                RenderTreeOnNamedSheet(model, rollback, sheetName);
 
                 dynamic app = ExcelDnaUtil.Application;
                 app.StatusBar = $"MelvaNia: Oil tree created (EV={rollback.ExpectedValue:N0}).";

@@ -63,10 +63,12 @@ namespace MelvaNia.ExcelAddIn
                 model.AddOrUpdate(new TerminalNodeDefinition("T3", "End", 0.0));
 
                 // The tree JSON is stored in the workbook before compiling, so it is saved even if
-                // the rollback or the render throws.
-                TreeJsonStore.SaveToActiveWorkbook(model.ToJson(null));
+                // the rollback or the render throws; it is stored under the sheet it is drawn on.
+                string sheetName = TreeInteractionManager.Instance.ActiveSheetName
+                                   ?? TreeJsonStore.GetNextTreeSheetName(ExcelDnaUtil.Application.ActiveWorkbook);
+                TreeJsonStore.SaveToActiveWorkbook(sheetName, model.ToJson(null));
                 var rollbackResult = model.Compile().Rollback();
-                RenderTreeOnNamedSheet(model, rollbackResult, null);
+                RenderTreeOnNamedSheet(model, rollbackResult, sheetName);
 
                 var app = ExcelDnaUtil.Application;
                 dynamic application = app;

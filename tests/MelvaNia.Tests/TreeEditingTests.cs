@@ -259,6 +259,23 @@ public class TreeEditingTests
     }
 
     [Fact]
+    public void ExampleModelGoesOnANewTreeSheetAndLeavesTheActiveTree()
+    {
+        fx.NewTree();
+        fx.Run("set " + Address("MC_V_T3") + " 42");
+        var mine = TreeJsonStore.TryLoadForSheet("MC_Tree_1");
+        Dialog.OnNext<Form>(box => Dialog.Click(box, "OK"));
+
+        fx.Run("ribbon MC_ExampleModels");
+
+        Assert.Equal(mine, TreeJsonStore.TryLoadForSheet("MC_Tree_1"));
+        Assert.Equal(42.0, fx.App.ActiveWorkbook.Worksheets["MC_Tree_1"].Range["MC_V_T3"].Value2);
+        Assert.Equal("Oil", DecisionTreeModel.FromJson(TreeJsonStore.TryLoadForSheet("MC_Tree_2")!).Settings.ModelName);
+        Assert.Equal("MC_OnNodeClick", (string)fx.App.ActiveWorkbook.Worksheets["MC_Tree_2"].Shapes.Item("MC_1").OnAction);
+        Assert.Null(TreeJsonStore.TryLoadForSheet("MC_TreeView"));
+    }
+
+    [Fact]
     public void ShowJsonThenImportJsonMakesACopyOfTheTree()
     {
         fx.NewTree();
