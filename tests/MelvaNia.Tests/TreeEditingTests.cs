@@ -323,7 +323,26 @@ public class TreeEditingTests
         fx.Run("ribbon MC_AppSettings");
 
         Assert.True(shown);
-        fx.Run("ribbon MC_Documentation");
+    }
+
+    [Fact]
+    public void DocumentationHandsTheBundledIndexToTheBrowser()
+    {
+        // Under Mono the page goes to xdg-open: a stand-in for it on PATH records what it is given.
+        var bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvania-xdg")).FullName;
+        var opened = Path.Combine(bin, "opened.txt");
+        File.Delete(opened);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x {bin}/xdg-open").WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try { fx.Run("ribbon MC_Documentation"); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+
+        for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(50);
+        var url = File.ReadAllText(opened).Trim();
+        Assert.EndsWith("/docs/index.html", url);
+        Assert.Contains("MelvaNia", File.ReadAllText(new Uri(url).LocalPath));
     }
 
     [Fact]

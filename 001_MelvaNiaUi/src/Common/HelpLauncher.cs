@@ -87,9 +87,12 @@ public static class HelpLauncher
         try
         {
             // A file URI lets the shell hand the page to the default browser instead of an editor
-            // registered for the path.
+            // registered for the path. Mono's shell execute does not hand a URI on, so there the
+            // desktop's opener, xdg-open, is started with it.
             var fileUrl = new Uri(target).AbsoluteUri;
-            Process.Start(new ProcessStartInfo(fileUrl) { UseShellExecute = true });
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", fileUrl) { UseShellExecute = false }
+                : new ProcessStartInfo(fileUrl) { UseShellExecute = true });
         }
         catch
         {
