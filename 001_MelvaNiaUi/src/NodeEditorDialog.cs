@@ -122,7 +122,8 @@ public sealed class NodeEditorDialog : DialogBase
 
         if (nodeId != model.RootId)
         {
-            var deleteButton = new Button { Text = Strings.Get("Button.Delete"), Location = new Point(16, y), Size = new Size(80, 28) };
+            // Left of OK: the bottom-left corner holds DialogBase's Help link.
+            var deleteButton = new Button { Text = Strings.Get("Button.Delete"), Location = new Point(212, y), Size = new Size(80, 28) };
             deleteButton.Click += (_, _) => { Result = new NodeEditorResult { DeleteRequested = true }; Close(); };
             Controls.Add(deleteButton);
         }
