@@ -195,32 +195,36 @@ public sealed class DecisionTreeModel
     {
         var map = new Dictionary<string, TreeNode>(StringComparer.Ordinal);
         var root = CompileNode(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal), map,
-            (terminal, accumulated) => accumulated + terminal.Value);
+            TerminalPayoff(new Dictionary<string, McdaBreakdown>(StringComparer.Ordinal)));
         return (root, map);
     }
 
     /// <summary>
-    /// In MCDA mode each terminal's payoff is its MCDA composite; the breakdowns are keyed by
-    /// terminal id. In any other mode this is <see cref="Compile"/> with no breakdowns.
+    /// In MCDA mode each terminal's payoff is its MCDA composite (in <see cref="Compile"/> too); the
+    /// breakdowns are keyed by terminal id. In any other mode this is <see cref="Compile"/> with no breakdowns.
     /// </summary>
     public (TreeNode Root, IReadOnlyDictionary<string, McdaBreakdown> Breakdowns) CompileWithMcda()
     {
         var breakdowns = new Dictionary<string, McdaBreakdown>(StringComparer.Ordinal);
+        var root = CompileNode(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal),
+            new Dictionary<string, TreeNode>(StringComparer.Ordinal), TerminalPayoff(breakdowns));
+        return (root, breakdowns);
+    }
+
+    private Func<TerminalNodeDefinition, double, double> TerminalPayoff(Dictionary<string, McdaBreakdown> breakdowns)
+    {
         var mcda = Settings.Mcda;
         if (Settings.CalculationMethod != CalculationMethod.Mcda || mcda is null)
-            return (Compile(), breakdowns);
+            return (terminal, accumulated) => accumulated + terminal.Value;
 
         var scales = FinancialScales();
-        var root = CompileNode(RootId, 0.0, new HashSet<string>(StringComparer.Ordinal),
-            new Dictionary<string, TreeNode>(StringComparer.Ordinal),
-            (terminal, accumulated) =>
-            {
-                var (composite, breakdown) = McdaCompositor.ComputeComposite(
-                    terminal.CriteriaScores ?? CriteriaScoreSet.Empty, accumulated + terminal.Value, mcda, scales[terminal.Id]);
-                breakdowns[terminal.Id] = breakdown;
-                return composite;
-            });
-        return (root, breakdowns);
+        return (terminal, accumulated) =>
+        {
+            var (composite, breakdown) = McdaCompositor.ComputeComposite(
+                terminal.CriteriaScores ?? CriteriaScoreSet.Empty, accumulated + terminal.Value, mcda, scales[terminal.Id]);
+            breakdowns[terminal.Id] = breakdown;
+            return composite;
+        };
     }
 
     private TreeNode CompileNode(

@@ -180,6 +180,12 @@ public class MacroFunctionTests(HostFixture fx) : IDisposable
         // scores 550 / 600 and -70 scores 50 / 600: 0.75 × 0.9167 + 0.25 × 0 and 0.75 × 0.0833 + 0.25 × 1.
         Assert.Equal(0.6875, (double)Formula("H6", "MC_CompositeScore(\"4\")"), 6);
         Assert.Equal(0.3125, (double)Formula("H7", "MC_CompositeScore(\"5\")"), 6);
+        // The drawn tree and the brief roll back the composites: Drill 0.3 × 0.6875 + 0.7 × 0.3125 = 0.425, Don't drill
+        // (0 on the scale, unscored on safety) 0.75 × 120 / 600 = 0.15.
+        Assert.Equal(0.425, (double)fx.Sheet.Range["MC_V_1"].Value2, 9);
+        fx.Run("run MC_DecisionBrief_Auto");
+        Assert.Equal(("Drill", 0.425, 0.275), ((string)Sheet("MC_DecisionBrief").Range["C9"].Value2,
+            Math.Round((double)Sheet("MC_DecisionBrief").Range["C10"].Value2, 9), Math.Round((double)Sheet("MC_DecisionBrief").Range["C13"].Value2, 9)));
         Assert.ThrowsAny<Exception>(() => Sheet(McdaScoreSheetWriter.SheetName));
     }
 
