@@ -183,7 +183,7 @@ public static class LocaleLayoutHelper
 
     /// <summary>
     /// Move every control on the same row as source (within ±RowTolerance)
-    /// whose left edge starts near source's original right edge to the
+    /// whose left edge starts at or after source's original right edge to the
     /// right by `delta`. Used when the source label/button grows and we
     /// want its visual neighbours to stay clear.
     /// </summary>
@@ -195,9 +195,8 @@ public static class LocaleLayoutHelper
         {
             if (candidate == source) continue;
             if (!OverlapsVertically(source, candidate)) continue;
-            // Right neighbour: starts at the source's right edge OR later AND
-            // is within a sensible gap
-            if (candidate.Left >= originalRight - 2 && candidate.Left <= originalRight + LabelGap * 4)
+            // Right neighbour: starts at the source's right edge OR later
+            if (candidate.Left >= originalRight - 2)
             {
                 candidate.Left += delta;
             }
