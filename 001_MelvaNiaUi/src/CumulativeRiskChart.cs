@@ -40,12 +40,12 @@ public sealed class CumulativeRiskChart : ChartBase
         _chartPanel.Paint += OnChartPaint;
 
         var btnClose = new Button { Text = "Close", Width = 80, Height = 28, DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
-        // The button is placed from the form's client size before the bottom panel exists; the
-        // bottom-right anchor then keeps it at that offset as the form resizes.
-        btnClose.Location = new Point(ClientSize.Width - 92, ClientSize.Height - 38);
+        // The button is placed within the bottom panel, which starts at the form's client width;
+        // the bottom-right anchor then keeps it at that offset as the form resizes.
+        btnClose.Location = new Point(ClientSize.Width - 92, 6);
         CancelButton = btnClose;
 
-        var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 40, BackColor = Color.White };
+        var btnPanel = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 40, BackColor = Color.White };
         btnPanel.Controls.Add(btnClose);
 
         // The fill panel is added before the bottom panel, so docking gives the bottom strip its
