@@ -472,13 +472,12 @@ public sealed class EVIIDialog : Form
     }
 
     /// <summary>
-    /// Rejects any edit that does not parse as an invariant-culture number in [0, 1]; cancelling
+    /// Rejects any edit that does not parse as an invariant- or current-culture number in [0, 1]; cancelling
     /// keeps the cell in edit mode until a valid value is typed, and the row's ErrorText shows why.
     /// </summary>
     private void OnCellValidating(object? sender, DataGridViewCellValidatingEventArgs e)
     {
-        if (!double.TryParse(
-                e.FormattedValue?.ToString(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double val) ||
+        if (!TryParseLikelihood(e.FormattedValue, out double val) ||
             val < 0 || val > 1)
         {
             e.Cancel = true;
@@ -488,6 +487,18 @@ public sealed class EVIIDialog : Form
         {
             _likelihoodGrid.Rows[e.RowIndex].ErrorText = "";
         }
+    }
+
+    private static bool TryParseLikelihood(object? value, out double val)
+    {
+        if (value is double d)
+        {
+            val = d;
+            return true;
+        }
+        string? text = value?.ToString();
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out val) ||
+               double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out val);
     }
 
     /// <summary>
@@ -516,9 +527,9 @@ public sealed class EVIIDialog : Form
             double rowSum = 0;
             for (int c = 0; c < signals; c++)
             {
-                // Reads the stored cell Value rather than the displayed text, with the invariant
-                // culture, to match how OnCellValidating parsed the edit.
-                if (!double.TryParse(_likelihoodGrid[c, r].Value?.ToString(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
+                // Reads the stored cell Value rather than the displayed text, with the same
+                // parsing as OnCellValidating used for the edit.
+                if (!TryParseLikelihood(_likelihoodGrid[c, r].Value, out double val))
                 {
                     _statusLabel.Text = $"Invalid value at row {r + 1}, column {c + 1}.";
                     return;
