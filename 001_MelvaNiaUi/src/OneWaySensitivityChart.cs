@@ -32,10 +32,10 @@ public sealed class OneWaySensitivityChart : ChartBase
         _chartPanel.Paint += OnChartPaint;
 
         var btnClose = new Button { Text = "Close", Width = 80, Height = 28, DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
-        btnClose.Location = new Point(ClientSize.Width - 92, ClientSize.Height - 38);
         CancelButton = btnClose;
 
         var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 40, BackColor = Color.White };
+        btnClose.Location = new Point(btnPanel.Width - 92, btnPanel.Height - 34);
         btnPanel.Controls.Add(btnClose);
 
         Controls.Add(_chartPanel);
