@@ -301,20 +301,14 @@ namespace MelvaNia.Ui
 			}
 
 			// --- Expected value markers ---
-			double xMin = orderedPayoffs.First();
-			double xMax = orderedPayoffs.Last();
-			double xRange = xMax - xMin;
-			if (xRange < 1e-10) xRange = 1.0;
-
 			// Draw EV vertical dashed lines (one per profile)
 			for (int pi = 0; pi < _profiles.Count; pi++)
 			{
 				var profile = _profiles.Values.ElementAt(pi);
 				var color = SeriesColors[pi % SeriesColors.Length];
-				// The EV line is placed linearly between the smallest and largest payoff across
-				// the plot width. With a single payoff, xRange is forced to 1 to avoid dividing by
-				// zero.
-				float evX = padLeft + (float)((profile.ExpectedValue - xMin) / xRange * plotW);
+				// The EV line is placed on the same index-slot scale as the bars, interpolated
+				// between the centres of the two neighbouring payoff slots.
+				float evX = padLeft + (float)((SlotPosition(orderedPayoffs, profile.ExpectedValue) + 0.5) * groupWidthPx);
 				using var evPen = new Pen(Color.FromArgb(200, color), 2f);
 				evPen.DashStyle = DashStyle.Dash;
 				g.DrawLine(evPen, evX, padTop, evX, padTop + plotH);
@@ -376,6 +370,16 @@ namespace MelvaNia.Ui
 		/// percentages. For example, 0.37 gives magnitude 0.1 and normalized 3.7, which becomes
 		/// 0.5. An exact 0.2 stays 0.2. Zero or negative input returns 1.
 		/// </summary>
+		private static double SlotPosition(List<double> ordered, double value)
+		{
+			if (value <= ordered[0])
+				return 0;
+			for (int i = 1; i < ordered.Count; i++)
+				if (value <= ordered[i])
+					return i - 1 + (value - ordered[i - 1]) / (ordered[i] - ordered[i - 1]);
+			return ordered.Count - 1;
+		}
+
 		private static double CeilToNice(double value)
 		{
 			if (value <= 0)
