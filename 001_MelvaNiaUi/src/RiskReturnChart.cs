@@ -68,15 +68,16 @@ public sealed class RiskReturnChart : ChartBase
             DialogResult = DialogResult.Cancel,
             Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
         };
-        closeButton.Location = new Point(ClientSize.Width - closeButton.Width - 12, ClientSize.Height - closeButton.Height - 10);
         CancelButton = closeButton;
 
         var bottomPanel = new Panel
         {
             Dock = DockStyle.Bottom,
+            Width = ClientSize.Width,
             Height = 40,
             BackColor = Color.White,
         };
+        closeButton.Location = new Point(bottomPanel.Width - closeButton.Width - 12, (bottomPanel.Height - closeButton.Height) / 2);
         bottomPanel.Controls.Add(closeButton);
 
         Controls.Add(_chartPanel);
