@@ -137,7 +137,7 @@ public sealed class SensitivityInputDefinitionDialog : DialogBase
         {
             // G6 display can round a stored custom base. If the dialog is confirmed, the rounded
             // value is what gets saved.
-            _baseValueCombo.Text = existingInput.BaseValue.Value.ToString("G6");
+            _baseValueCombo.Text = existingInput.BaseValue.Value.ToString("G6", CultureInfo.InvariantCulture);
         }
         _baseValueCombo.TextChanged += (_, _) => UpdateCurrentValueLabel();
         inputGroup.Controls.Add(_baseValueCombo);
@@ -270,8 +270,8 @@ public sealed class SensitivityInputDefinitionDialog : DialogBase
                 // ±10. A near-zero base falls back to ±1 so the range is not empty.
                 double suggested = Math.Abs(baseVal) * 0.25;
                 if (suggested < 1e-12) suggested = 1.0;
-                _minTextBox.Text = (-suggested).ToString("G6");
-                _maxTextBox.Text = suggested.ToString("G6");
+                _minTextBox.Text = (-suggested).ToString("G6", CultureInfo.InvariantCulture);
+                _maxTextBox.Text = suggested.ToString("G6", CultureInfo.InvariantCulture);
                 break;
             }
             case VariationMethod.ActualMinMax:
@@ -280,8 +280,8 @@ public sealed class SensitivityInputDefinitionDialog : DialogBase
                 if (suggested < 1e-12) suggested = 1.0;
                 // Min/max are absolute values centred on the base. Example: base 40 gives 30 and
                 // 50.
-                _minTextBox.Text = (baseVal - suggested).ToString("G6");
-                _maxTextBox.Text = (baseVal + suggested).ToString("G6");
+                _minTextBox.Text = (baseVal - suggested).ToString("G6", CultureInfo.InvariantCulture);
+                _maxTextBox.Text = (baseVal + suggested).ToString("G6", CultureInfo.InvariantCulture);
                 break;
             }
         }
@@ -343,9 +343,9 @@ public sealed class SensitivityInputDefinitionDialog : DialogBase
     {
         if (method == VariationMethod.PercentChange)
         {
-            return $"{value:G6}%";
+            return value.ToString("G6", CultureInfo.InvariantCulture) + "%";
         }
-        return value.ToString("G6");
+        return value.ToString("G6", CultureInfo.InvariantCulture);
     }
 
     private static bool TryParseValue(string text, out double result)
