@@ -833,7 +833,7 @@ namespace MelvaNia.Ui
             else
             {
                 // With no starting node, every node id in the model is allowed. Cell inputs with
-                // an empty NodeId are then hidden unless "" is itself a key in Nodes.
+                // an empty NodeId are shown whatever the starting node.
                 allowedNodeIds = new HashSet<string>(_model.Nodes.Keys, StringComparer.Ordinal);
             }
 
@@ -841,7 +841,8 @@ namespace MelvaNia.Ui
             _inputsList.Items.Clear();
             foreach (var entry in _entries)
             {
-                if (allowedNodeIds.Contains(entry.Input.NodeId))
+                if (allowedNodeIds.Contains(entry.Input.NodeId)
+                    || (string.IsNullOrEmpty(entry.Input.NodeId) && !string.IsNullOrEmpty(entry.Input.CellAddress)))
                     AddInputListItem(entry);
             }
 
@@ -1727,8 +1728,8 @@ namespace MelvaNia.Ui
             {
                 // Manual deltas are absolute amounts with a sign, limited to 4 significant digits.
                 // For example, 1234.5 shows as "+1235".
-                string minStr = $"{input.MinValue:+G4;-G4;0}";
-                string maxStr = $"{input.MaxValue:+G4;-G4;0}";
+                string minStr = (input.MinValue > 0 ? "+" : "") + input.MinValue.ToString("G4");
+                string maxStr = (input.MaxValue > 0 ? "+" : "") + input.MaxValue.ToString("G4");
                 return $"{minStr} to {maxStr} ({input.Steps} steps)";
             }
             else
