@@ -252,32 +252,42 @@ public sealed class SimulationSettingsDialog : DialogBase
         simPage.Controls.Add(decHeader);
         sy += 28;
 
+        // Decision radios live in their own container so they form a group separate from the
+        // calculation mode radios.
+        var decTop = sy;
+        var decisionPanel = new Panel
+        {
+            Location = new Point(0, decTop),
+            Size = new Size(tabW - 20, 26 * 3),
+        };
+        simPage.Controls.Add(decisionPanel);
+
         _decisionFollowCurrent = new RadioButton
         {
             Text = Strings.Get("Dialog.Simulation.DecisionFollow"),
-            Location = new Point(gMargin + 16, sy),
+            Location = new Point(gMargin + 16, sy - decTop),
             AutoSize = true,
             Checked = true,
         };
-        simPage.Controls.Add(_decisionFollowCurrent);
+        decisionPanel.Controls.Add(_decisionFollowCurrent);
         sy += 26;
 
         _decisionAdaptiveEV = new RadioButton
         {
             Text = Strings.Get("Dialog.Simulation.DecisionAdaptive"),
-            Location = new Point(gMargin + 16, sy),
+            Location = new Point(gMargin + 16, sy - decTop),
             AutoSize = true,
         };
-        simPage.Controls.Add(_decisionAdaptiveEV);
+        decisionPanel.Controls.Add(_decisionAdaptiveEV);
         sy += 26;
 
         _decisionPerfectInfo = new RadioButton
         {
             Text = Strings.Get("Dialog.Simulation.DecisionPerfect"),
-            Location = new Point(gMargin + 16, sy),
+            Location = new Point(gMargin + 16, sy - decTop),
             AutoSize = true,
         };
-        simPage.Controls.Add(_decisionPerfectInfo);
+        decisionPanel.Controls.Add(_decisionPerfectInfo);
         sy += 26;
         var decPerfectDesc = new Label
         {
