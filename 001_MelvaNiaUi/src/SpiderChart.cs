@@ -110,12 +110,12 @@ public sealed class SpiderChart : ChartBase
             DialogResult = DialogResult.Cancel,
             Anchor = AnchorStyles.Right | AnchorStyles.Bottom,
         };
-        // The button sits 12 px from the right and 10 px from the bottom of the form's client
-        // area; the bottom anchor keeps those offsets when the dialog is resized.
-        closeBtn.Location = new Point(ClientSize.Width - 92, ClientSize.Height - 38);
+        // The button sits 12 px from the right and 10 px from the bottom of the 40 px bottom
+        // panel; the bottom anchor keeps those offsets when the dialog is resized.
+        closeBtn.Location = new Point(ClientSize.Width - 92, 40 - 38);
         CancelButton = closeBtn;
 
-        var bottomPanel = new Panel { Dock = DockStyle.Bottom, Height = 40, BackColor = Color.White };
+        var bottomPanel = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 40, BackColor = Color.White };
         bottomPanel.Controls.Add(closeBtn);
 
         // Docked controls are laid out in reverse order of adding, so the bottom and right panels
