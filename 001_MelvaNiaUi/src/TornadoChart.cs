@@ -52,12 +52,12 @@ public sealed class TornadoChart : ChartBase
             DialogResult = DialogResult.Cancel,
             Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
         };
-        // The button sits in a 40-pixel bottom panel, but its position is taken from the form's
-        // client size. The bottom-right anchor then keeps that offset as the form resizes.
-        closeButton.Location = new Point(ClientSize.Width - 92, ClientSize.Height - 38);
+        // The button sits in a 40-pixel bottom panel, and its position is taken from that panel's
+        // size. The bottom-right anchor then keeps that offset as the form resizes.
         CancelButton = closeButton;
 
         var buttonPanel = new Panel { Dock = DockStyle.Bottom, Height = 40, BackColor = Color.White };
+        closeButton.Location = new Point(buttonPanel.Width - 92, buttonPanel.Height - 34);
         buttonPanel.Controls.Add(closeButton);
 
         // The chart panel is added before the bottom-docked panel so that docking gives the bottom
@@ -256,11 +256,12 @@ public sealed class TornadoChart : ChartBase
 
         // The small tolerance keeps the last tick when rounding in the repeated additions lands
         // just past axisMax.
+        int tickDecimals = Math.Max(0, (int)Math.Ceiling(-Math.Log10(step) - 1e-9));
         for (double tick = axisMin; tick <= axisMax + step * 0.001; tick += step)
         {
             float px = (float)ValueToX(tick);
             g.DrawLine(axisPen, px, (float)(topMargin + chartH), px, (float)(topMargin + chartH + 4));
-            string tickLabel = tick.ToString("N0");
+            string tickLabel = tick.ToString("N" + tickDecimals);
             int tw = TextRenderer.MeasureText(g, tickLabel, valueFont).Width;
             TextRenderer.DrawText(g, tickLabel, valueFont,
                 new Point((int)px - tw / 2, topMargin + chartH + labelGap),
