@@ -161,8 +161,9 @@ public static class DecisionBriefEngine
                 {
                     var voiEngine = new ValueOfInformation();
                     evpi = voiEngine.ComputeFullTreeEVPI(rootNode);
-                    // EVwPI is the root EV plus EVPI. For example, root 100 and EVPI 15 give 115.
-                    evwpi = rootEv + (evpi ?? 0);
+                    // EVwPI is the root EV improved by EVPI: plus when maximizing, minus when
+                    // minimizing. For example, root 100 and EVPI 15 give 115 when maximizing.
+                    evwpi = maximize ? rootEv + (evpi ?? 0) : rootEv - (evpi ?? 0);
                 }
                 catch { /* Silent */ }
             }
