@@ -219,13 +219,27 @@ public static class EvGradientCalculator
                     }
                 }
 
-                // This fallback follows the first option, while ComputeSubtreeEV's fallback takes
-                // the best EV, so the two can trace different paths.
+                // This fallback follows the best option by EV, as ComputeSubtreeEV's fallback does,
+                // so the two trace the same path.
                 if (decision.Options.Count > 0)
                 {
-                    // Fallback: first option
+                    // Fallback: best option per objective
+                    var bestOption = decision.Options[0];
+                    double bestEV = model.Settings.Maximize ? double.MinValue : double.MaxValue;
+                    var scratchEVs = new Dictionary<string, double>(StringComparer.Ordinal);
+                    var scratchBranchEVs = new Dictionary<string, Dictionary<string, double>>(StringComparer.Ordinal);
+                    foreach (var opt in decision.Options)
+                    {
+                        double ev = ComputeSubtreeEV(
+                            model, opt.ChildId, policy, opt.Value, scratchEVs, scratchBranchEVs);
+                        if (model.Settings.Maximize ? ev > bestEV : ev < bestEV)
+                        {
+                            bestEV = ev;
+                            bestOption = opt;
+                        }
+                    }
                     ComputePathProbabilities(
-                        model, decision.Options[0].ChildId, policy, pathProb, pathProbs);
+                        model, bestOption.ChildId, policy, pathProb, pathProbs);
                 }
                 break;
         }
