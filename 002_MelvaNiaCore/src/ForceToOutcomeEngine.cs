@@ -380,6 +380,8 @@ public static class ForceToOutcomeEngine
         }
 
         // No explicit target — check if model's best EV meets threshold
+        if (options.EvThreshold == null)
+            return false;
         double bestEv = isMinimize
             ? table.Strategies.Min(s => s.ExpectedValue)
             : table.Strategies.Max(s => s.ExpectedValue);
@@ -553,10 +555,10 @@ public static class ForceToOutcomeEngine
             if (target == null)
                 return double.MaxValue;
 
-            // With only one strategy, the Where filter leaves nothing and Min or Max throws.
+            // With only one strategy, the Where filter leaves nothing and the target's own EV is used.
             double bestOther = isMinimize
-                ? table.Strategies.Where(s => s != target).Min(s => s.ExpectedValue)
-                : table.Strategies.Where(s => s != target).Max(s => s.ExpectedValue);
+                ? table.Strategies.Where(s => s != target).Select(s => s.ExpectedValue).DefaultIfEmpty(target.ExpectedValue).Min()
+                : table.Strategies.Where(s => s != target).Select(s => s.ExpectedValue).DefaultIfEmpty(target.ExpectedValue).Max();
             // The gap is the margin by which the best other strategy beats the target. For
             // example, when maximising, another strategy at 120 against a target at 100 gives 20.
             double gap = isMinimize ? target.ExpectedValue - bestOther : bestOther - target.ExpectedValue;
@@ -577,7 +579,9 @@ public static class ForceToOutcomeEngine
         double bestEv = isMinimize
             ? table.Strategies.Min(s => s.ExpectedValue)
             : table.Strategies.Max(s => s.ExpectedValue);
-        // With no target strategy, EvThreshold must be set.
+        // With no target strategy and no threshold, no gap can be measured.
+        if (options.EvThreshold == null)
+            return double.MaxValue;
         return isMinimize
             ? Math.Max(0, bestEv - options.EvThreshold!.Value)
             : Math.Max(0, options.EvThreshold!.Value - bestEv);
@@ -912,7 +916,7 @@ public static class ForceToOutcomeEngine
 
     /// <summary>
     /// Bisection runs across the whole range [from, to] instead of starting from the current value.
-    /// The result is the smallest passing value on that side, given the fixed values.
+    /// The result is the passing value nearest the failing end, given the fixed values.
     /// </summary>
     private static double? BisectWithFixed(
         DecisionTreeModel model,
@@ -926,7 +930,12 @@ public static class ForceToOutcomeEngine
         var assignments = new List<(SensitivityInput Input, double Value)>(fixedAssignments);
         assignments.Add((input, to));
         if (!EvaluateTarget(model, assignments, options, isMinimize, out _))
-            return null; // target not met even at 'to' with these fixed values
+        {
+            assignments[^1] = (input, from);
+            if (!EvaluateTarget(model, assignments, options, isMinimize, out _))
+                return null; // target not met at either end with these fixed values
+            (from, to) = (to, from);
+        }
 
         // The input being searched is always the last entry, so only that slot is replaced on each
         // step.
