@@ -145,7 +145,7 @@ public sealed class NarrativeContext
 
         // ---- Threats ----
 
-        HasThreats = data.Threats != null && data.Threats.Count > 0;
+        HasThreats = options.IncludeThreats && data.Threats != null && data.Threats.Count > 0;
         if (HasThreats)
         {
             // Only the first threat and its first single-parameter path are described.
