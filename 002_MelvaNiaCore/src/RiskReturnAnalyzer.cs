@@ -55,6 +55,8 @@ public sealed class RiskReturnAnalyzer
             }
         }
 
+        paretoStrategies = paretoStrategies.ConvertAll(s => s with { IsPareto = true });
+
         return new RiskReturnResult(allStrategies, paretoStrategies, strategyTable.DecisionPoints);
     }
 
