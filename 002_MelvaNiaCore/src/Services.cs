@@ -92,21 +92,29 @@ public sealed class SubtreeCopier
             throw new KeyNotFoundException($"Node '{targetNodeId}' not found in target model.");
         }
 
-        // If target is not a terminal, remove its existing descendants
+        // IDs that only the old branch uses do not count as conflicts, since that branch is
+        // deleted before the subtree is added.
+        var oldBranchIds = new Dictionary<string, string>(StringComparer.Ordinal);
         if (targetNode is not TerminalNodeDefinition)
         {
-            // Descendants are deleted before the conflict check below, so IDs that only the old
-            // branch used do not count as conflicts.
-            DeleteDescendants(target, targetNode);
+            int unused = 1;
+            CollectIds(target, targetNodeId, oldBranchIds, string.Empty, ref unused);
+            oldBranchIds.Remove(targetNodeId);
         }
 
         // Add all subtree nodes to target (with IDs already remapped by CopySubtree)
         foreach (var nodeId in subtreeCopy.Nodes.Keys)
         {
-            if (target.Nodes.ContainsKey(nodeId))
+            if (target.Nodes.ContainsKey(nodeId) && !oldBranchIds.ContainsKey(nodeId))
             {
                 throw new InvalidOperationException($"ID conflict: '{nodeId}' already exists in target model.");
             }
+        }
+
+        // If target is not a terminal, remove its existing descendants
+        if (targetNode is not TerminalNodeDefinition)
+        {
+            DeleteDescendants(target, targetNode);
         }
 
         foreach (var node in subtreeCopy.Nodes.Values)
