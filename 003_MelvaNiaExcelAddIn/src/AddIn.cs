@@ -577,8 +577,19 @@ namespace MelvaNia.ExcelAddIn
         {
             try
             {
+                // Snapshot the trees of the workbook being left, then clear them so the
+                // newly opened workbook's models are not mixed with the previous ones.
+                var tim = TreeInteractionManager.Instance;
+                string? previousWorkbook = _lastActivatedWorkbookName;
+                if (!string.IsNullOrEmpty(previousWorkbook))
+                {
+                    tim.SnapshotTreesForWorkbook(previousWorkbook!);
+                }
+                tim.ClearAllTrees();
+
                 // Load tree models from the newly opened workbook
                 TryLoadAllModelsFromActiveWorkbook();
+                tim.NotifyModelChanged();
 
                 // Restore any persisted protections for the opened workbook
                 TryReapplyProtection();
