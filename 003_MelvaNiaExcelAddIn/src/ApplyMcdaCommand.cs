@@ -151,12 +151,16 @@ namespace MelvaNia.ExcelAddIn
                         Diagnostics.Log($"ApplyMcdaCommand: no terminal '{t.Name}' — skipping its scores.");
                         continue;
                     }
+                    if (t.Value.ValueKind != JsonValueKind.Object)
+                    {
+                        Diagnostics.Log($"ApplyMcdaCommand: scores for '{t.Name}' are not an object — skipping its scores.");
+                        continue;
+                    }
                     var byCriterion = new Dictionary<string, string>(StringComparer.Ordinal);
                     foreach (var kv in t.Value.EnumerateObject())
                     {
-                        // GetString throws for non-string values (e.g. numbers), aborting the
-                        // whole apply via the outer catch. Empty strings are dropped.
-                        string? opt = kv.Value.GetString();
+                        // Non-string values (e.g. numbers) and empty strings are dropped.
+                        string? opt = kv.Value.ValueKind == JsonValueKind.String ? kv.Value.GetString() : null;
                         if (!string.IsNullOrEmpty(opt))
                             byCriterion[kv.Name] = opt!;
                     }
