@@ -484,9 +484,10 @@ namespace MelvaNia.ExcelAddIn
                 case double d:
                     result = d;
                     return true;
-                case int i:
-                    result = i;
-                    return true;
+                // Value2 reports cell error values (#N/A, #DIV/0! and so on) as int codes, not numbers.
+                case int _:
+                    result = 0d;
+                    return false;
                 // TRUE and FALSE map to 1 and 0, so a boolean cell is accepted as a number.
                 case bool b:
                     result = b ? 1d : 0d;
