@@ -64,7 +64,7 @@ internal sealed partial class CellWriter
                     // Excel caps a comma-separated list source written straight into the
                     // validation formula at 255 characters. Longer lists must be stored in cells
                     // and referenced as a range.
-                    if (csv.Length <= 255)
+                    if (csv.Length <= 255 && !optionStrings.Any(s => s.Contains(',')))
                     {
                         cell.Validation.Add(
                             Type: 3,           // xlValidateList
