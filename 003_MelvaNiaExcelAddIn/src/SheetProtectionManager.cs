@@ -64,13 +64,13 @@ internal sealed class SheetProtectionManager
 
     /// <summary>
     /// Re-applies protection when the workbook is reopened. Does nothing when the
-    /// sheet contents are not protected.
+    /// sheet drawing objects are not protected.
     /// </summary>
     public void ReapplyProtectionOnOpen(dynamic worksheet)
     {
         try
         {
-            bool protected_ = worksheet.ProtectContents;
+            bool protected_ = worksheet.ProtectDrawingObjects;
             if (!protected_)
             {
                 return;

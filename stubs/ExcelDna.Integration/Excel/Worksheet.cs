@@ -101,12 +101,12 @@ public sealed class Worksheet : XlObject
         }
     }
 
-    public bool ProtectContents { get; private set; }
+    public bool ProtectDrawingObjects { get; private set; }
 
     public void Protect(object? Password = null, object? DrawingObjects = null, object? Contents = null, object? Scenarios = null, object? UserInterfaceOnly = null)
-        => ProtectContents = Contents as bool? ?? true;
+        => ProtectDrawingObjects = DrawingObjects as bool? ?? true;
 
-    public void Unprotect(object? Password = null) => ProtectContents = false;
+    public void Unprotect(object? Password = null) => ProtectDrawingObjects = false;
 
     /// <summary>A reference gives its Range; any other expression its value, computed by NPOI in a scratch cell of this sheet.</summary>
     public object? Evaluate(string Name)
