@@ -325,7 +325,7 @@ internal sealed class TreeInteractionManager
     {
         if (_activeSheetName != null)
         {
-            var state = GetActiveState();
+            _trees.TryGetValue(_activeSheetName, out var state);
             if (state != null)
             {
                 // Only a different model instance records undo history; handing in the same
@@ -372,6 +372,7 @@ internal sealed class TreeInteractionManager
             if (!ReferenceEquals(state.Model, model))
             {
                 state.UndoManager.SaveState(state.Model.ToJson());
+                state.InvalidateCache();
             }
             state.Model = model;
         }
@@ -381,8 +382,8 @@ internal sealed class TreeInteractionManager
         if (registry != null)
             state.Registry = registry;
 
-        // Cache is only reset for a fresh state; an existing tree whose model instance changed
-        // keeps its cache, and EnsureRollbackCache's JSON check is what catches that change.
+        // Cache is reset here for a fresh state; an existing tree whose model instance changed
+        // had its cache reset above.
         if (state.CachedInputHash == null)
             state.InvalidateCache();
 
