@@ -121,7 +121,9 @@ internal sealed class TreeLayoutEngine
             // The first child is laid out before the parent takes its slot, so the parent sits
             // directly below the first child's subtree and above the remaining children. Example:
             // a parent with three leaf children gives child 0 slot 0, the parent slot 1, and
-            // children 1 and 2 slots 2 and 3.
+            // children 1 and 2 slots 2 and 3. A provisional entry marks the parent as in progress
+            // so a first-child path leading back to it stops at the check above.
+            layouts[nodeId] = new NodeLayout { NodeId = nodeId };
             LayoutNode(model, childIds[0], depth + 1, nextVerticalSlot, layouts);
 
             var verticalCenter = nextVerticalSlot[0]++;
