@@ -39,7 +39,7 @@ namespace MelvaNia.ExcelAddIn
                 string clean = cellAddress.Replace("$", "");
                 // An address that already names a sheet is kept as given; otherwise the active
                 // sheet is prepended, so "$B$4" on Sheet1 becomes "Sheet1!B4".
-                string qualifiedCell = clean.Contains("!") ? clean : sheetName + "!" + clean;
+                string qualifiedCell = clean.Contains("!") ? StripSheetQuotes(clean) : sheetName + "!" + clean;
 
                 // Check MC_ named cells for a match
                 dynamic names = wb.Names;
@@ -66,6 +66,8 @@ namespace MelvaNia.ExcelAddIn
                         // "=Sheet1!$B$4" matches "Sheet1!B4". A literal-valued name then just
                         // fails to match instead of throwing as RefersToRange would.
                         if (refClean.StartsWith("=")) refClean = refClean.Substring(1);
+                        // A quoted sheet name, as in "'My Sheet'!B4", is compared without its quotes.
+                        refClean = StripSheetQuotes(refClean);
                         if (!string.Equals(refClean, qualifiedCell, StringComparison.OrdinalIgnoreCase))
                             continue;
 
@@ -98,6 +100,13 @@ namespace MelvaNia.ExcelAddIn
                 Diagnostics.Log($"ResolveCellToTreeParam('{cellAddress}') failed: {ex.Message}");
             }
             return null;
+        }
+
+        private static string StripSheetQuotes(string address)
+        {
+            int bang = address.LastIndexOf("'!", StringComparison.Ordinal);
+            if (!address.StartsWith("'") || bang < 1) return address;
+            return address.Substring(1, bang - 1).Replace("''", "'") + address.Substring(bang + 1);
         }
 
         private static string? GetBranchNameByChildId(string parentId, string childId)
