@@ -24,10 +24,11 @@ internal static partial class WorksheetTreeService
         }
 
         var model = new DecisionTreeModel(rootId);
-        // Nodes are read from row 4 down to the first blank Id; one blank row ends the table and
-        // later rows are ignored.
+        // Nodes are read from row 4 down to the first blank Id or row 9, whichever comes first,
+        // since row 10 holds the edge headers; one blank row ends the table and later rows are
+        // ignored.
         var row = 4;
-        while (true)
+        while (row < 10)
         {
             var id = Convert.ToString(ws.Cells[row, 1].Value2) ?? string.Empty;
             if (string.IsNullOrWhiteSpace(id))
@@ -63,8 +64,7 @@ internal static partial class WorksheetTreeService
         }
 
         var edges = new List<(string FromId, string ToId, double? EdgeProbability, string EdgeLabel)>();
-        // Edges start at row 11, so if the node table runs down to row 11 the node loop reads that
-        // row as a node too.
+        // Edges start at row 11, below the edge headers.
         row = 11;
         while (true)
         {
