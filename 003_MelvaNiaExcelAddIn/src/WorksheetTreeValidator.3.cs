@@ -20,6 +20,11 @@ internal static partial class WorksheetTreeValidator
         catch { }
         try
         {
+            sheet.Range["A1:H2000"].ClearComments();
+        }
+        catch { }
+        try
+        {
             // Must follow the fill reset, which also blanks rows 3 and 10; reversed, the banner
             // rows would end up uncoloured.
             sheet.Range["A3:D3"].Interior.Color = 14279154;

@@ -353,6 +353,12 @@ public sealed class Range : XlObject, IIndexable
         Sheet.Comments[(Row, Column)] = Text?.ToString() ?? "";
         return new Comment(Sheet, (Row, Column));
     }
+
+    public void ClearComments()
+    {
+        foreach (var cell in Sheet.Comments.Keys.Where(k => Areas.Any(a => k.Row >= a.R1 && k.Row <= a.R2 && k.Column >= a.C1 && k.Column <= a.C2)).ToList())
+            Sheet.Comments.Remove(cell);
+    }
 }
 
 public sealed class Comment
