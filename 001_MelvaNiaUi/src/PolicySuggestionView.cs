@@ -89,7 +89,7 @@ namespace MelvaNia.Ui
             summaryBox.Text = BuildTextSummary(suggestion, modelName);
 
             // Buttons
-            var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+            var btnPanel = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 40 };
             var closeBtn = new Button
             {
                 Text = "Close",
@@ -374,7 +374,7 @@ namespace MelvaNia.Ui
             _histogramPanel.Paint += OnHistogramPaint;
 
             // Bottom buttons
-            var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+            var btnPanel = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 40 };
             var exportBtn = new Button
             {
                 Text = "Export to Excel",

@@ -120,12 +120,13 @@ namespace MelvaNia.Ui
 				DialogResult = DialogResult.Cancel,
 				Anchor = AnchorStyles.Bottom | AnchorStyles.Right
 			};
-			closeButton.Location = new Point(ClientSize.Width - 92, ClientSize.Height - 38);
+			closeButton.Location = new Point(ClientSize.Width - 92, 6);
 			CancelButton = closeButton;
 
 			var bottomPanel = new Panel
 			{
 				Dock = DockStyle.Bottom,
+				Width = ClientSize.Width,
 				Height = 40,
 				BackColor = Color.White
 			};

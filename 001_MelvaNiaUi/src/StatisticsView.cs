@@ -467,7 +467,7 @@ public sealed class StrategyTableView : DialogBase
         }
 
         // Bottom panel with buttons
-        var bottomPanel = new Panel { Dock = DockStyle.Bottom, Height = 42 };
+        var bottomPanel = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 42 };
 
         var exportBtn = new Button
         {
