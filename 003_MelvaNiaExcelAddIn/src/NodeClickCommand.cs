@@ -679,10 +679,10 @@ public static class NodeClickCommand
             dynamic app = ExcelDnaUtil.Application;
             object evaluated = app.Evaluate(formula);
 
-            // Evaluate normally returns a double for numbers. The int and decimal cases cover
-            // other boxed numeric types.
+            // Evaluate normally returns a double for numbers; an int is an Excel error code
+            // (#DIV/0! and so on), not a number. The decimal case covers another boxed numeric type.
             if (evaluated is double d) return d;
-            if (evaluated is int i) return i;
+            if (evaluated is int) return null;
             if (evaluated is decimal m) return (double)m;
 
             // Non-numeric return — e.g. boolean, text or an error value.
