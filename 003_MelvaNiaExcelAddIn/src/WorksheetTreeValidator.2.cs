@@ -33,8 +33,9 @@ internal static partial class WorksheetTreeValidator
         var nodeIds = new HashSet<string>(StringComparer.Ordinal);
         var nodeTypes = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        // Reading stops at the first blank Id, so any rows after a gap are ignored.
-        for (var r = 4; r <= 2003; r++)
+        // Reading stops at the first blank Id, so any rows after a gap are ignored, and at row 9,
+        // since row 10 holds the edge headers.
+        for (var r = 4; r <= 9; r++)
         {
             var nodeId = Convert.ToString(sheet.Cells[r, 1].Value2)?.Trim() ?? string.Empty;
             if (string.IsNullOrWhiteSpace(nodeId))
@@ -98,9 +99,7 @@ internal static partial class WorksheetTreeValidator
         var probabilitySums = new Dictionary<string, double>(StringComparer.Ordinal);
         var childCounts = new Dictionary<string, int>(StringComparer.Ordinal);
 
-        // Edge rows start at row 11 while node rows start at row 4, so once the node block reaches
-        // row 11 the same column A cells are read as node Ids and again as FromIds; a node list
-        // longer than seven rows is therefore also scanned as edges.
+        // Edge rows start at row 11, below the edge headers.
         for (var r = 11; r <= 4010; r++)
         {
             var fromId = Convert.ToString(sheet.Cells[r, 1].Value2)?.Trim() ?? string.Empty;
