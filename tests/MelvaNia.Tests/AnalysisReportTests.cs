@@ -37,9 +37,16 @@ public sealed class AnalysisReportTests : IDisposable
     public void RiskProfileWritesEachRootOptionsProfileAndShowsBothCharts()
     {
         string? stats = null, cumulativeTitle = null;
+        var closeShown = new List<bool>();
+        void Close(Form f)
+        {
+            var close = Dialog.Find<Button>(f, b => b.Text == "Close");
+            closeShown.Add(close.Parent.ClientRectangle.Contains(close.Bounds));
+            close.PerformClick();
+        }
         Dialog.OnNext<RiskProfileDialog>(f => { SameWorkbook(f); Dialog.Click(f, "OK"); });
-        Dialog.OnNext<RiskProfileChart>(f => { stats = Dialog.Find<TextBox>(f).Text; f.Close(); });
-        Dialog.OnNext<CumulativeRiskChart>(f => { cumulativeTitle = f.Text; f.Close(); });
+        Dialog.OnNext<RiskProfileChart>(f => { stats = Dialog.Find<TextBox>(f).Text; Close(f); });
+        Dialog.OnNext<CumulativeRiskChart>(f => { cumulativeTitle = f.Text; Close(f); });
 
         fx.Run("ribbon MC_RiskProfileBtn");
 
@@ -53,6 +60,7 @@ public sealed class AnalysisReportTests : IDisposable
         AssertTrialHeader(ws);
         Assert.Contains("22,587.00", stats);
         Assert.Equal("Cumulative Risk Profile — Entire Model", cumulativeTitle);
+        Assert.Equal(new[] { true, true }, closeShown);
     }
 
     [Fact]

@@ -49,6 +49,19 @@ public class CoreEngineTests
     }
 
     [Fact]
+    public void BriefOfAMinimizingTreeTakesEvpiOffTheRootCost()
+    {
+        // Minimizing, Skip's 20 is best; knowing the market first gives 0.6 × 20 + 0.4 × −50 = −8.
+        var model = DecisionTreeModel.FromJson(SmallTreeJson);
+        model.Settings.Maximize = false;
+
+        var brief = DecisionBriefEngine.Compute(model, new DecisionBriefOptions { IncludeKeyDrivers = false, IncludeThreats = false });
+
+        Assert.Equal(28, brief.Evpi!.Value, 9);
+        Assert.Equal(-8, brief.Evwpi!.Value, 9);
+    }
+
+    [Fact]
     public void ValidateNamesDanglingChildAndCycle()
     {
         var dangling = DecisionTreeModel.FromJson(SmallTreeJson);

@@ -55,6 +55,10 @@ public class TreeEditingTests
         // Probabilities are normalised by default: 0.3 / (0.3 + 0.5) × 100.
         Assert.Equal(37.5, (double)Named("MC_V_D"), 9);
         Assert.Contains("\"Value\": 100", TreeJsonStore.TryLoadForSheet("MC_Tree_1"));
+
+        // A formula giving an error (#DIV/0!) is no value: the terminal keeps its 100.
+        fx.Run("set " + Address("MC_V_T1") + " =1/0");
+        Assert.Equal(100, ((TerminalNodeDefinition)Model.Nodes["T1"]).Value);
     }
 
     [Fact]
