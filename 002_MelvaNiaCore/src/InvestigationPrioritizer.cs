@@ -25,7 +25,7 @@ public static class InvestigationPrioritizer
         var priorities = new List<InvestigationPriority>();
         var covered = new HashSet<string>(StringComparer.Ordinal);
 
-        // Step 1: Add parameters from univariate thresholds (the primary signal)
+        // Add parameters from univariate thresholds (the primary signal)
         foreach (var thresh in result.UnivariateThresholds)
         {
             // Only the first threshold seen per parameter name counts, so the input should be

@@ -17,7 +17,7 @@ public static class McdaReportGenerator
     /// </summary>
     /// <param name="model">Validated decision tree model with MCDA enabled.</param>
     /// <param name="decisionNodeId">ID of the decision node to evaluate.</param>
-    /// <param name="mode">Weight mode: Deterministic or Simulation-Derived (Phase 4).</param>
+    /// <param name="mode">Weight mode: Deterministic or Simulation-Derived.</param>
     /// <param name="weightSensitivitySteps">Number of sweep steps per criterion (default 20).</param>
     public static McdaReport Generate(
         DecisionTreeModel model,

@@ -245,7 +245,7 @@ public static class ForceToOutcomeNarrative
         // without leaving double spaces.
         var sentences = new List<string>();
 
-        // Phase 1: Deterministic facts
+        // Deterministic facts
         sentences.Add(BuildVerdictSentence(result, options));
 
         if (result.Recipes.Count > 0)

@@ -51,7 +51,7 @@ public sealed class RobustnessAnalyzer
         // Only non-optimal strategies are searched, each against the optimum.
         var alternatives = strategies.Where(s => !s.IsOptimal).ToList();
 
-        // --- Step 4a: Univariate threshold search (Tier 1) ---
+        // --- Univariate threshold search (Tier 1) ---
         var thresholds = new List<UnivariateThreshold>();
         // Tier 1 is reported as one unit per (alternative, input) pair; Tier 2 adds one unit per
         // alternative to the total.
@@ -102,7 +102,7 @@ public sealed class RobustnessAnalyzer
             }
         }
 
-        // --- Step 4b: Joint boundary search (Tier 2) ---
+        // --- Joint boundary search (Tier 2) ---
         var jointBoundaries = new List<BoundaryPoint>();
         if (progress is not null)
         {
@@ -126,7 +126,7 @@ public sealed class RobustnessAnalyzer
         // Sort joint boundaries by normalized distance
         jointBoundaries.Sort((a, b) => a.NormalizedDistance.CompareTo(b.NormalizedDistance));
 
-        // --- Stage 4 (optional): Probabilistic robustness from Monte Carlo simulation ---
+        // --- Optional: Probabilistic robustness from Monte Carlo simulation ---
         ProbabilisticRobustnessResult? probabilistic = null;
         if (simulationIterations > 0)
         {
@@ -142,7 +142,7 @@ public sealed class RobustnessAnalyzer
                 compiled, strategies.ToList(), optimal, simulationIterations, progress: progress);
         }
 
-        // --- Step 5: Classify overall verdict ---
+        // --- Classify overall verdict ---
         double closestThresholdDist = closestThresholds.Count > 0
             ? closestThresholds[0].NormalizedDistance
             : double.MaxValue;

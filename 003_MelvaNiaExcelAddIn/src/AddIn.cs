@@ -29,7 +29,7 @@ namespace MelvaNia.ExcelAddIn
         /// Tracks the name of the workbook that was last active so that
         /// workbook-activate events for the workbook we're already
         /// editing can be skipped — otherwise we'd run the clear + JSON-reload
-        /// path and discard in-memory state (AB#1442).
+        /// path and discard in-memory state.
         /// </summary>
         private static string? _lastActivatedWorkbookName;
 
@@ -356,7 +356,7 @@ namespace MelvaNia.ExcelAddIn
                 Diagnostics.LogException(ex, "AutoOpen: TreeInteractionManager.Initialize");
             }
 
-            // AB#1495: capture the Excel main-window HWND into
+            // Capture the Excel main-window HWND into
             // DpiHelper.ExcelWindowHandle. AutoOpen runs on Excel's main thread,
             // so Application.Hwnd is live here.
             try
@@ -374,7 +374,7 @@ namespace MelvaNia.ExcelAddIn
             }
 
             // ------------------------------------------------------------------
-            // FocusContext wiring (AB#1495).
+            // FocusContext wiring.
             //
             // DpiHelper.FocusContext lives in MelvaNia.Ui, which doesn't refer
             // to ExcelDna, so we install the Excel-facing delegates here.
@@ -621,7 +621,7 @@ namespace MelvaNia.ExcelAddIn
         {
             try
             {
-                // AB#1442: two cases:
+                // Two cases:
                 //
                 //   (1) Same workbook as last-activated — just a focus refresh.
                 //       Skip the clear+reload.
@@ -639,7 +639,7 @@ namespace MelvaNia.ExcelAddIn
                 catch { /* not worth failing the activate path for a name lookup */ }
                 Diagnostics.Log($"OnWorkbookActivate: fired for '{activatedName}' (last activated='{_lastActivatedWorkbookName}').");
 
-                // AB#2476 — if a workbook/sheet is expected to be focused and a
+                // If a workbook/sheet is expected to be focused and a
                 // different workbook got activated, defer a re-activation of the
                 // expected one onto Excel's main thread and skip the normal load
                 // path, so the in-memory trees aren't cleared and reloaded.

@@ -485,7 +485,7 @@ public static class NodeClickCommand
 
         if (result.DeleteRequested)
         {
-            // AB#2671: user clicked Delete in the Edit dialog. The tree's
+            // User clicked Delete in the Edit dialog. The tree's
             // root is never deleted.
             if (!string.Equals(nodeId, model.RootId, StringComparison.Ordinal))
             {
@@ -696,7 +696,7 @@ public static class NodeClickCommand
     }
 
     // =====================================================================
-    // Formula capture / restore (AB#2677 — preserve formulas on
+    // Formula capture / restore (preserve formulas on
     // Copy Branch / Paste Branch).
     // =====================================================================
 

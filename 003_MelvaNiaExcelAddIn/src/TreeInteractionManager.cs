@@ -99,20 +99,20 @@ internal sealed class TreeInteractionManager
         return _trees.TryGetValue(sheetName, out var state) ? state.UndoManager : _fallbackUndoManager;
     }
 
-    // AB#2681 — refresh the right-click hook's OnTreeSheet flag for a new sheet
+    // Refresh the right-click hook's OnTreeSheet flag for a new sheet
     // activation WITHOUT re-pointing _activeSheetName (which the SheetActivate handler
     // manages).
     public void SyncRightClickHookFlag(string sheetName)
     {
         // Reconcile key <-> sheet-tab name first so neither routing nor the JSON
-        // cache goes stale after a sheet rename (AB#2665). The per-sheet worksheet
+        // cache goes stale after a sheet rename. The per-sheet worksheet
         // reference decides membership; the rendered sheet name is just the key.
         ReconcileTreeSheetNames();
         _rightClickHook.OnTreeSheet = _trees.ContainsKey(sheetName);
     }
 
     /// <summary>
-    /// True when <paramref name="sheetName"/> holds a live Conduct tree (AB#2665).
+    /// True when <paramref name="sheetName"/> holds a live Conduct tree.
     /// The single membership test shared by right-click routing
     /// (<see cref="SyncRightClickHookFlag"/>) and the diagram-change gate
     /// (<see cref="CellChangeHandler.OnSheetChange"/>) so a Conduct sheet is never
@@ -126,7 +126,7 @@ internal sealed class TreeInteractionManager
     /// <summary>
     /// Re-reads each registered tree's current sheet name from its worksheet
     /// reference and, if the sheet was renamed, re-keys the tree + the workbook
-    /// JSON cache (AB#2665). Cheap, idempotent; safe to call on every sheet
+    /// JSON cache. Cheap, idempotent; safe to call on every sheet
     /// activation and every diagram change.
     /// </summary>
     public void ReconcileTreeSheetNames()
@@ -210,7 +210,7 @@ internal sealed class TreeInteractionManager
     /// Stash the current in-memory tree state so a later switch back to this workbook can
     /// restore it without reading the workbook table (which would reinflate stale user
     /// formulas after a render-option change). The dictionary keys (sheet names) are
-    /// per-workbook by construction (AB#2366): a new workbook starts empty, so a snapshot
+    /// per-workbook by construction: a new workbook starts empty, so a snapshot
     /// of tree "Tree1" can't clobber another open workbook's tree "Tree1".
     /// </summary>
     public void SnapshotTreesForWorkbook(string workbookName)
@@ -253,7 +253,7 @@ internal sealed class TreeInteractionManager
 
     /// <summary>
     /// Drop a workbook's in-memory snapshot so the next switch back re-reads its xlValue
-    /// table. Called for a forecast COPY (AB#2611): the copy inherits the source workbook's
+    /// table. Called for a forecast COPY: the copy inherits the source workbook's
     /// tree state and sheet names, so a later source<->copy switch must re-bind to that
     /// workbook's own table rather than restore the shared snapshot.
     /// </summary>
@@ -277,7 +277,7 @@ internal sealed class TreeInteractionManager
             dynamic app = ExcelDnaUtil.Application;
             app.SheetChange += new Action<object, object>(OnSheetChange);
 
-            // Right-click hook removed (AB#2681): WM_RBUTTONUP polling added
+            // Right-click hook removed: WM_RBUTTONUP polling added
             // ~3% CPU, cascaded into VBA/XLC runtime crashes, and the Excel
             // Conduct right-click pane is dismissed by default anyway. We only
             // need SheetChange to detect diagram edits and auto-sync.
@@ -367,7 +367,7 @@ internal sealed class TreeInteractionManager
         else
         {
             // Re-render of an existing tree — snapshot the "before" so a render-option
-            // change can be undone (AB#2490 bug 2). Skip no-op calls where the model
+            // change can be undone. Skip no-op calls where the model
             // instance is unchanged.
             if (!ReferenceEquals(state.Model, model))
             {
@@ -423,7 +423,7 @@ internal sealed class TreeInteractionManager
     }
 
     /// <summary>
-    /// Re-render replaces all labels and formulas in the diagram, so any per-node formulas the user added directly are inflated into BOTH the diagram labels AND model.UserFormulas via the returned persistedFormulas — applying them a second time would just duplicate them. Pass modelFormulasAuthoritative: true so ApplyStyledRow skips the reapply (AB#2624). Other callers (SetProbability, SaveToolOutput, DoubleClick, startup restore) keep the previous behavior.
+    /// Re-render replaces all labels and formulas in the diagram, so any per-node formulas the user added directly are inflated into BOTH the diagram labels AND model.UserFormulas via the returned persistedFormulas — applying them a second time would just duplicate them. Pass modelFormulasAuthoritative: true so ApplyStyledRow skips the reapply. Other callers (SetProbability, SaveToolOutput, DoubleClick, startup restore) keep the previous behavior.
     /// </summary>
     public void ReRenderActiveTree(bool modelFormulasAuthoritative = false)
     {
@@ -931,7 +931,7 @@ internal sealed class TreeInteractionManager
         return _pendingModel != null ? new TreeState(_pendingModel) : null;
     }
 
-    /// <summary>Per-workbook snapshot of tree state, captured on workbook switch (AB#2366).</summary>
+    /// <summary>Per-workbook snapshot of tree state, captured on workbook switch.</summary>
     private sealed class WorkbookSnapshot
     {
         public Dictionary<string, TreeState> Trees = new(StringComparer.Ordinal);
