@@ -118,12 +118,12 @@ internal sealed partial class PrecisionTreeConverter
                     continue;
                 }
 
-                // Parse GenInfo: type, parentId, collapsed, expanded, numChildren, [childRef1, childIdx1, ...]
-                var (ptNodeType, parentId, listChildren, numChildren) = ParseGenInfo(genInfoStr);
+                // Parse GenInfo: type, two fields not read, child count, the child ids, then the parent id
+                var (ptNodeType, childCount, childIds, parentId) = ParseGenInfo(genInfoStr);
 
                 string? name = ReadCellText(calcSheet, row, 2);
-                double probValue = ReadCellDouble(calcSheet, row, 10);
-                double payoffValue = ReadCellDouble(calcSheet, row, 11);
+                double value = ReadCellDouble(calcSheet, row, 10);
+                double probability = ReadCellDouble(calcSheet, row, 11);
                 string? label = ReadCellText(calcSheet, row, 15);
 
                 // Col 16: IsCollapsed (True/False)
@@ -137,12 +137,12 @@ internal sealed partial class PrecisionTreeConverter
                 rawNodes[n] = new PtRawNode(
                     n,
                     name,
-                    probValue,
-                    payoffValue,
+                    value,
+                    probability,
                     ptNodeType,
+                    childCount,
+                    childIds,
                     parentId,
-                    listChildren,
-                    numChildren,
                     label,
                     collapsed.Equals("True", StringComparison.OrdinalIgnoreCase)
                 );

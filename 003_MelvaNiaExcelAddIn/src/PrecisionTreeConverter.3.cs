@@ -77,7 +77,7 @@ internal sealed partial class PrecisionTreeConverter
         return new ChanceNodeDefinition(nodeId, raw.NodeName ?? $"Chance {nodeId}", branches);
     }
 
-    private static (int dirFlag, int prohFlag, int[] decisions, int layout) ParseGenInfo(string genInfo)
+    private static (int nodeType, int childCount, int[] childIds, int parentId) ParseGenInfo(string genInfo)
     {
         // Empty fields are dropped before indexing, so they shift later positions. Decimals such
         // as "2.7" are truncated to 2, and unparseable fields become 0.
@@ -93,24 +93,24 @@ internal sealed partial class PrecisionTreeConverter
             return (4, 0, Array.Empty<int>(), 0);
         }
 
-        int dirFlag = nums[0];
-        // The fourth field gives the decision count, capped to the fields actually present. For
-        // example, "1,0,0,5,7,8" yields two decisions, 7 and 8.
-        int numDecisions = Math.Min(nums[3], nums.Length - 4);
-        int[] decisions = new int[numDecisions];
-        for (int i = 0; i < numDecisions; i++)
+        int nodeType = nums[0];
+        // The fourth field gives the child count, capped to the fields actually present. For
+        // example, "1,0,0,5,7,8" yields two children, 7 and 8.
+        int childCount = Math.Min(nums[3], nums.Length - 4);
+        int[] childIds = new int[childCount];
+        for (int i = 0; i < childCount; i++)
         {
-            decisions[i] = nums[4 + i];
+            childIds[i] = nums[4 + i];
         }
 
-        int layout = 0;
-        // The layout value, if present, sits directly after the decision list.
-        int layoutIdx = 4 + numDecisions;
-        if (layoutIdx < nums.Length)
+        int parentId = 0;
+        // The parent id, if present, sits directly after the child list.
+        int parentIdx = 4 + childCount;
+        if (parentIdx < nums.Length)
         {
-            layout = nums[layoutIdx];
+            parentId = nums[parentIdx];
         }
 
-        return (dirFlag, numDecisions, decisions, layout);
+        return (nodeType, childCount, childIds, parentId);
     }
 }
