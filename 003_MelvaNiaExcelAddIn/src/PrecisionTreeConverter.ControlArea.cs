@@ -149,16 +149,16 @@ internal sealed partial class PrecisionTreeConverter
 
             if (valFormula == null)
             {
-                string raw7 = (string)ReadCellText(calcSheet, sheetRow, 4);
-                if (!string.IsNullOrWhiteSpace(raw7) && !IsNumericString(raw7))
-                    valFormula = raw7.StartsWith("=") ? raw7 : "=" + raw7;
+                string valueText = ReadCellText(calcSheet, sheetRow, 4);
+                if (!string.IsNullOrWhiteSpace(valueText) && !IsNumericString(valueText))
+                    valFormula = valueText.StartsWith("=") ? valueText : "=" + valueText;
             }
 
             if (probFormula == null)
             {
-                string raw8 = (string)ReadCellText(calcSheet, sheetRow, 5);
-                if (!string.IsNullOrWhiteSpace(raw8) && !IsNumericString(raw8))
-                    probFormula = raw8.StartsWith("=") ? raw8 : "=" + raw8;
+                string probabilityText = ReadCellText(calcSheet, sheetRow, 5);
+                if (!string.IsNullOrWhiteSpace(probabilityText) && !IsNumericString(probabilityText))
+                    probFormula = probabilityText.StartsWith("=") ? probabilityText : "=" + probabilityText;
             }
 
             if (valFormula != null || probFormula != null)
