@@ -21,6 +21,16 @@ internal static class ExcelHelper
     /// <summary>Absolute A1 address of a 1-based row and column, as Excel's Range.Address gives it: (5, 3) → "$C$5".</summary>
     public static string CellAddress(int row, int column) => "$" + ColumnLetter(column) + "$" + row.ToString(CultureInfo.InvariantCulture);
 
+    /// <summary>A range's Value2 as the 1-based grid COM gives for several cells; a single cell's scalar becomes a 1×1 grid.</summary>
+    public static object[,]? Value2Grid(object? value2)
+    {
+        if (value2 is object[,] grid) return grid;
+        if (value2 == null) return null;
+        var cell = (object[,])System.Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
+        cell[1, 1] = value2;
+        return cell;
+    }
+
     /// <summary>Excel's RGB value, red in the low byte: R + G·256 + B·65536.</summary>
     public static int ColorToRgb(Color color) => color.R | (color.G << 8) | (color.B << 16);
 

@@ -274,13 +274,7 @@ public sealed class ForceToOutcomeCommand
                         // A missing name or range throws here and is caught below, which moves on
                         // to the next approach.
                         dynamic calcRange = workbook.Names.Item(calcRangeName).RefersToRange;
-                        object? rawValue = calcRange.Value2;
-                        object[,]? calcGrid = rawValue as object[,];
-                        if (calcGrid == null && rawValue != null)
-                        {
-                            calcGrid = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
-                            calcGrid[1, 1] = rawValue;
-                        }
+                        object[,]? calcGrid = ExcelHelper.Value2Grid(calcRange.Value2);
 
                         if (calcGrid != null)
                         {

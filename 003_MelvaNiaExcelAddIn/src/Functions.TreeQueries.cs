@@ -555,13 +555,7 @@ public static partial class Functions
 
             // Names.Item throws when the name is absent, and the outer catch turns that into null.
             dynamic namedRange = workbook.Names.Item(calcRangeName).RefersToRange;
-            object? rawValue = namedRange.Value2;
-            object[,]? calcValues = rawValue as object[,];
-            if (calcValues == null && rawValue != null)
-            {
-                calcValues = (object[,])Array.CreateInstance(typeof(object), new[] { 1, 1 }, new[] { 1, 1 });
-                calcValues[1, 1] = rawValue;
-            }
+            object[,]? calcValues = ExcelHelper.Value2Grid(namedRange.Value2);
             if (calcValues == null)
                 return null;
 
