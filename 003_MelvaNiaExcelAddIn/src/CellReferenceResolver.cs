@@ -155,7 +155,7 @@ internal sealed class CellReferenceResolver
                 // Only string values count as labels, so a numeric neighbour gives null. Trailing
                 // colons are removed, so "Rate:" becomes "Rate".
                 if (raw is string s && !string.IsNullOrWhiteSpace(s))
-                    above = s.Trim().TrimEnd(':');
+                    left = s.Trim().TrimEnd(':');
             }
 
             // Guards row 1 in the same way.
@@ -163,7 +163,7 @@ internal sealed class CellReferenceResolver
             {
                 object? raw = cell.Offset[-1, 0].Value2;
                 if (raw is string s && !string.IsNullOrWhiteSpace(s))
-                    left = s.Trim().TrimEnd(':');
+                    above = s.Trim().TrimEnd(':');
             }
         }
         catch (Exception ex)

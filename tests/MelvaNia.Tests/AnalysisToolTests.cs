@@ -134,6 +134,33 @@ public class AnalysisToolTests(HostFixture fx)
     }
 
     [Fact]
+    public void SensitivityCellInputOffTheTreeSuggestsTheLabelAboveItFirst()
+    {
+        SmallTree();
+        fx.Run("set Z2 Rate:", "set AA1 Price", "set AA2 5");
+        string? label = null;
+        Dialog.OnNext<SensitivityInputDialog>(form =>
+        {
+            OnNextForm(f => f.Text == "MelvaNia" && f.Controls.OfType<TextBox>().Any(), picker =>
+            {
+                Dialog.Find<TextBox>(picker).Text = "AA2";
+                Dialog.Click(picker, "OK");
+            });
+            Dialog.OnNext<SensitivityInputDefinitionDialog>(definition =>
+            {
+                label = Field<ComboBox>(definition, "_labelCombo").Text;
+                Dialog.Click(definition, "Cancel");
+            });
+            Dialog.Click(form, "Add Cell...");
+            Dialog.Click(form, "Cancel");
+        });
+
+        fx.Run("ribbon MC_SensAnalysis");
+
+        Assert.Equal("Price", label);
+    }
+
+    [Fact]
     public void SensitivityTrialCapRefusesSixInputs()
     {
         OilTree();
