@@ -28,6 +28,7 @@ public static class ForceToOutcomeEngine
     /// </summary>
     private static string? _targetOptionName;
     private static string? _optimalOptionName;
+    private static Dictionary<string, string>? _targetChoices;
     private static Dictionary<string, int>? _branchNameCounts;
     private static DecisionTreeModel? _disambigModel;
 
@@ -168,6 +169,7 @@ public static class ForceToOutcomeEngine
         // instead of re-ranking every strategy.
         _targetOptionName = targetDivergence;
         _optimalOptionName = optimalDivergence;
+        _targetChoices = targetStrategy?.Choices.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
 
         // The nearest gap starts at the absolute starting gap. A probe replaces it only if it does
         // strictly better, so NearestParam can stay null.
@@ -196,6 +198,7 @@ public static class ForceToOutcomeEngine
         _divergenceDecisionName = null;
         _targetOptionName = null;
         _optimalOptionName = null;
+        _targetChoices = null;
 
         return new ForceToOutcomeResult
         {
@@ -420,12 +423,11 @@ public static class ForceToOutcomeEngine
                 _targetOptionName, _optimalOptionName, isMinimize);
             if (localResult != null)
             {
-                // On the local path the reported EV is the root EV of the tree, not the target
-                // strategy's EV.
-                resultingEV = tree.ExpectedValue;
+                // On the local path the reported EV is the target strategy's EV in this tree.
+                resultingEV = StrategyAnalyzer.EvaluateWithPolicy(tree, _targetChoices!);
                 // localResult indicates whether target option is chosen at this decision
                 bool achieved = localResult.Value;
-                // Also verify the tree's EV still meets threshold
+                // Also verify the target's EV still meets threshold
                 if (achieved && options.EvThreshold != null)
                 {
                     if (isMinimize)
@@ -458,9 +460,8 @@ public static class ForceToOutcomeEngine
     }
 
     /// <summary>
-    /// Check whether the target option would be chosen at the divergence decision.
-    /// Only considers the target option vs the optimal option — ignores other options at the
-    /// decision, focusing on the specific decision where the two strategies diverge.
+    /// Check whether the target option would be chosen at the divergence decision: it must match
+    /// or beat every other option there, the optimal one among them.
     /// Returns null if the decision node can't be found or options can't be compared.
     /// </summary>
     private static bool? CheckLocalDecision(TreeNode root, string decisionName,
@@ -488,11 +489,13 @@ public static class ForceToOutcomeEngine
         if (targetEv == null || optimalEv == null)
             return null;
 
+        var otherEvs = decision.Options.Where(o => o.Name != targetOption).Select(o => o.Child.ExpectedValue);
+        double bestOtherEv = isMinimize ? otherEvs.Min() : otherEvs.Max();
         // Ties within 0.001 count in favour of the target option.
         const double localTolerance = 0.001;
         return isMinimize
-            ? targetEv.Value <= optimalEv.Value + localTolerance
-            : targetEv.Value >= optimalEv.Value - localTolerance;
+            ? targetEv.Value <= bestOtherEv + localTolerance
+            : targetEv.Value >= bestOtherEv - localTolerance;
     }
 
     /// <summary>

@@ -133,6 +133,32 @@ public class CoreEngineTests
     }
 
     [Fact]
+    public void ForceToOutcomeRecipesMakeTheTargetBeatEveryOtherOption()
+    {
+        // High pays 175, so Invest gives −100 + 0.6 × 175 + 0.4 × 50 = 25; a third option, Lease, pays 30.
+        // Lowering Lease to Skip's 20 leaves Invest ahead: Skip (20) wins only by rising to 30.
+        var model = DecisionTreeModel.FromJson(SmallTreeJson);
+        var decision = (DecisionNodeDefinition)model.Nodes["D"];
+        model.AddOrUpdate(decision with { Options = decision.Options.Append(new DecisionOptionDefinition("Lease", "T4")).ToArray() });
+        model.AddOrUpdate(new TerminalNodeDefinition("T4", "Rent", 30));
+        model.AddOrUpdate(new TerminalNodeDefinition("T1", "High", 175));
+
+        var result = ForceToOutcomeEngine.Compute(model, new ForceToOutcomeOptions { TargetStrategyName = "Skip", EvThreshold = 20 });
+
+        Assert.NotEmpty(result.Recipes);
+        foreach (var recipe in result.Recipes)
+        {
+            var changed = BoundarySearchSolver.CloneModel(model);
+            foreach (var a in recipe.Adjustments)
+                SensitivityAnalyzer.ApplyParameter(changed, a.NodeId, a.ParameterName, a.RequiredValue);
+            // Ties within 0.001 count for the target.
+            var evs = changed.Compile().Rollback().Children!.ToDictionary(c => c.Key, c => c.Value.ExpectedValue);
+            Assert.True(evs["Skip"] >= evs.Values.Max() - 0.001, $"{recipe.Adjustments[0].DisplayName}: Skip {evs["Skip"]}, best {evs.Values.Max()}");
+            Assert.Equal(evs["Skip"], recipe.ResultingEV, 9);
+        }
+    }
+
+    [Fact]
     public void UnknownNodeTypeThrowsAndGarbageGivesReadableError()
     {
         var ex = Assert.Throws<UnsupportedNodeTypeException>(() => DecisionTreeModel.FromJson(
