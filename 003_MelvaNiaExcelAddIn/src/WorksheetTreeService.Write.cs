@@ -18,6 +18,12 @@ internal static partial class WorksheetTreeService
             throw new ArgumentNullException(nameof(model));
         }
 
+        // Node rows fit only in rows 4 to 9, above the edge headers in row 10.
+        if (model.Nodes.Count > 6)
+        {
+            throw new InvalidOperationException($"The MC_Tree tab holds at most 6 nodes; this model has {model.Nodes.Count}.");
+        }
+
         // Runs before the sheet lookup, because the MC_Tree tab must already exist to be fetched
         // by name.
         EnsureTemplate();
@@ -29,7 +35,7 @@ internal static partial class WorksheetTreeService
         sheet.Range["B1"].Value2 = model.RootId;
         // Both ranges are cleared so rows left over from a larger earlier model do not remain
         // below the new rows.
-        sheet.Range["A4:D2000"].ClearContents();
+        sheet.Range["A4:D9"].ClearContents();
         sheet.Range["A11:D4000"].ClearContents();
 
         var row = 4;
