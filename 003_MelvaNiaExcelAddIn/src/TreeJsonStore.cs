@@ -376,9 +376,10 @@ internal static class TreeJsonStore
             while (offset < content.Length)
             {
                 // Only the last chunk can be shorter than MaxCellChars. For example, 70,000
-                // characters become 32000 + 32000 + 6000 in columns A, B and C.
+                // characters become 32000 + 32000 + 6000 in columns A, B and C. The leading
+                // apostrophe keeps a chunk that starts with "=", "-" or a digit as text.
                 int len = Math.Min(MaxCellChars, content.Length - offset);
-                sheet.Cells[row, col].Value2 = content.Substring(offset, len);
+                sheet.Cells[row, col].Value2 = "'" + content.Substring(offset, len);
                 offset += len;
                 col++;
             }

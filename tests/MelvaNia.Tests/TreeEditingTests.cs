@@ -43,6 +43,18 @@ public class TreeEditingTests
     }
 
     [Fact]
+    public void StoredJsonOverManyCellsComesBackWhenACellStartsWithEquals()
+    {
+        fx.Run("new");
+        // The store fills 32,000 characters a cell: the second cell starts inside the run of "=".
+        var json = "{\"Note\":\"" + new string('x', 31900) + new string('=', 200) + "\"}";
+
+        TreeJsonStore.SaveToActiveWorkbook("MC_Tree_9", json);
+
+        Assert.Equal(json, TreeJsonStore.TryLoadForSheet("MC_Tree_9"));
+    }
+
+    [Fact]
     public void TypedValuesAndProbabilitiesChangeTheModelAndTheDrawnValues()
     {
         fx.NewTree();

@@ -140,7 +140,7 @@ public sealed class Range : XlObject, IIndexable
     }
 
     /// <summary>A scalar goes into every cell (of a merged block, its top left one), an array cell by cell; text is taken
-    /// as typed ("=..." a formula, "1.5" a number).</summary>
+    /// as typed ("=..." a formula, "1.5" a number, "'..." the text after the apostrophe).</summary>
     private void Write(object? value)
     {
         if (value is Array { Rank: 2 } array)
@@ -193,6 +193,7 @@ public sealed class Range : XlObject, IIndexable
             cell.RemoveFormula();
         switch (value)
         {
+            case string s when s[0] == '\'': cell.SetCellValue(s.Substring(1)); break;
             case string s when s.Length > 1 && s[0] == '=':
                 SetFormula(cell, s);
                 break;
