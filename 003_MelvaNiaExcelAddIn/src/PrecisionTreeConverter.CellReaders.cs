@@ -21,10 +21,10 @@ internal sealed partial class PrecisionTreeConverter
         try
         {
             // Value2 yields double for numbers, string for text and null for empty cells, so any
-            // other type or a failed read becomes 0.
+            // other type or a failed read becomes 0; an int is an Excel error code (#N/A and so on).
             object? raw = sheet.Cells[row, col].Value2;
             if (raw is double d) return d;
-            if (raw is int i) return i;
+            if (raw is int) return 0;
             // Text is parsed with the invariant culture, so "1.5" reads the same under any
             // regional setting while "1,5" fails and gives 0.
             if (raw is string s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double p)) return p;

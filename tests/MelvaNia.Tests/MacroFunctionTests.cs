@@ -18,7 +18,7 @@ public class MacroFunctionTests(HostFixture fx) : IDisposable
     private const double OilEv = 80;
 
     /// <summary>Writes the workbook in the layout a PrecisionTree model has and imports it from the host.</summary>
-    private void ImportOilWorkbook()
+    private void ImportOilWorkbook(object? dontDrillValue = null)
     {
         Dispose();
         var path = Path.Combine(Path.GetTempPath(), $"pt_{Guid.NewGuid():N}.xlsx");
@@ -42,7 +42,7 @@ public class MacroFunctionTests(HostFixture fx) : IDisposable
             var n = wb.CreateName(); n.NameName = name; n.RefersToFormula = refersTo;
         }
         // The old drawing holds node n's value in E(9+n) and its probability in F(9+n).
-        object[] values = { 0, "=-DrillCost", 0, "=B4", 0 }, probs = { 1, 1, 1, "=POil", "=1-POil" };
+        object[] values = { 0, "=-DrillCost", dontDrillValue ?? 0, "=B4", 0 }, probs = { 1, 1, 1, "=POil", "=1-POil" };
         var nodes = new[] { ("Root", "2,0,0,2,2,3,0", "Drill?"), ("Drill", "1,0,0,2,4,5,1", "Oil?"),
             ("Don't drill", "4,0,0,0,1", "Nothing"), ("Oil", "4,0,0,0,2", "Gusher"), ("Dry", "4,0,0,0,2", "Dry hole") };
         Set(calc, "B1", "Oil Drilling"); Set(calc, "B3", "0,0"); Set(calc, "B8", nodes.Length);
@@ -89,6 +89,11 @@ public class MacroFunctionTests(HostFixture fx) : IDisposable
         // The calc sheet is gone; the inputs area stays.
         Assert.DoesNotContain("treeCalc_1", ((System.Collections.IEnumerable)fx.App.ActiveWorkbook.Worksheets).Cast<dynamic>().Select(s => (string)s.Name));
         Assert.Equal(70.0, fx.Sheet.Range["B2"].Value2);
+
+        // A value cell showing an Excel error (#DIV/0!) is read as no value, not as its error code.
+        ImportOilWorkbook(dontDrillValue: "=1/0");
+        model = TreeInteractionManager.Instance.ActiveModel;
+        Assert.Equal(0, ((DecisionNodeDefinition)model.Nodes[model.RootId]).Options[1].Value);
     }
 
     [Fact]
