@@ -50,12 +50,12 @@ internal sealed class CellReferenceResolver
             object? raw = cell.Value2;
             // Value2 gives doubles for numbers and dates. Text is parsed with the invariant
             // culture, so "1,234.5" reads as 1234.5 whatever the user's locale is. Booleans and
-            // error codes fall through to 0.
+            // error codes (Int32, such as #N/A) fall through to 0.
             return raw switch
             {
                 null         => 0d,
                 double d     => d,
-                int i        => i,
+                int          => 0d,
                 long l       => l,
                 string s when double.TryParse(
                     s, NumberStyles.Any, CultureInfo.InvariantCulture, out double parsed) => parsed,
